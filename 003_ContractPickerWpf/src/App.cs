@@ -1,0 +1,8 @@
+namespace ContractPickerWpf
+{
+    using System.Windows;
+
+    public partial class App : Application
+    {
+    }
+}

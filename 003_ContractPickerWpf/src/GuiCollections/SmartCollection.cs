@@ -1,0 +1,123 @@
+using ContractPickerWpf.Windows;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+
+namespace ContractPickerWpf.GuiCollections
+{
+    /// <summary>
+    /// Observable list that keeps SelectedSymbol items unique by LookupString. Items of any other
+    /// type are never added by AddRange or Insert.
+    /// </summary>
+    public class SmartCollection<T>:ObservableCollection<T>
+    {
+        /// <summary>
+        /// Only the keys matter; the value is always true. The keys must stay in step with Items.
+        /// </summary>
+        public Dictionary<string, bool> DictionaryLookupName { get; set; }
+
+        public SmartCollection():base()
+        {
+            DictionaryLookupName = new Dictionary<string, bool>();
+        }
+
+        public SmartCollection(IEnumerable<T> collection)
+            : base(collection)
+        {
+            DictionaryLookupName = new Dictionary<string, bool>();
+        }
+
+        public SmartCollection(List<T> list)
+            : base(list)
+        {
+            DictionaryLookupName = new Dictionary<string, bool>();
+        }
+
+        public void AddRange(IEnumerable<T> range)
+        {
+            // Items.Add skips InsertItem, so no per-item events fire and a single Reset is raised
+            // after the loop. For a repeated LookupString, the first item wins.
+            foreach (T item in range)
+            {
+                var securityInfoCast = item as SelectedSymbol;
+
+                if (securityInfoCast != null)
+                {
+                    if (!DictionaryLookupName.ContainsKey(securityInfoCast.LookupString))
+                    {
+                        DictionaryLookupName.Add(securityInfoCast.LookupString, true);
+                        Items.Add(item);
+                    }
+                }
+
+            }
+            this.OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+            this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+            this.OnCollectionChanged(new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
+        }
+
+        protected override void ClearItems()
+        {
+            DictionaryLookupName.Clear();
+            base.ClearItems();
+        }
+
+        /// <summary>
+        /// Add also comes through here, and a duplicate LookupString is dropped without error.
+        /// </summary>
+        protected override void InsertItem(int index, T item)
+        {
+            var SecurityInfoCast = item as SelectedSymbol;
+            if (SecurityInfoCast != null)
+            {
+                if (!DictionaryLookupName.ContainsKey(SecurityInfoCast.LookupString))
+                {
+                    if (!DictionaryLookupName.ContainsKey(SecurityInfoCast.LookupString))
+                    {
+                        DictionaryLookupName.Add(SecurityInfoCast.LookupString, true);
+                        base.InsertItem(index, item);
+                    }
+                }
+            }
+        }
+
+        public void RemoveRange(IEnumerable<T> range)
+        {
+            foreach (T item in range)
+            {
+                var securityInfoCast = item as SelectedSymbol;
+                if (securityInfoCast != null)
+                {
+                    DictionaryLookupName.Remove(securityInfoCast.LookupString);
+                }
+                // The item is removed even when it is not a SelectedSymbol.
+                Items.Remove(item);
+            }
+            this.OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+            this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+            this.OnCollectionChanged(new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            // This is read before the base removal, because the index no longer points at this
+            // item afterwards.
+            var securityInfoCast = Items[index] as SelectedSymbol;
+            if (securityInfoCast != null)
+            {
+                DictionaryLookupName.Remove(securityInfoCast.LookupString);
+            }
+            base.RemoveItem(index);
+        }
+
+        public void Reset(IEnumerable<T> range)
+        {
+            // Items.Clear bypasses ClearItems, so the lookup is cleared separately. AddRange then
+            // raises the one Reset.
+            Items.Clear();
+            DictionaryLookupName.Clear();
+            AddRange(range);
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Drawing;
+using System.Windows;
+
+namespace ContractPickerWpf.Windows.Preferences
+{
+    /// <summary>
+    /// Interaction logic for PreferenceWindow.xaml
+    /// </summary>
+    public partial class PreferenceWindow
+    {
+        /// <summary>
+        /// Registered with a default of false, but nothing in this class reads or sets it; the Log
+        /// tab's value reaches subscribers through GetLogToFile instead.
+        /// </summary>
+        public static readonly DependencyProperty LogToFileProperty =
+           DependencyProperty.Register("LogToFile", typeof(bool), typeof(PreferenceWindow),
+           new UIPropertyMetadata(defaultValue: false));
+
+
+        public event EventHandler<PreferenceCustomEventArgs> RaisePreferenceCustomEventArgs;
+        public PreferenceWindow(PreferenceCustomEventArgs preferenceCustomEventArgs)
+        {
+            InitializeComponent();
+            // Fills both tabs from the incoming settings, so InitializeComponent must run first or
+            // UCGeneral and UCLog are still null.
+            UCGeneral.SetValues(preferenceCustomEventArgs.TortatiaSymbols,preferenceCustomEventArgs.Autofit, preferenceCustomEventArgs.BlinkOnUpdate, preferenceCustomEventArgs.Color, preferenceCustomEventArgs.Liquidity, preferenceCustomEventArgs.MarkSubscriptionCells);
+            UCLog.SetValues(preferenceCustomEventArgs.LogToFile);
+        }
+
+        /// <summary>
+        /// Closing without saving raises no event, so the caller's settings stay as they were.
+        /// </summary>
+        private void BtnCloseWindow_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
+        {
+            // The colour is always sent as yellow, whatever colour was passed in when the window
+            // opened. Subscribers get the new settings before the window closes.
+            RaisePreferenceCustomEventArgs?.Invoke(this, new PreferenceCustomEventArgs(UCGeneral.GetAutoFit(), UCGeneral.GetMarkSubscriptionCells(), UCGeneral.GetBlinkOnUpdate(), Color.Yellow, UCLog.GetLogToFile(), UCGeneral.GetTortatiaSymbolsValue(), UCGeneral.GetLiquidityValue()));
+            Close();
+        }
+    }
+}

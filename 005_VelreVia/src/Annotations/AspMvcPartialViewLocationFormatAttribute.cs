@@ -1,0 +1,19 @@
+using System;
+
+namespace VelreVia.Annotations
+{
+  /// <summary>
+  /// ASP.NET MVC attribute.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+  public sealed class AspMvcPartialViewLocationFormatAttribute : System.Attribute
+  {
+    /// <summary>
+    /// The format argument is accepted but never stored. The attribute carries meaning only by
+    /// being present.
+    /// </summary>
+    public AspMvcPartialViewLocationFormatAttribute(string format)
+    {
+    }
+  }
+}

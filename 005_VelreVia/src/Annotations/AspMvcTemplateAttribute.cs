@@ -1,0 +1,12 @@
+using System;
+
+namespace VelreVia.Annotations
+{
+  /// <summary>
+  /// ASP.NET MVC attribute.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Parameter)]
+  public sealed class AspMvcTemplateAttribute : System.Attribute
+  {
+  }
+}

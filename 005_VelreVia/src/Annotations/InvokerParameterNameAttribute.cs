@@ -1,0 +1,14 @@
+using System;
+
+// ReSharper disable once CheckNamespace
+namespace VelreVia.Annotations
+{
+  /// <summary>
+  /// Indicates that the function argument should be string literal and match one of the parameters
+  /// of the caller function. For example, ReSharper annotates the parameter of <see cref="System.ArgumentNullException"/>.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Parameter)]
+  public sealed class InvokerParameterNameAttribute : System.Attribute
+  {
+  }
+}
