@@ -540,9 +540,10 @@ namespace SOLRIMEX.ServiceLayer
         {
 
             _isPaused = false;
-            // Start is called even when PollInterval was 0; the timer then uses the default 100 ms
-            // interval and polls.
-            _pollQueueTimer.Start();
+            if (_pollInterval > 0)
+            {
+                _pollQueueTimer.Start();
+            }
         }
     }
 }

@@ -1,8 +1,6 @@
 using System ;
 using System.Linq.Expressions ;
 using JalnoTix.Interfaces ;
-using SOLRIMEX.IDataAccessLayer ;
-using SOLRIMEX.IDataAccessLayer.Model ;
 using SOLRIMEX.ServiceLayer.Annotations ;
 using SOLRIMEX.ServiceLayer.Ohlc ;
 using SOLRIMEX.ServiceLayer.Quote ;
@@ -171,12 +169,10 @@ namespace SOLRIMEX.ServiceLayer
             _fundaRequestHandler.CancelFundaSubscription(subscriptionGuid);
         }
 
-        /// <summary>
-        /// Cancelling a forecast does nothing, so a "forecast" cancel request has no effect.
-        /// </summary>
         public void CancelForecastSubscription(Guid subscriptionGuid)
         {
-            //no need to cancel
+            _jalnoTix.Info(String.Format("TableDataRequester.CancelForecastSubscription({0})", subscriptionGuid));
+            _fundaRequestHandler.CancelForecastSubscription(subscriptionGuid);
         }
 
         /// <summary>

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using IDataAccessLayer;
 using IDataAccessLayer.Funda;
-using JalnoTix.Interfaces.Interfaces;
-using ZalriTia.Interfaces;
 using Newtonsoft.Json;
 using SOLRIMEX.DataAccessLayer.Funda;
 using SOLRIMEX.DataAccessLayer.Push;
-using SOLRIMEX.DataAccessLayer.Quote;
 
 namespace SOLRIMEX.DataAccessLayer.Forecast
 {

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using IDataAccessLayer;
 using IDataAccessLayer.Funda;
-using JalnoTix.Interfaces.Interfaces;
-using ZalriTia.Interfaces;
 using Newtonsoft.Json;
 using SOLRIMEX.DataAccessLayer.Push;
-using SOLRIMEX.DataAccessLayer.Quote;
 
 // ReSharper disable once CheckNamespace
 namespace SOLRIMEX.DataAccessLayer.Funda

@@ -11,12 +11,9 @@ using System.Timers;
 using IDataAccessLayer;
 using ZalriTia;
 using JalnoTix.Interfaces;
-using SOLRIMEX.DataAccessLayer.FundaData;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
-using Ninject;
 using Timer = System.Timers.Timer;
-using SOLRIMEX.DataAccessLayer.HistoryData;
 
 namespace SOLRIMEX.DataAccessLayer.Push
 {

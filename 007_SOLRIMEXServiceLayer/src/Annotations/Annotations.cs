@@ -168,4 +168,22 @@ namespace SOLRIMEX.ServiceLayer.Annotations
   [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter, Inherited = true, AllowMultiple = false)]
   public sealed class RazorSectionAttribute : Attribute
   {}
+
+  /// <summary>
+  /// Marks a type or member used without a visible reference, e.g. resolved by the container.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.All, Inherited = true, AllowMultiple = false)]
+  public sealed class UsedImplicitlyAttribute : Attribute
+  {}
+
+  [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Delegate | AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
+  public sealed class NotNullAttribute : Attribute
+  {}
+
+  /// <summary>
+  /// Marks a string parameter as a path to a file or folder.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Parameter)]
+  public class PathReferenceAttribute : Attribute
+  {}
 }

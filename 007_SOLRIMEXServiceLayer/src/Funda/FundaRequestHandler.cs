@@ -109,6 +109,16 @@ namespace SOLRIMEX.ServiceLayer.Funda {
             }){Name = "unsubscribeToPushFundaDataThread"}.Start();
         }
 
+        public void CancelForecastSubscription(System.Guid subscriptionGuid) {
+            _requestCollection.RemoveForecastSubscription(subscriptionGuid);
+            new Thread(delegate () {
+                _tortatiaTracer.EnterThread("unsubscribeToPushForecastDataThread");
+                _jalnoTix.Info("Unsubribing Forecast push data");
+                _tortatiaDataRequester.UnsubscribeForecast(subscriptionGuid);
+                _tortatiaTracer.LeaveThread("unsubscribeToPushForecastDataThread");
+            }){Name = "unsubscribeToPushForecastDataThread"}.Start();
+        }
+
         /// <summary>
         /// The old entry is removed so Subscribe registers the changed parameters under the same
         /// guid.

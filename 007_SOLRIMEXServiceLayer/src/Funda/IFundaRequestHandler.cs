@@ -11,6 +11,7 @@ namespace SOLRIMEX.ServiceLayer.Funda
     {
         void Subscribe(FundaEntity fundaEntity);
         void CancelFundaSubscription(Guid subscriptionGuid);
+        void CancelForecastSubscription(Guid subscriptionGuid);
         void UpdateFundaSubscription(FundaEntity fundaRequestParameters);
         void Subscribe(ForecastEntity dataEntity);
     }

@@ -68,9 +68,8 @@ namespace SOLRIMEX.ServiceLayer.Ohlc {
         }
 
         public void CancelOhlcSubscription(System.Guid subscriptionGuid) {
-            // This removes the forecast entry for this guid, not an OHLC entry, before the
-            // unsubscribe call runs on its own thread.
-            _requestCollection.RemoveForecastSubscription(subscriptionGuid);
+            // The OHLC entry is removed before the unsubscribe call runs on its own thread.
+            _requestCollection.RemoveOhlcSubscription(subscriptionGuid);
             new Thread(delegate () {
                 _tortatiaTracer.EnterThread("unsubscribeToPushOHLCDataThread");
                 _jalnoTix.Info("Unsubribing OHLC push data");
@@ -95,7 +94,7 @@ namespace SOLRIMEX.ServiceLayer.Ohlc {
 
         public void UpdateOhlcSubscription(OhlcEntity ohlcRequestParameters) {
             //Unsubscribing before subscribing
-            _requestCollection.RemoveForecastSubscription(ohlcRequestParameters.SubscriptionGuid);
+            _requestCollection.RemoveOhlcSubscription(ohlcRequestParameters.SubscriptionGuid);
             // Subscribe re-sets the mapping and re-registers the entity, so the update replaces
             // the previous registration under the same guid.
             Subscribe(ohlcRequestParameters);

@@ -64,7 +64,8 @@ public class TradeReceiver : IDataAccessLayer.Trade.ITradeReceiver
 
     public void TradeRemovedMessageReceived(IDataAccessLayer.Trade.TradeDataResult tradeDataResult)
     {
-
+        tradeDataResult.Elements?.ForEach(element => element.TradeStatus = "R");
+        TradeMessageReceived(tradeDataResult);
     }
 
 }
