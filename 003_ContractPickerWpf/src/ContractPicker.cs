@@ -200,8 +200,9 @@ namespace ContractPickerWpf
         private void _mainWindow_RequestExpiredSymbols(object sender, EventArgs e)
         {
             // Expired-symbol metadata is fetched once and cached. The first request loads it on a
-            // new thread so the UI thread is not blocked; later requests reuse the cache.
-            if (_expiredSymbols is null)
+            // new thread so the UI thread is not blocked; later requests reuse the cache, and a
+            // failed fetch is tried again.
+            if (_expiredSymbols is null || _expiredSymbols.Error is not null)
             {
                 Thread thread = new Thread(new ParameterizedThreadStart(GetMetadataForExpiredSymbols));
                 // Passes the selected tab's name so the worker knows which tab to fill; only
@@ -224,8 +225,6 @@ namespace ContractPickerWpf
         private void GetMetadataForExpiredSymbols(object? name)
         {
             _mainWindow.ShowIsBusyIndicator();
-            // The result is cached even when Error is set. In that case later requests take the
-            // cached path and try to display it without retrying the fetch.
             _expiredSymbols = _metadataRequester.GetMetadataForExpiredSymbols();
             if (_expiredSymbols.Error is null)
             {
@@ -302,6 +301,7 @@ namespace ContractPickerWpf
                 convertedelement.Add("ProductCode", element.ProductCode);
                 convertedelement.Add("ProductDescription", element.ProductDescription);
                 convertedelement.Add("ExpectedElementsPerDay", element.ExpectedElementsPerDay);
+                convertedelement.Add("ExpectedElementNames", element.ExpectedElementNames);
 
                 foreach (FundaMetadataAttribute attribute in element.Attributes)
                 {
@@ -311,7 +311,7 @@ namespace ContractPickerWpf
                     if (attribute.AttributeName.ToLower() != "forecast")
                     {
                         // ExpandoObject's IDictionary.Add throws on a duplicate key, so an
-                        // attribute named like one of the three fixed keys, or a repeated
+                        // attribute named like one of the fixed keys, or a repeated
                         // attribute, aborts the conversion.
                         convertedelement.Add(attribute.AttributeName, attribute.AttributeValue);
                     }
@@ -493,7 +493,7 @@ namespace ContractPickerWpf
             _selectedFieldsWhileWindowClosed = currentFields.ToList();
             // Edits for trades are skipped while the window is hidden. The symbols and fields
             // stored above still carry the selection to the next show.
-            if (_mainWindow is not null && _mainWindow.Visibility != Visibility.Hidden)
+            if (_mainWindow is not null && _mainWindow.Dispatcher.Invoke(() => _mainWindow.Visibility) != Visibility.Hidden)
             {
                 _mainWindow?.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)delegate
                 {

@@ -1,20 +1,6 @@
 using IDataAccessLayer.Metadata;
 using JalnoTix.Interfaces;
 using Telerik.Windows;
-using ContractPickerWpf.Resources;
-using ContractPickerWpf.Utils;
-using ContractPickerWpf.Windows.AuthorizationWindow;
-using ContractPickerWpf.Windows.CpCalculationsWindow;
-using ContractPickerWpf.Windows.DataOperationsWindow;
-using ContractPickerWpf.Windows.DataQualityWindow;
-using ContractPickerWpf.Windows.FundamentalPickerWindow;
-using ContractPickerWpf.Windows.HistoryPickerWindow;
-using ContractPickerWpf.Windows.MessageBox;
-using ContractPickerWpf.Windows.ParkingMetaDataWindow;
-using ContractPickerWpf.Windows.ProgressBarWindow;
-using ContractPickerWpf.Windows.RealTimePickerWindow;
-using ContractPickerWpf.Windows.SpotPriceWindow;
-using ContractPickerWpf.Windows.UserSettingsWindow;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -23,8 +9,6 @@ using System.Xaml;
 using Telerik.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows.Controls.GridView;
-using ContractPickerWpf.CustomControls;
-using Telerik.Windows.Controls.Navigation;
 
 namespace ContractPickerWpf.Windows
 {
@@ -75,6 +59,7 @@ namespace ContractPickerWpf.Windows
                 ProductCode = (string)fundaMetadataElement.ProductCode,
                 ProductDescription = (string)fundaMetadataElement.ProductDescription,
                 ExpectedElementsPerDay = (int?)fundaMetadataElement.ExpectedElementsPerDay,
+                ExpectedElementNames = (string)fundaMetadataElement.ExpectedElementNames,
                 HeaderText = fundaMetadataElement.Forecast + " " + fundaMetadataElement.ProductDescription + " " + fundaMetadataElement.ProductCountry + " - Source: " +
                              fundaMetadataElement.ProductSource,
                 Forecast = fundaMetadataElement.Forecast != "Actual"

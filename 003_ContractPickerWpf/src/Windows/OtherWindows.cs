@@ -216,8 +216,8 @@ namespace ContractPickerWpf.Windows
                     this._availableFieldsDictionary.Add("high", "High");
                     this._availableFieldsDictionary.Add("low", "Low");
                     this._availableFieldsDictionary.Add("last", "Last");
-                    this._availableFieldsDictionary.Add("lastvolume", "LastVolume");
-                    this._availableFieldsDictionary.Add("accvolume", "AccVolume");
+                    this._availableFieldsDictionary.Add("lastvol", "LastVol");
+                    this._availableFieldsDictionary.Add("accvol", "AccVol");
                     this._availableFieldsDictionary.Add("lastflow", "LastFlow");
                     this._availableFieldsDictionary.Add("change", "Change");
                     this._availableFieldsDictionary.Add("changepercent", "ChangePercent");
@@ -322,8 +322,8 @@ namespace ContractPickerWpf.Windows
             if (radListBox.SelectedValue != null)
             {
                 var item = (Field)radListBox.SelectedValue;
-                // These fields cannot be removed by double-click; only Date appears in the
-                // dictionaries, so the other names are never blocked in practice.
+                // These fields cannot be removed by double-click; Date is needed for Historic and
+                // TradingTime, TradeID and LatestModified for Trade.
                 if (item.FieldName == "Date" || item.FieldName == "TradingTime" || item.FieldName == "TradeID" ||
                     item.FieldName == "LatestModified" || item.FieldName == "Rectime")
                 {
@@ -383,17 +383,17 @@ namespace ContractPickerWpf.Windows
         }
 
         /// <summary>
-        /// Only Date is blocked here, unlike the double-click path, so TradingTime, TradeID and
-        /// LatestModified can still be removed with this button.
+        /// Blocks the same mandatory fields as the double-click path.
         /// </summary>
         private void btn_removeSingle_Click(object sender, RoutedEventArgs e)
         {
             var item = (Field)rlbChosenFiels.SelectedValue;
             if (item != null)
             {
-                if (item.FieldName == "Date")
+                if (item.FieldName == "Date" || item.FieldName == "TradingTime" || item.FieldName == "TradeID" ||
+                    item.FieldName == "LatestModified" || item.FieldName == "Rectime")
                 {
-                    lblMessage.Content = "Date field is mandatory and cannot be removed";
+                    lblMessage.Content = "Field is mandatory and cannot be removed";
                     return;
                 }
 

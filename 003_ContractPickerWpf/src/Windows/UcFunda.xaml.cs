@@ -310,6 +310,19 @@ namespace ContractPickerWpf.Windows
             }
         }
 
+        internal void ShowIsBusyIndicator()
+        {
+            if (!_isBusyBackgroundWorker.IsBusy)
+            {
+                _isBusyBackgroundWorker.RunWorkerAsync();
+            }
+        }
+
+        internal void HideIsBusyIndicator()
+        {
+            _isBusyBackgroundWorker.CancelAsync();
+        }
+
         /// <summary>
         /// Re-asserts IsBusy on the UI thread once per second until cancellation is requested, then
         /// clears it. The Join on the current thread just waits for the timeout, because a thread
@@ -586,10 +599,10 @@ namespace ContractPickerWpf.Windows
 
             var newItemsAsSelectedSymbols = newItem.ConvertAll<SelectedSymbol>(input => new SelectedSymbol(input, input.ProductCode));
             var newItemsAsSymbolWithFields = newItem.ConvertAll<SymbolMetadata>(input =>
-                new SymbolMetadata(newItemsAsSelectedSymbols.Select(item => item.FundaMetadataElement.ProductCode).FirstOrDefault(),
+                new SymbolMetadata(newItemsAsSelectedSymbols[newItem.IndexOf(input)].FundaMetadataElement.ProductCode,
                                    GenerateFields(input.ExpectedElementsPerDay, input.ExpectedElementNames),
-                                   newItemsAsSelectedSymbols.Select(item => item.FundaMetadataElement.HeaderText).FirstOrDefault(),
-                                   newItemsAsSelectedSymbols.Select(item => item.FundaMetadataElement.Forecast).FirstOrDefault(),
+                                   newItemsAsSelectedSymbols[newItem.IndexOf(input)].FundaMetadataElement.HeaderText,
+                                   newItemsAsSelectedSymbols[newItem.IndexOf(input)].FundaMetadataElement.Forecast,
                                    addAsHistoric));
 
             if (!forecast || addAsHistoric)
@@ -929,7 +942,7 @@ namespace ContractPickerWpf.Windows
         public void NoRequestsSelected()
         {
             BtnUpdateExcel.Content = "Insert";
-            RadGridViewFunda.SelectionMode = SelectionMode.Single;
+            RadGridViewFunda.SelectionMode = SelectionMode.Extended;
             _editingExistingRequest = false;
 
             if (_symbolFieldParametersForNewFormula.Count == 0 && _symbolFieldParametersForNewFormulaForecast.Count == 0)
@@ -1100,12 +1113,12 @@ namespace ContractPickerWpf.Windows
         }
 
         /// <summary>
-        /// Matching is case-insensitive through ToUpper. SetMetadata must have run first, and the
-        /// lookup returns null when no row matches.
+        /// Matching is case-insensitive through ToUpper. The lookup returns null before SetMetadata
+        /// has run and when no row matches.
         /// </summary>
         private IDictionary<string, object> GetMetadataElement(string productCode)
         {
-            return _metadataElements
+            return _metadataElements?
                 .FirstOrDefault(element => ((dynamic)element).ProductCode.ToString().ToUpper() == productCode.ToUpper());
         }
 
@@ -1156,10 +1169,8 @@ namespace ContractPickerWpf.Windows
 
         private void btnRemove_Click(object sender, RoutedEventArgs e)
         {
-            // This removes entries from the displayed list only. The parameter lists and the
-            // events are not updated here.
             var elementsToBeRemovedAsText = lstSelectedSymbols.SelectedItems.Cast<SelectedSymbol>().ToList();
-            _selectedSymbolsCollection.RemoveRange(elementsToBeRemovedAsText);
+            elementsToBeRemovedAsText.ForEach(RemoveItemFromSelectedSymbols);
         }
 
         private void MenuItem_OnAddClick(object sendevr, RoutedEventArgs e)

@@ -314,7 +314,7 @@ namespace ContractPickerWpf.Windows
 		/// A second call while the worker is still running is ignored, since RunWorkerAsync throws
 		/// on a busy worker.
 		/// </summary>
-		private void ShowIsBusyIndicator()
+		internal void ShowIsBusyIndicator()
 		{
 			if (!_isBusyBackgroundWorker.IsBusy)
 			{
@@ -322,7 +322,7 @@ namespace ContractPickerWpf.Windows
 			}
 		}
 
-		private void HideIsBusyIndicator()
+		internal void HideIsBusyIndicator()
 		{
 			_isBusyBackgroundWorker.CancelAsync();
 		}
@@ -416,7 +416,7 @@ namespace ContractPickerWpf.Windows
 				RadGridViewHistoric.SelectionMode = SelectionMode.Single;
 				// Seeds the existing-request symbols with the first symbol sent. If no symbol was
 				// selected, this adds a null entry.
-				_selectionOfSymbolsForExistingFormula.Add(args.Symbols.FirstOrDefault());
+				_selectionOfSymbolsForExistingFormula = new List<string> { args.Symbols.FirstOrDefault() };
 			}
 			_editingExistingRequest = true;
 			HideShowSlider();
@@ -473,7 +473,7 @@ namespace ContractPickerWpf.Windows
 		}
 		private void btnFieldChooser_Click(object sender, RoutedEventArgs e)
 		{
-			Opacity = 50;
+			Opacity = 0.5;
 			Effect = new BlurEffect();
 
 			FieldChooser dialog = new FieldChooser(_editingExistingRequest ? _selectionOfFieldsForExistingFormula : _selectionOfFieldsForNewFormula, FieldChooser.FieldChooserType.Historic);
@@ -684,8 +684,7 @@ namespace ContractPickerWpf.Windows
 		}
 		
 		/// <summary>
-		/// Editing removes by MetadataElement.Symbol from the string list. An entry added as
-		/// relative, period or OTC is stored under its lookup string, so it may stay in that list.
+		/// Editing removes by lookup string from the string list, the form the entry was added in.
 		/// </summary>
 		private void RemoveItemFromSelectedSymbols(SelectedSymbol selectedSymbol)
 		{
@@ -694,7 +693,7 @@ namespace ContractPickerWpf.Windows
 				_selectedSymbolsCollection.Remove(selectedSymbol);
 				if (_editingExistingRequest)
 				{
-					_selectionOfSymbolsForExistingFormula.Remove(selectedSymbol.MetadataElement.Symbol);
+					_selectionOfSymbolsForExistingFormula.Remove(selectedSymbol.LookupString);
 					if (_selectionOfSymbolsForExistingFormula.Count == 0)
 					{
 						BtnUpdateExcel.IsEnabled = false;
@@ -942,7 +941,7 @@ namespace ContractPickerWpf.Windows
 		private void btnRemove_Click(object sender, RoutedEventArgs e)
 		{
 			List<SelectedSymbol> selectedItems = lstSelectedSymbols.SelectedItems.Cast<SelectedSymbol>().ToList();
-			_selectedSymbolsCollection.RemoveRange(selectedItems);
+			selectedItems.ForEach(RemoveItemFromSelectedSymbols);
 		}
 
 		private void MenuItem_OnAddClick(object sender, RoutedEventArgs e)

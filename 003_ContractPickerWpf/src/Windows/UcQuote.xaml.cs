@@ -312,7 +312,7 @@ namespace ContractPickerWpf.Windows
             if (!_isBusyBackgroundWorker.IsBusy)
                 _isBusyBackgroundWorker.RunWorkerAsync();
         }
-        private void HideIsBusyIndicator()
+        internal void HideIsBusyIndicator()
         {
             _isBusyBackgroundWorker.CancelAsync();
         }
@@ -637,8 +637,7 @@ namespace ContractPickerWpf.Windows
         {
             var itemsToBeRemoved = lstSelectedSymbols.SelectedItems.Cast<SelectedSymbol>().ToList();
 
-            // Removes only the highlighted entries and raises no change event.
-            _selectedSymbolsCollection.RemoveRange(itemsToBeRemoved);           
+            itemsToBeRemoved.ForEach(RemoveItemFromSelectedSymbols);
         }
 
         #region ContextMenu lstSelectedTickers and mnuGrid (gridViewQuote)

@@ -211,7 +211,7 @@ namespace ContractPickerWpf.Windows
 
 		public void SetLiquidity(string liquidity)
 		{
-            GridViewColumn gridViewColumn = RadGridViewTrade.Columns["Liquidity"];
+            Telerik.Windows.Controls.GridViewColumn gridViewColumn = RadGridViewTrade.Columns["Liquidity"];
 			if (gridViewColumn != null)
 			{
 				// Users cannot change this filter. Its distinct values come only from the comma
@@ -309,7 +309,7 @@ namespace ContractPickerWpf.Windows
 			TortatiaSymbols = tortatiaSymbols;
 		}
 
-		private void ShowIsBusyIndicator()
+		internal void ShowIsBusyIndicator()
 		{
 			if (_isBusyBackgroundWorker.IsBusy == false)
 			{
@@ -317,7 +317,7 @@ namespace ContractPickerWpf.Windows
 			}
 		}
 
-		private void HideIsBusyIndicator()
+		internal void HideIsBusyIndicator()
 		{
 			_isBusyBackgroundWorker.CancelAsync();
 		}
@@ -411,7 +411,7 @@ namespace ContractPickerWpf.Windows
 				RadGridViewTrade.SelectionMode = SelectionMode.Single;
 				// The existing request tracks the first lookup string that was sent.
 				// FirstOrDefault gives null when no symbols were picked.
-				_selectionOfSymbolsForExistingFormula.Add(eventArgs.Symbols.FirstOrDefault());
+				_selectionOfSymbolsForExistingFormula = new List<string> { eventArgs.Symbols.FirstOrDefault() };
 					
 			}
 
@@ -464,7 +464,7 @@ namespace ContractPickerWpf.Windows
 
 		private void btnFieldChooser_Click(object sender, RoutedEventArgs e)
 		{
-			this.Opacity = 50;
+			this.Opacity = 0.5;
 			this.Effect = new System.Windows.Media.Effects.BlurEffect();
 
 			// Editing an existing request opens the chooser on that request's fields. Otherwise it
@@ -642,7 +642,7 @@ namespace ContractPickerWpf.Windows
 
 				if (_editingExistingRequest)
 				{
-					_selectionOfSymbolsForExistingFormula.Remove(selectedSymbol.MetadataElement.Symbol);
+					_selectionOfSymbolsForExistingFormula.Remove(selectedSymbol.LookupString);
 					if (_selectionOfSymbolsForExistingFormula.Count == 0)
 					{
 						// The insert button is disabled once no symbols remain.
@@ -911,7 +911,7 @@ namespace ContractPickerWpf.Windows
 		{
 			List<SelectedSymbol> selectedElements = lstSelectedSymbols.SelectedItems.Cast<SelectedSymbol>().ToList();
 
-		    _selectedSymbolsCollection.RemoveRange(selectedElements);
+		    selectedElements.ForEach(RemoveItemFromSelectedSymbols);
 		}
 
 		private void MenuItem_OnClick(object sender, RoutedEventArgs e)

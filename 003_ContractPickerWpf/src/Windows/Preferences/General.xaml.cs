@@ -74,6 +74,7 @@ namespace ContractPickerWpf.Windows.Preferences
             }
             cbxAutoFit.IsChecked = autofit;
             cbxBlinkOnUpdate.IsChecked = blinkOnUpdate;
+            SetUpdateColor(Color.FromArgb(color.A, color.R, color.G, color.B));
             var liquidityList = liquidity.ToLower().Split(',');
             // Default for any list that matches none of the three sets below, such as "", "low" or
             // "high,low".

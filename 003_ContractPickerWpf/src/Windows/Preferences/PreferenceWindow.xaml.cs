@@ -38,9 +38,9 @@ namespace ContractPickerWpf.Windows.Preferences
 
         private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
         {
-            // The colour is always sent as yellow, whatever colour was passed in when the window
-            // opened. Subscribers get the new settings before the window closes.
-            RaisePreferenceCustomEventArgs?.Invoke(this, new PreferenceCustomEventArgs(UCGeneral.GetAutoFit(), UCGeneral.GetMarkSubscriptionCells(), UCGeneral.GetBlinkOnUpdate(), Color.Yellow, UCLog.GetLogToFile(), UCGeneral.GetTortatiaSymbolsValue(), UCGeneral.GetLiquidityValue()));
+            // The colour sent is the one chosen in the selector. Subscribers get the new settings
+            // before the window closes.
+            RaisePreferenceCustomEventArgs?.Invoke(this, new PreferenceCustomEventArgs(UCGeneral.GetAutoFit(), UCGeneral.GetMarkSubscriptionCells(), UCGeneral.GetBlinkOnUpdate(), Color.FromArgb(UCGeneral.Selector.SelectedColor.A, UCGeneral.Selector.SelectedColor.R, UCGeneral.Selector.SelectedColor.G, UCGeneral.Selector.SelectedColor.B), UCLog.GetLogToFile(), UCGeneral.GetTortatiaSymbolsValue(), UCGeneral.GetLiquidityValue()));
             Close();
         }
     }

@@ -1,0 +1,68 @@
+// Compile stand-in for the Telerik data descriptors (namespace Telerik.Windows.Data) that the
+// contract picker uses to sort, search and filter its grids, with only the members it calls.
+using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+
+namespace Telerik.Windows.Data
+{
+    public interface IFilterDescriptor
+    {
+    }
+
+    public enum FilterOperator
+    {
+        Contains
+    }
+
+    public enum FilterCompositionLogicalOperator
+    {
+        And
+    }
+
+    public class FilterDescriptor : IFilterDescriptor
+    {
+        public FilterDescriptor(string member, FilterOperator filterOperator, object value, bool isCaseSensitive)
+            : this(member, filterOperator, value, isCaseSensitive, null)
+        {
+        }
+
+        public FilterDescriptor(string member, FilterOperator filterOperator, object value, bool isCaseSensitive, Type memberType)
+        {
+            Member = member;
+            Operator = filterOperator;
+            Value = value;
+            IsCaseSensitive = isCaseSensitive;
+            MemberType = memberType;
+        }
+
+        public string Member { get; }
+        public FilterOperator Operator { get; }
+        public object Value { get; }
+        public bool IsCaseSensitive { get; }
+        public Type MemberType { get; }
+    }
+
+    public class CompositeFilterDescriptor : IFilterDescriptor
+    {
+        public FilterDescriptorCollection FilterDescriptors { get; } = new FilterDescriptorCollection();
+        public FilterCompositionLogicalOperator LogicalOperator { get; set; }
+    }
+
+    public class FilterDescriptorCollection : ObservableCollection<IFilterDescriptor>
+    {
+        public void SuspendNotifications()
+        {
+        }
+
+        public void ResumeNotifications()
+        {
+        }
+    }
+
+    public class SortDescriptor
+    {
+        public string Member { get; set; }
+        public ListSortDirection SortDirection { get; set; }
+    }
+}
