@@ -1,5 +1,5 @@
 using ContractPickerWpf;
-using ContractPickerWpf.ContractPicker;
+using static ContractPickerWpf.ContractPicker;
 using ContractPickerWpf.Requests;
 using ContractPickerWpf.Windows.Preferences;
 using JalnoTix.Interfaces;
@@ -345,23 +345,23 @@ namespace VelreVia
         {
             if (_settingsHandler.GetSettings().MarkSubscriptionCells)
             {
-                if (contractPickerType == ContractPickerType.QUOTE)
+                if (contractPickerType == ContractPickerType.Quote)
                 {
                     var th = new System.Threading.Thread(() => _selectionMarker.MarkRangeForQuote(numberOfSymbols, numberOfFields)){Name="NewFormulaMarkRangeForQuote"};
                     th.Start();
                 }
-                else if (contractPickerType == ContractPickerType.OHLC)
+                else if (contractPickerType == ContractPickerType.Ohlc)
                 {
                     var th = new System.Threading.Thread(() => _selectionMarker.MarkRangeForOhlc(numberOfSymbols, numberOfFields, spaceBetweenFormulas)){Name="NewFormulaMarkRangeForOhlc"};
                     th.Start();
                 }
-                else if (contractPickerType == ContractPickerType.SPOT)
+                else if (contractPickerType == ContractPickerType.Spot)
                 {
                     var th = new System.Threading.Thread(() => _selectionMarker.MarkRangeForSpot(numberOfSymbols, numberOfFields, spaceBetweenFormulas))
                     {Name="NewFormulaMarkRangeForSpot"};
                     th.Start();
                 }
-                else if (contractPickerType == ContractPickerType.TRADE)
+                else if (contractPickerType == ContractPickerType.Trade)
                 {
                     var th = new System.Threading.Thread(() => _selectionMarker.MarkRangeForTrade(numberOfSymbols, numberOfFields, spaceBetweenFormulas)){Name="NewFormulaMarkRangeForTrade"};
                     th.Start();
@@ -390,24 +390,24 @@ namespace VelreVia
         {
             if (_settingsHandler.GetSettings().MarkSubscriptionCells)
             {
-                if (contractPickerType == ContractPickerType.QUOTE)
+                if (contractPickerType == ContractPickerType.Quote)
                 {
                     var th = new System.Threading.Thread(() => _selectionMarker.MarkRangeForQuote(numberOfSymbols, numberOfFields)){Name=" ExistingFormulaMarkRangeForQuote"};
                     th.Start();
                 }
-                else if (contractPickerType == ContractPickerType.OHLC)
+                else if (contractPickerType == ContractPickerType.Ohlc)
                 {
                     var th = new System.Threading.Thread(() => _selectionMarker.MarkRangeForOhlc(numberOfSymbols, numberOfFields, 0)){Name=" ExistingFormulaMarkRangeForOHLC"};
 
                     th.Start();
                 }
-                else if (contractPickerType == ContractPickerType.SPOT)
+                else if (contractPickerType == ContractPickerType.Spot)
                 {
                     var th = new System.Threading.Thread(() => _selectionMarker.MarkRangeForSpot(numberOfSymbols, numberOfFields, 0))
                     {Name=" ExistingFormulaMarkRangeForSpot"};
                     th.Start();
                 }
-                else if (contractPickerType == ContractPickerType.TRADE)
+                else if (contractPickerType == ContractPickerType.Trade)
                 {
                     var th = new System.Threading.Thread(() => _selectionMarker.MarkRangeForTrade(numberOfSymbols, numberOfFields, 0)){Name=" ExistingFormulaMarkRangeForTrade"};
                     th.Start();

@@ -1,5 +1,5 @@
 using ContractPickerWpf;
-using ContractPickerWpf.ContractPicker;
+using static ContractPickerWpf.ContractPicker;
 using ContractPickerWpf.Windows.Preferences;
 using JalnoTix.Interfaces;
 using VelreVia.Authentication;
@@ -105,7 +105,7 @@ namespace VelreVia.ContractPicker
                 return;
             }
             _jalnoTix.Info("XLL: Show history window requested");
-            ShowContractPickerInNewThread(ContractPickerType.History);
+            ShowContractPickerInNewThread(ContractPickerType.Ohlc);
         }
         public void ShowSpotWindow()
         {

@@ -70,9 +70,9 @@ namespace VelreVia.Excel
         /// <summary>
         /// Returns a new pointer and keeps the sheet handle. The original is left unchanged.
         /// </summary>
-        public CellPointer Offset(int row, int column)
+        public CellPointer Offset(int rows, int columns)
         {
-            var cellpointer = new CellPointer(WorksheetId, WorksheetName, WorkbookName, Row + row, Column + column);
+            var cellpointer = new CellPointer(WorksheetId, WorksheetName, WorkbookName, Row + rows, Column + columns);
             if (SheetIntPtr != null)
                 cellpointer.SheetIntPtr = SheetIntPtr.Value;
             return cellpointer;

@@ -1,3 +1,5 @@
+using NinjectMapper = CompositionRoot.NinjectMapper;
+
 namespace VelreVia.Excel
 {
     /// <summary>

@@ -6,7 +6,6 @@ using VelreVia.Excel;
 using VelreVia.ExcelStyling;
 using VelreVia.Requests;
 using VelreVia.Ribbon;
-using Window = VelreVia.ContractPicker.Window;
 
 namespace VelreVia.Excel
 {

@@ -12,7 +12,6 @@ using VelreVia.Requests;
 using VelreVia.Ribbon;
 using IDataAccessLayer;
 using Range = Microsoft.Office.Interop.Excel.Range;
-using Window = VelreVia.ContractPicker.Window;
 
 
 namespace VelreVia.Excel

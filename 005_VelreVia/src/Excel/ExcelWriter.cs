@@ -363,7 +363,7 @@ namespace VelreVia.Excel
                     {
                         // DateTime.TryParse uses the current culture, so what counts as a date
                         // depends on the user's locale settings.
-                        if (DateTime.TryParse(contractPickerParameters.From.ToString(), out var foundDateTime))
+                        if (DateTime.TryParse(contractPickerParameters.From.ToString(), out DateTime foundDateTime))
                             InsertDate(fromDateCell, foundDateTime);
                         else
                             _excelProxy.SetText(fromDateCell, contractPickerParameters.From.ToString());

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using SOLRIMEX.ServiceLayer;
+using SOLRIMEX.ServiceLayer.Quote;
 
 namespace VelreVia.Quote
 {
@@ -146,7 +147,9 @@ namespace VelreVia.Quote
             var bottomRight = new CellPointer(FunctionCell.WorksheetId, FunctionCell.WorksheetName, FunctionCell.WorkbookName, SymbolStartCell.Row + symbolCount, FieldsStartCell.Column + fieldCount);
             var fullRange = new RangePointer(FunctionCell, bottomRight);
             _jalnoTix.Debug("FullRange for request " + RequestId + ": " + fullRange);
-            return new ComposedRange(){fullRange};
+            var composedRange = new ComposedRange();
+            composedRange.Add(fullRange);
+            return composedRange;
         }
 
         public ComposedRange GetRangesUsedByFormula()

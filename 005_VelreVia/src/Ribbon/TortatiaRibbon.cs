@@ -22,6 +22,7 @@ using VelreVia.TableBuffer;
 using SOLRIMEX.GlobalSettings;
 using SOLRIMEX.ServiceLayer;
 using Environment = System.Environment;
+using NinjectMapper = CompositionRoot.NinjectMapper;
 
 #endregion
 

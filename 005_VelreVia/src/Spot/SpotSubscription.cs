@@ -1,6 +1,5 @@
 using VelreVia.Excel;
 using SOLRIMEX.ServiceLayer;
-using SOLRIMEX.ServiceLayer.DataAccess;
 using SOLRIMEX.ServiceLayer.Spot;
 
 namespace VelreVia.Spot

@@ -10,10 +10,6 @@ using VelreVia.Requests;
 using VelreVia.Ribbon;
 using VelreVia.Spot;
 using VelreVia.Trade;
-using SOLRIMEX.GlobalSettings.Business;
-using SOLRIMEX.ServiceLayer.Dictionary;
-using SOLRIMEX.ServiceLayer.History;
-using SOLRIMEX.ServiceLayer.News;
 using SOLRIMEX.ServiceLayer.Quote;
 
 namespace VelreVia.TableBuffer

@@ -1,11 +1,6 @@
 using ExcelDna.Integration;
-using Tortatia.ContractPicker.Logic.TortatiaSymbol;
-using Tortatia.ContractPicker.Logic.TortatiaSymbol.Model;
 using JalnoTix.Interfaces;
 using VelreVia.Requests;
-using VelreVia.Ui;
-using VelreVia.Ui.RibbonAndMenu;
-using VelreVia.Ui.Trade;
 using SOLRIMEX.ServiceLayer;
 using SOLRIMEX.ServiceLayer.Trade;
 
