@@ -59,6 +59,11 @@ namespace SOLRIMEX.DataAccessLayer.Push
         /// </summary>
         event EventHandler<IDataAccessLayer.SignalrConnectionError> ConnectionError;
 
+        /// <summary>
+        /// Raised when the connection has come back by itself.
+        /// </summary>
+        event EventHandler Reconnected;
+
         /// <exclude />
         void SubscribeToQuotes(Guid subscriptionId, IEnumerable<string> symbolList, IEnumerable<string> fieldList);
 

@@ -60,6 +60,7 @@ namespace SOLRIMEX.DataAccessLayer.Push
         public event EventHandler Disconnected;
         public event EventHandler<SignalrRequestError> Error;
         public event EventHandler<SignalrConnectionError> ConnectionError;
+        public event EventHandler Reconnected;
         /// <summary>
         /// The timer starts before the queue field is assigned; with a 5000 ms interval the first
         /// Elapsed fires long after the constructor has finished, so the queue is set by then.
@@ -569,6 +570,7 @@ namespace SOLRIMEX.DataAccessLayer.Push
 
         private void _hubConnection_Reconnected()
         {
+            Reconnected?.Invoke(this, new EventArgs());
         }
 
         /// <summary>
@@ -593,6 +595,7 @@ namespace SOLRIMEX.DataAccessLayer.Push
 
         private void _hubConnection_Error(Exception obj)
         {
+            OnConnectionError(new SignalrConnectionError(obj));
         }
 
         private void _hubConnection_ConnectionSlow()
