@@ -105,7 +105,8 @@ namespace SOLRIMEX.Server
                 else if (path.StartsWith("api/") && method == "GET")
                 {
                     var user = Authorize(context.Request);
-                    if (user == null)
+                    // The add-in asks for the latest version at start, before anyone signs in.
+                    if (user == null && path != "api/version")
                     {
                         context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"SOLRIMEX\"");
                         WriteJson(context, 401, "{\"Error\":\"Not authorized\"}");

@@ -6,6 +6,8 @@ using IDataAccessLayer;
 using SOLRIMEX.DataAccessLayer;
 using SOLRIMEX.DataAccessLayer.Metadata;
 using SOLRIMEX.DataAccessLayer.Push;
+using SOLRIMEX.GlobalSettings;
+using SOLRIMEX.Server;
 using SOLRIMEX.ServiceLayer.Ohlc;
 using SOLRIMEX.ServiceLayer.Quote;
 using SOLRIMEX.Tests.ServiceLayer;
@@ -52,7 +54,9 @@ namespace SOLRIMEX.Tests.DataAccess
             Assert.Equal(new Version(1, 2, 0, 0), (await new VersionChecker(admin.Settings, admin.Holder, log).GetLatestAvailableVersionNumber()).LatestVersion);
 
             var signedOut = new VersionChecker(admin.Settings, new SignalRConnectionHolder(admin.Settings, log), log);
-            await Assert.ThrowsAsync<UnableToGetLatestVersionNumberException>(() => signedOut.GetLatestAvailableVersionNumber());
+            Assert.Equal(new Version(1, 2, 0, 0), (await signedOut.GetLatestAvailableVersionNumber()).LatestVersion);
+            var noServer = new GlobalSOLRIMEXSettings { ServerURL = "http://localhost:" + DataServer.FreePort() + "/" };
+            await Assert.ThrowsAsync<UnableToGetLatestVersionNumberException>(() => new VersionChecker(noServer, new SignalRConnectionHolder(noServer, log), log).GetLatestAvailableVersionNumber());
         }
 
         [Fact]
