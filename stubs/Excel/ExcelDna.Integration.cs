@@ -2,7 +2,7 @@
 // ExcelDna.Integration.CustomUI), through which Excel hosts the add-in; neither it nor Excel can be
 // had here. Only the members the add-in uses. What only a running host can answer (the C API calls
 // of XlCall, observed worksheet functions, macros queued for Excel's main thread, the Application
-// object) goes to the host stand-in that loads the add-in, through the internal members below.
+// object) goes to the host stand-in of ExcelDnaHost.cs, through the internal members below.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -62,6 +62,18 @@ namespace ExcelDna.Integration
         public static readonly ExcelEmpty Value = new ExcelEmpty();
 
         private ExcelEmpty()
+        {
+        }
+    }
+
+    /// <summary>
+    /// What a worksheet function gets for an argument left out of the formula.
+    /// </summary>
+    public sealed class ExcelMissing
+    {
+        public static readonly ExcelMissing Value = new ExcelMissing();
+
+        private ExcelMissing()
         {
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for Excel's object model (the primary interop assembly Microsoft.Office.Interop.Excel),
 // which cannot be had without Excel. As there, the types are interfaces, to be implemented by the
-// host's in-memory application; only the members the add-in uses. Values that COM hands over as
+// in-memory application of InMemoryExcel.cs; only the members the add-in uses. Values that COM hands over as
 // VARIANT are typed dynamic, as embedded interop types give them. COM's parameterized properties
 // (Range.Address[...], Offset[...], End[...], Worksheet.Range[...]) are properties returning an
 // object with an indexer, so the same bracket syntax reads them.

@@ -7,6 +7,13 @@ using IDataAccessLayer.Trade;
 using JalnoTix;
 using JalnoTix.Interfaces;
 using Ninject;
+using SOLRIMEX.DataAccessLayer;
+using SOLRIMEX.DataAccessLayer.Funda;
+using SOLRIMEX.DataAccessLayer.Metadata;
+using SOLRIMEX.DataAccessLayer.Ohlc;
+using SOLRIMEX.DataAccessLayer.Push;
+using SOLRIMEX.DataAccessLayer.Spot;
+using SOLRIMEX.DataAccessLayer.Trade;
 using SOLRIMEX.GlobalSettings;
 using SOLRIMEX.ServiceLayer;
 using SOLRIMEX.ServiceLayer.Funda;
@@ -22,6 +29,7 @@ using VelreVia.ContractPicker;
 using VelreVia.Excel;
 using VelreVia.ExcelStyling;
 using VelreVia.Forecast;
+using VelreVia.Funda;
 using VelreVia.Observables;
 using VelreVia.Ohlc;
 using VelreVia.Requests;
@@ -123,6 +131,9 @@ namespace CompositionRoot
             kernel.Bind<ITableBufferHandler>().To<IndependentTableBufferHandler>().InSingletonScope();
             kernel.Bind<ITableBufferOutputHandler>().To<ExcelWriterBufferOutputHandler>().InSingletonScope();
             kernel.Bind<IDataSeriesHandler>().To<DataSeriesHandler>().InSingletonScope();
+            kernel.Bind<IObservableTextHandler>().To<ObservableTextHandler>().InSingletonScope();
+            kernel.Bind<IFundaRequestValidator>().To<FundaRequestValidator>().InSingletonScope();
+            kernel.Bind<IReceiveTableData, IReceiveSignalrStatusData>().To<TableDataReceiver>().InSingletonScope();
 
             // Service layer
             kernel.Bind<IServiceSettingsHandler>().To<ServiceSettingsHandler>().InSingletonScope();
@@ -147,6 +158,23 @@ namespace CompositionRoot
             kernel.Bind<ISpotReceiver>().To<SpotReceiver>().InSingletonScope();
             kernel.Bind<ITradeReceiver>().To<TradeReceiver>().InSingletonScope();
             kernel.Bind<IFundaReceiver>().To<FundaReceiver>().InSingletonScope();
+
+            // Data access
+            kernel.Bind<IRequestTortatiaData>().To<TortatiaDataRequester>().InSingletonScope();
+            kernel.Bind<IMaster>().To<Master>().InSingletonScope();
+            kernel.Bind<IAuthorizor>().To<Authorizor>().InSingletonScope();
+            kernel.Bind<ISignalRConnectionHolder>().To<SignalRConnectionHolder>().InSingletonScope();
+            kernel.Bind<ISignalrClient>().To<SignalrClient>().InSingletonScope();
+            kernel.Bind<IQuoteCacheHandler>().To<QuoteCacheHandler>().InSingletonScope();
+            kernel.Bind<IOhlcHttpRequester>().To<OhlcHttpRequester>().InSingletonScope();
+            kernel.Bind<ISpotHttpRequester>().To<SpotHttpRequester>().InSingletonScope();
+            kernel.Bind<ITradeHttpRequester>().To<TradeHttpRequester>().InSingletonScope();
+            kernel.Bind<IFundaHttpRequester>().To<FundaHttpRequester>().InSingletonScope();
+            kernel.Bind<IRequestMetadata>().To<MetadataRequester>().InSingletonScope();
+            kernel.Bind<IGetRoles>().To<RolesRequester>().InSingletonScope();
+            kernel.Bind<IVersionChecker>().To<VersionChecker>().InSingletonScope();
+            kernel.Bind<IClientData>().To<ClientData>().InSingletonScope();
+            kernel.Bind<IManualLogin>().To<ManualLogin>().InSingletonScope();
 
             return kernel;
         }

@@ -17,5 +17,6 @@ namespace VelreVia.ContractPicker
         void SelectedRequest(int requestId, ArgumentValueStrings argumentValueStrings);
         void NoRequestsSelected();
         void HideMainWindow();
+        void GetMetadataAfterReconnect();
     }
 }

@@ -38,10 +38,9 @@ namespace VelreVia.Excel
 
             ExcelBusyCounter++;
             var timeSinceLastReset = DateTime.Now - LastReset;
-            // TimeSpan.Minutes is an integer, so "> 0.5" means at least one whole minute; and as
-            // the component it wraps at 60 minutes. 30 busy events within that window disable
-            // autofit, marking and blinking.
-            if (ExcelBusyCounter >= 30 && timeSinceLastReset.Minutes > 0.5)
+            // 30 busy events counted over more than half a minute disable autofit, marking and
+            // blinking.
+            if (ExcelBusyCounter >= 30 && timeSinceLastReset.TotalMinutes > 0.5)
             {
                 HasBeenDisabled = true;
                 _settingsHandler.UpdateAutoFit(false);
@@ -50,7 +49,7 @@ namespace VelreVia.Excel
                 _ribbonState.DisableColoringAndSetNotifyText("Due to slow performance, visual styling has been disabled"); 
                 somethingWasDisabled = true;
             }
-            else if(timeSinceLastReset.Minutes > 0.5)
+            else if(timeSinceLastReset.TotalMinutes > 0.5)
             {
                 LastReset = DateTime.Now;
                 ExcelBusyCounter = 0;

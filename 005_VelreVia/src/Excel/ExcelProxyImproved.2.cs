@@ -19,5 +19,16 @@ namespace VelreVia.Excel
                 return false;
             }
         }
+
+        /// <summary>
+        /// Releases Excel's COM wrapper of the object (all its references when final). Objects
+        /// that are not COM objects hold nothing to release.
+        /// </summary>
+        private static void ReleaseComObject(object comObject, bool final = false)
+        {
+            if (!Marshal.IsComObject(comObject)) return;
+            if (final) Marshal.FinalReleaseComObject(comObject);
+            else Marshal.ReleaseComObject(comObject);
+        }
     }
 }

@@ -333,19 +333,19 @@ namespace VelreVia.Excel
             {
                 if (bottomRightCell != null)
                 {
-                    Marshal.ReleaseComObject(bottomRightCell);
+                    ReleaseComObject(bottomRightCell);
                 }
                 if (newRange != null)
                 {
-                    Marshal.ReleaseComObject(newRange);
+                    ReleaseComObject(newRange);
                 }
                 if (topLeftCell != null)
                 {
-                    Marshal.ReleaseComObject(topLeftCell);
+                    ReleaseComObject(topLeftCell);
                 }
                 if (fc != null)
                 {
-                    Marshal.ReleaseComObject(fc);
+                    ReleaseComObject(fc);
                 }
             }
 
@@ -389,15 +389,15 @@ namespace VelreVia.Excel
             {
                 if (rng != null)
                 {
-                    Marshal.ReleaseComObject(rng);
+                    ReleaseComObject(rng);
                 }
                 if (newRange != null)
                 {
-                    Marshal.ReleaseComObject(newRange);
+                    ReleaseComObject(newRange);
                 }
                 if (fc != null)
                 {
-                    Marshal.ReleaseComObject(fc);
+                    ReleaseComObject(fc);
                 }
             }
         }
@@ -472,11 +472,11 @@ namespace VelreVia.Excel
             {
                 if (fmc != null)
                 {
-                    Marshal.ReleaseComObject(fmc);
+                    ReleaseComObject(fmc);
                 }
                 if (Comb != null)
                 {
-                    Marshal.ReleaseComObject(Comb);
+                    ReleaseComObject(Comb);
                 }
             }
         }
@@ -542,11 +542,11 @@ namespace VelreVia.Excel
             {
                 if (fmc != null)
                 {
-                    Marshal.ReleaseComObject(fmc);
+                    ReleaseComObject(fmc);
                 }
                 if (Comb != null)
                 {
-                    Marshal.ReleaseComObject(Comb);
+                    ReleaseComObject(Comb);
                 }
             }
         }
@@ -594,11 +594,11 @@ namespace VelreVia.Excel
             {
                 if (rng != null)
                 {
-                    Marshal.ReleaseComObject(rng);
+                    ReleaseComObject(rng);
                 }
                 if (condition != null)
                 {
-                    Marshal.ReleaseComObject(condition);
+                    ReleaseComObject(condition);
                 }
             }
         }
@@ -639,11 +639,11 @@ namespace VelreVia.Excel
             {
                 if (range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
                 if (condition != null)
                 {
-                    Marshal.ReleaseComObject(condition);
+                    ReleaseComObject(condition);
                 }
             }
         }
@@ -707,15 +707,15 @@ namespace VelreVia.Excel
             {
                 if (range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
                 if (fmc != null)
                 {
-                    Marshal.ReleaseComObject(fmc);
+                    ReleaseComObject(fmc);
                 }
                 if (commandBar != null)
                 {
-                    Marshal.ReleaseComObject(commandBar);
+                    ReleaseComObject(commandBar);
                 }
             }
         }
@@ -779,15 +779,15 @@ namespace VelreVia.Excel
             {
                 if (rng != null)
                 {
-                    Marshal.ReleaseComObject(rng);
+                    ReleaseComObject(rng);
                 }
                 if (fmc != null)
                 {
-                    Marshal.ReleaseComObject(fmc);
+                    ReleaseComObject(fmc);
                 }
                 if(commandBar != null)
                 {
-                    Marshal.ReleaseComObject(commandBar);
+                    ReleaseComObject(commandBar);
                 }
             }
         }
@@ -844,11 +844,11 @@ namespace VelreVia.Excel
             {
                 if (fmc != null)
                 {
-                    Marshal.ReleaseComObject(fmc);
+                    ReleaseComObject(fmc);
                 }
                 if (Comb != null)
                 {
-                    Marshal.ReleaseComObject(Comb);
+                    ReleaseComObject(Comb);
                 }
             }
         }
@@ -894,7 +894,7 @@ namespace VelreVia.Excel
             {
                 if (rng != null)
                 {
-                    Marshal.ReleaseComObject(rng);
+                    ReleaseComObject(rng);
                 }
             }
         }
@@ -958,15 +958,15 @@ namespace VelreVia.Excel
             {
                 if (upperLeft != null)
                 {
-                    Marshal.ReleaseComObject(upperLeft);
+                    ReleaseComObject(upperLeft);
                 }
                 if (bottomRight != null)
                 {
-                    Marshal.ReleaseComObject(bottomRight);
+                    ReleaseComObject(bottomRight);
                 }
                 if (rng != null)
                 {
-                    Marshal.ReleaseComObject(rng);
+                    ReleaseComObject(rng);
                 }
             }
         }
@@ -1007,15 +1007,15 @@ namespace VelreVia.Excel
             {
                 if (upperLeft != null)
                 {
-                    Marshal.ReleaseComObject(upperLeft);
+                    ReleaseComObject(upperLeft);
                 }
                 if (bottomRight != null)
                 {
-                    Marshal.ReleaseComObject(bottomRight);
+                    ReleaseComObject(bottomRight);
                 }
                 if (rng != null)
                 {
-                    Marshal.ReleaseComObject(rng);
+                    ReleaseComObject(rng);
                 }
             }
         }
@@ -1044,11 +1044,11 @@ namespace VelreVia.Excel
             {
                 if (upperLeft != null)
                 {
-                    Marshal.ReleaseComObject(upperLeft);
+                    ReleaseComObject(upperLeft);
                 }
                 if (bottomRight != null)
                 {
-                    Marshal.ReleaseComObject(bottomRight);
+                    ReleaseComObject(bottomRight);
                 }
             }
         }
@@ -1080,11 +1080,11 @@ namespace VelreVia.Excel
             {
                 if (entireColumn != null)
                 {
-                    Marshal.ReleaseComObject(entireColumn);
+                    ReleaseComObject(entireColumn);
                 }
                 if (rng != null)
                 {
-                    Marshal.ReleaseComObject(rng);
+                    ReleaseComObject(rng);
                 }
             }
         }
@@ -1122,15 +1122,15 @@ namespace VelreVia.Excel
             {
                 if (rng != null)
                 {
-                    Marshal.ReleaseComObject(rng);
+                    ReleaseComObject(rng);
                 }
                 if (lastCell != null)
                 {
-                    Marshal.ReleaseComObject(lastCell);
+                    ReleaseComObject(lastCell);
                 }
                 if (range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
             }
         }
@@ -1554,7 +1554,7 @@ namespace VelreVia.Excel
             {
                 if(range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
             }
         }
@@ -1613,7 +1613,7 @@ namespace VelreVia.Excel
             {
                 if(customProperties!= null)
                 {
-                    Marshal.ReleaseComObject(customProperties);
+                    ReleaseComObject(customProperties);
                 }
             }
         }
@@ -1654,7 +1654,7 @@ namespace VelreVia.Excel
                         }
                         // Each enumerated property is released here because the loop creates a new
                         // COM wrapper per item.
-                        Marshal.ReleaseComObject(customProperty);
+                        ReleaseComObject(customProperty);
                     }
 
                     if (workSheetId == null)
@@ -1703,11 +1703,11 @@ namespace VelreVia.Excel
             {
                 if(range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
                 if(customProperties!= null)
                 {
-                    Marshal.ReleaseComObject(customProperties);
+                    ReleaseComObject(customProperties);
                 }
             }
         }
@@ -1770,15 +1770,15 @@ namespace VelreVia.Excel
             {
                 if(topLeftRange != null)
                 {
-                    Marshal.ReleaseComObject(topLeftRange);
+                    ReleaseComObject(topLeftRange);
                 }
                 if(bottomRightRange != null)
                 {
-                    Marshal.ReleaseComObject(bottomRightRange);
+                    ReleaseComObject(bottomRightRange);
                 }
                 if(range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
             }
         }
@@ -1823,7 +1823,7 @@ namespace VelreVia.Excel
             {
                 if(range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
             }
         }
@@ -1954,7 +1954,7 @@ namespace VelreVia.Excel
             {
                 if(range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
             }
         }
@@ -1998,7 +1998,7 @@ namespace VelreVia.Excel
             {
                 if(range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
             }
         }
@@ -2040,7 +2040,7 @@ namespace VelreVia.Excel
             {
                 if(range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
             }
         }
@@ -2085,7 +2085,7 @@ namespace VelreVia.Excel
             {
                 if(range != null)
                 {
-                    Marshal.ReleaseComObject(range);
+                    ReleaseComObject(range);
                 }
             }
         }
@@ -2151,7 +2151,7 @@ namespace VelreVia.Excel
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
                 _myApplication.Quit();
-                Marshal.FinalReleaseComObject(_myApplication);
+                ReleaseComObject(_myApplication, true);
                 _jalnoTix.Info("ExcelProxy.Dispose end");
             }
         }

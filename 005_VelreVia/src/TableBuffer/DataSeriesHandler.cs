@@ -230,10 +230,8 @@ namespace VelreVia.TableBuffer
                 CellPointer bottomrightCell;
                 if (data.GetLength(0) == 0)
                 {
-                    // The empty-data width is read by casting to TradeEntity, even on a spot
-                    // subscription.
                     bottomrightCell = upperLeftCell.Offset(0,
-                        ((SOLRIMEX.ServiceLayer.Trade.TradeEntity)spotSubscription.Entity).Fields.Count - 1);
+                        ((SOLRIMEX.ServiceLayer.Spot.SpotEntity)spotSubscription.Entity).Fields.Count - 1);
                 }
                 else
                 {

@@ -1,0 +1,136 @@
+// Console stand-ins for the add-in's three WPF windows, which cannot run here: the login window
+// (ILoginFormHandler), the request overview (IRequestOverivew) and the contract picker
+// (IContractPicker). The login one asks for username and password on the console, or takes them
+// from the command line the first time; the other two say what they were asked.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ContractPickerWpf;
+using ContractPickerWpf.Windows.Preferences;
+using VelreVia.Authentication;
+using VelreVia.Requests;
+using ZalriTia;
+
+namespace Workbook
+{
+    public class ConsoleLogin : ILoginFormHandler
+    {
+        private readonly BlockingCollection<string> _answers = new BlockingCollection<string>();
+        private string[] _commandLine;
+        private int _asking;
+
+        public ConsoleLogin(string username = null, string password = null)
+        {
+            _commandLine = username == null ? null : new[] { username, password ?? "" };
+        }
+
+        public event EventHandler OnVissible;
+        public event EventHandler OnHidden;
+        public event EventHandler OnLoginSucceeded;
+        public event EventHandler<CredentialsInput> CredentialsEntered;
+
+        /// <summary>Whether a prompt waits for the next typed line.</summary>
+        public bool IsAsking => _asking > 0;
+
+        public void Answer(string line)
+        {
+            Interlocked.Decrement(ref _asking);
+            _answers.Add(line);
+        }
+
+        private string[] Ask()
+        {
+            Interlocked.Increment(ref _asking);
+            Console.WriteLine("login: type username and password on one line (an empty line cancels)");
+            return (_answers.Take() ?? "").Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>As the login window: what is entered goes out through CredentialsEntered; no username cancels.</summary>
+        public Task<CredentialsInput> PromptForUsernameAndPassword(string reasonForRequest)
+        {
+            return Task.Run(() =>
+            {
+                Console.WriteLine("login: " + reasonForRequest);
+                OnVissible?.Invoke(this, EventArgs.Empty);
+                var entered = Interlocked.Exchange(ref _commandLine, null) ?? Ask();
+                var input = entered.Length == 0 ? new CredentialsInput { Canceled = true }
+                    : new CredentialsInput { Username = entered[0], Password = entered.Length > 1 ? entered[1] : "" };
+                CredentialsEntered?.Invoke(this, input);
+                return input;
+            });
+        }
+
+        public void AuthenticationSucceeded()
+        {
+            Console.WriteLine("login: signed in");
+            OnHidden?.Invoke(this, EventArgs.Empty);
+            OnLoginSucceeded?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void ServerAskedClientToDisconnect()
+        {
+            Console.WriteLine("login: the server closed the connection (the same user signed in elsewhere)");
+            OnVissible?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    internal static class Say
+    {
+        public static void What(string window, string call, params object[] arguments)
+        {
+            Console.WriteLine(window + ": " + call + "(" + string.Join(", ", arguments.Select(a => a is IEnumerable<string> list ? "[" + string.Join(",", list) + "]" : a ?? "null")) + ")");
+        }
+    }
+
+    public class ConsoleRequestOverview : IRequestOverivew
+    {
+        private int _proxyQueueCount, _signalrQueueCount;
+
+        public void Show() => Say.What("request overview", "Show");
+        public void Refresh() => Say.What("request overview", "Refresh");
+        public void SelectSubscription(int requestId) => Say.What("request overview", "SelectSubscription", requestId);
+
+        public void UpdateSignalrConsumerQueueCount(int queueCoount)
+        {
+            if (Interlocked.Exchange(ref _signalrQueueCount, queueCoount) != queueCoount) Say.What("request overview", "UpdateSignalrConsumerQueueCount", queueCoount);
+        }
+
+        public void UpdateProxyQueueCount(int queueCount)
+        {
+            if (Interlocked.Exchange(ref _proxyQueueCount, queueCount) != queueCount) Say.What("request overview", "UpdateProxyQueueCount", queueCount);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ConsoleContractPicker : IContractPicker
+    {
+        public void Show(ContractPicker.ContractPickerType contractPickerType, PreferenceCustomEventArgs preferenceCustomEventArgs) => Say.What("contract picker", "Show", contractPickerType);
+        public void Hide() => Say.What("contract picker", "Hide");
+        public void StopHide() => Say.What("contract picker", "StopHide");
+        public void EditExistingQuoteFormula(List<string> currentSymbols, List<string> currentFields, int requestId) =>
+            Say.What("contract picker", "EditExistingQuoteFormula", currentSymbols, currentFields, requestId);
+        public void EditExistingHistoryFormula(string currentSymbol, List<string> currentFields, DateTime fromDate, DateTime? toDate, string sortType, string missingValueModel, int requestId, string glued) =>
+            Say.What("contract picker", "EditExistingHistoryFormula", currentSymbol, currentFields, fromDate, toDate, sortType, missingValueModel, requestId, glued);
+        public void EditExistingTradeFormula(string currentSymbol, List<string> currentFields, object fromDate, DateTime? toDate, string sortType, int requestId, string glued) =>
+            Say.What("contract picker", "EditExistingTradeFormula", currentSymbol, currentFields, fromDate, toDate, sortType, requestId, glued);
+        public void EditExistingSpotFormula(string spotName, List<string> fields, DateTime fromDate, DateTime? toDate, string sortType, string denomination, int requestId) =>
+            Say.What("contract picker", "EditExistingSpotFormula", spotName, fields, fromDate, toDate, sortType, denomination, requestId);
+        public void EditExistingFundaFormula(string currentSymbol, List<string> fields, DateTime fromDate, DateTime? toDate, string sortType, int requestId) =>
+            Say.What("contract picker", "EditExistingFundaFormula", currentSymbol, fields, fromDate, toDate, sortType, requestId);
+        public void EditExistingFundaForecastFormula(string symbol, List<string> fields, string sortOrder, int requestId, int? forecastLength) =>
+            Say.What("contract picker", "EditExistingFundaForecastFormula", symbol, fields, sortOrder, requestId, forecastLength);
+        public void NoRequestsSelected() => Say.What("contract picker", "NoRequestsSelected");
+        public void SetOwnerProcess(IntPtr ownerWindowHandle) => Say.What("contract picker", "SetOwnerProcess", ownerWindowHandle);
+        public void GetMetadataAfterReconnect() => Say.What("contract picker", "GetMetadataAfterReconnect");
+
+        public void Dispose()
+        {
+        }
+    }
+}
