@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using ContractPickerWpf;
@@ -139,10 +140,9 @@ namespace VelreVia
                 LogAddinLoadingStatus("Reading configuration file");
                 var downText = File.ReadAllText(logFile);
                 LogAddinLoadingStatus("Configuration file loaded. Setting enabled in configuration file");
-                downText = downText.Replace("[enabled_set_at_runtime]", ConfigurationManager.AppSettings["LogToFile"]);
-                // The placeholder is replaced on every load, so a file written by an earlier run
-                // keeps the LogToFile value it was first given; only a fresh file picks up the
-                // current setting.
+                // The Enabled line takes the user's LogToFile setting on every load, so a choice
+                // made in the preferences reaches the logger at the next start.
+                downText = Regex.Replace(downText, @"^Enabled = [^\r\n]*", "Enabled = " + VelreVia.Properties.Settings.Default.LogToFile, RegexOptions.Multiline);
                 LogAddinLoadingStatus("Saving configuration file");
                 File.WriteAllText(logFile, downText);
 

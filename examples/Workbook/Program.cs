@@ -6,6 +6,8 @@
 //   ribbon <id> [item]   clicks the ribbon control  ribbon           shows the ribbon's controls
 //   macro <name>         runs the add-in's macro    wait <seconds>   lets the add-in work
 //   print                prints the used range      quit             removes the add-in (AutoClose)
+//   open Book2           opens a new workbook       sheet Sheet2     inserts and activates a sheet
+//   save Book2.xlsx      saves the workbook as      close            closes the workbook
 // Usage: Workbook.exe [username password] < script.txt
 using System;
 using System.Globalization;
@@ -84,6 +86,18 @@ namespace Workbook
                     break;
                 case "macro":
                     excel.RunMacro(argument);
+                    break;
+                case "open":
+                    excel.Open(argument);
+                    break;
+                case "sheet":
+                    excel.AddSheet(argument);
+                    break;
+                case "save":
+                    excel.SaveAs(argument);
+                    break;
+                case "close":
+                    excel.CloseWorkbook();
                     break;
                 case "ribbon":
                     var control = argument.Split(' ');

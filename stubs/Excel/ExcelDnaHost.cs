@@ -35,6 +35,8 @@ namespace ExcelStandIn
         private readonly List<IExcelAddIn> _addIns = new List<IExcelAddIn>();
         private object _ribbon;
         private XElement _customUi;
+        /// <summary>What the ribbon shows of each control: its getters are read again only after Invalidate.</summary>
+        private readonly Dictionary<string, string> _shown = new Dictionary<string, string>();
         private string _onSheetMacro;
         [ThreadStatic] private static Cell _caller;
         [ThreadStatic] private static Observed _observed;
@@ -164,7 +166,8 @@ namespace ExcelStandIn
                 {
                     _ribbon = Activator.CreateInstance(ribbonType);
                     var onLoad = (string)_customUi.Attribute("onLoad");
-                    if (onLoad != null) Callback(onLoad, new RibbonUi());
+                    if (onLoad != null) Callback(onLoad, new RibbonUi(_shown));
+                    DescribeAll();
                 }
                 return true;
             });
@@ -183,7 +186,7 @@ namespace ExcelStandIn
         private XlRange Parse(string address)
         {
             var bang = address.LastIndexOf('!');
-            var sheet = bang < 0 ? _app.Book.Active : _app.AllSheets.FirstOrDefault(s => s.Name == address.Substring(0, bang).Trim('\'')) ?? throw XlRange.Error();
+            var sheet = bang < 0 ? _app.Book.Active : _app.Book.Sheets.Concat(_app.AllSheets).FirstOrDefault(s => s.Name == address.Substring(0, bang).Trim('\'')) ?? throw XlRange.Error();
             return sheet.Parse(address.Substring(bang + 1));
         }
 
@@ -196,6 +199,38 @@ namespace ExcelStandIn
         public void Select(string address)
         {
             Invoke(() => Parse(address).Select());
+        }
+
+        /// <summary>Opens a new workbook, which becomes the active one.</summary>
+        public void Open(string workbookName)
+        {
+            Invoke(() => _app.AddWorkbook(workbookName));
+        }
+
+        /// <summary>Inserts a new sheet into the active workbook and activates it.</summary>
+        public void AddSheet(string sheetName)
+        {
+            Invoke(() => new XlRange(_app.AddSheet(sheetName), 1, 1).Select());
+        }
+
+        /// <summary>Saves the active workbook under the name.</summary>
+        public void SaveAs(string workbookName)
+        {
+            Invoke(() =>
+            {
+                _app.SaveAs(workbookName);
+                return true;
+            });
+        }
+
+        /// <summary>Closes the active workbook.</summary>
+        public void CloseWorkbook()
+        {
+            Invoke(() =>
+            {
+                _app.CloseWorkbook();
+                return true;
+            });
         }
 
         /// <summary>Clears the cells, as the Delete key does.</summary>
@@ -448,9 +483,19 @@ namespace ExcelStandIn
 
         private sealed class RibbonUi : IRibbonUI
         {
-            /// <summary>The getters are read again whenever the ribbon is shown.</summary>
+            private readonly Dictionary<string, string> _shown;
+
+            public RibbonUi(Dictionary<string, string> shown)
+            {
+                _shown = shown;
+            }
+
             public void Invalidate()
             {
+                lock (_shown)
+                {
+                    _shown.Clear();
+                }
             }
         }
 
@@ -494,6 +539,10 @@ namespace ExcelStandIn
                             Callback(onAction, control);
                             break;
                     }
+                    lock (_shown)
+                    {
+                        _shown.Remove(controlId);
+                    }
                 }
                 return Describe(element);
             });
@@ -502,14 +551,23 @@ namespace ExcelStandIn
         /// <summary>Each control of the ribbon with what its getters tell.</summary>
         public string DescribeRibbon()
         {
-            return Invoke(() => string.Concat((_customUi?.Descendants() ?? Enumerable.Empty<XElement>())
+            return Invoke(DescribeAll);
+        }
+
+        private string DescribeAll()
+        {
+            return string.Concat((_customUi?.Descendants() ?? Enumerable.Empty<XElement>())
                 .Where(e => e.Attributes().Any(a => a.Name.LocalName.StartsWith("get") || a.Name.LocalName == "onAction"))
-                .Select(e => Describe(e) + Environment.NewLine)));
+                .Select(e => Describe(e) + Environment.NewLine));
         }
 
         private string Describe(XElement element)
         {
             var control = new RibbonControl { Id = (string)element.Attribute("id") };
+            lock (_shown)
+            {
+                if (_shown.TryGetValue(control.Id, out var shown)) return shown;
+            }
             var text = control.Id + ((string)element.Attribute("label") is string label ? " \"" + label + "\"" : "");
             foreach (var getter in element.Attributes().Where(a => a.Name.LocalName.StartsWith("get")))
             {
@@ -523,6 +581,10 @@ namespace ExcelStandIn
                     value = "(" + (e.InnerException ?? e).GetType().Name + ")";
                 }
                 text += " " + getter.Name.LocalName.Substring(3) + "=" + value;
+            }
+            lock (_shown)
+            {
+                _shown[control.Id] = text;
             }
             return text;
         }

@@ -64,6 +64,60 @@ namespace ExcelStandIn
 
         internal IEnumerable<XlWorksheet> AllSheets => Books.SelectMany(b => b.Sheets);
 
+        /// <summary>Inserts a new sheet into the active workbook; it is activated when selected.</summary>
+        internal XlWorksheet AddSheet(string name)
+        {
+            lock (Sync)
+            {
+                var sheet = new XlWorksheet(Book, name, new IntPtr(++_nextSheetId));
+                Book.Sheets.Add(sheet);
+                return sheet;
+            }
+        }
+
+        /// <summary>Save As: the active workbook takes the new name, then WorkbookAfterSave.</summary>
+        internal void SaveAs(string name)
+        {
+            XlWorkbook book;
+            lock (Sync)
+            {
+                book = Book;
+                book.Name = name;
+            }
+            WorkbookAfterSave?.Invoke(book, true);
+        }
+
+        /// <summary>
+        /// Closes the active workbook unless WorkbookBeforeClose cancels: the streams of its cells
+        /// end, and the last other workbook is activated.
+        /// </summary>
+        internal void CloseWorkbook()
+        {
+            XlWorkbook book;
+            lock (Sync)
+            {
+                book = Book;
+            }
+            var cancel = false;
+            WorkbookBeforeClose?.Invoke(book, ref cancel);
+            if (cancel)
+            {
+                return;
+            }
+            List<IDisposable> ended;
+            lock (Sync)
+            {
+                ended = book.Sheets.SelectMany(s => s.Map.Values).Where(c => c.Stream != null).Select(c => c.Stream).ToList();
+                Books.Remove(book);
+                Book = Books.LastOrDefault();
+            }
+            ended.ForEach(s => s.Dispose());
+            if (Book != null)
+            {
+                WorkbookActivate?.Invoke(Book);
+            }
+        }
+
         /// <summary>
         /// Makes one change to the model under the lock, then ends the streams of the cells whose
         /// content went, hands on the entered formulas and raises SheetChange.
@@ -167,7 +221,7 @@ namespace ExcelStandIn
             Name = name;
         }
 
-        public string Name { get; }
+        public string Name { get; internal set; }
         public Chart ActiveChart => null;
         public dynamic ActiveSheet => Active;
         public Sheets Worksheets => this;

@@ -182,29 +182,20 @@ namespace Gurock.SmartInspect
     }
 
     /// <summary>
-    /// Loads the configuration file at once and again on each interval when the file has changed.
+    /// Loads the configuration file at once and again on each interval.
     /// </summary>
     public class ConfigurationTimer : IDisposable
     {
         private readonly SmartInspect _smartInspect;
         private readonly string _fileName;
         private readonly Timer _timer;
-        private DateTime _lastWrite;
 
         public ConfigurationTimer(SmartInspect smartInspect, string fileName, int period)
         {
             _smartInspect = smartInspect;
             _fileName = fileName;
-            Reload();
-            _timer = new Timer(state => Reload(), null, period, period);
-        }
-
-        private void Reload()
-        {
-            var lastWrite = File.Exists(_fileName) ? File.GetLastWriteTimeUtc(_fileName) : DateTime.MinValue;
-            if (lastWrite == _lastWrite) return;
-            _lastWrite = lastWrite;
             _smartInspect.LoadConfiguration(_fileName);
+            _timer = new Timer(state => _smartInspect.LoadConfiguration(_fileName), null, period, period);
         }
 
         public void Dispose()

@@ -97,12 +97,10 @@ namespace VelreVia.Ribbon
         public String GetNotifyText() {  return NotifyText; }
         public String GetSlowPerformanceNotifyTxt() { return SlowPerformanceNotifyTxt; } 
 
-		/// <summary>
-		/// Raises no StateChanged, so the ribbon only sees this on its next refresh.
-		/// </summary>
 		public void SetUpdateAvailable()
         {
             _isUpdateAvailable = true;
+            StateChanged?.Invoke(this, new EventArgs());
         }
 
 		public bool IsUpdateAvailable()

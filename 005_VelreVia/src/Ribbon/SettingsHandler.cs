@@ -63,6 +63,7 @@ namespace VelreVia.Ribbon
             solrimexSettings.LogToFile = Settings.Default.LogToFile;
             solrimexSettings.BlinkColor = GetColorByName(Settings.Default.BlinkColor);
             solrimexSettings.RequestOverviewAvailable = Settings.Default.RequestOverviewAvailable;
+            solrimexSettings.PauseAll = Settings.Default.PauseAll;
 
             var zeroAsBlank = GetKeySettingFromFile("ZeroAsBlank");
             var pollInterval = GetKeySettingFromFile("PollInterval");
@@ -261,8 +262,8 @@ namespace VelreVia.Ribbon
         
 
         /// <summary>
-        /// PauseAll and Environment are saved but not loaded by GetSettingsFromFile, so the
-        /// in-memory values start at defaults after a restart.
+        /// Environment is saved but not loaded by GetSettingsFromFile, so the in-memory value
+        /// starts empty after a restart.
         /// </summary>
         public void UpdatePauseAll(bool pause)
         {

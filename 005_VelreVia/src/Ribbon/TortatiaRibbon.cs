@@ -58,6 +58,10 @@ namespace VelreVia.Ribbon
             _excelEventListenerProxy = NinjectMapper.ResolveDependency<IExcelEventListenerProxy>();
 
             _ribbonUi = ribbonUi;
+            if (_settingsHandler.GetSettings().PauseAll)
+            {
+                TogglePauseAll(null, true);
+            }
         }
 
         #region [Events and actions based on event]
