@@ -21,6 +21,7 @@ namespace Workbook
         private readonly BlockingCollection<string> _answers = new BlockingCollection<string>();
         private string[] _commandLine;
         private int _asking;
+        private int _open;
 
         public ConsoleLogin(string username = null, string password = null)
         {
@@ -55,7 +56,13 @@ namespace Workbook
             {
                 Console.WriteLine("login: " + reasonForRequest);
                 OnVissible?.Invoke(this, EventArgs.Empty);
+                // As the one login window, a prompt that comes while another is open is answered by it.
+                if (Interlocked.Exchange(ref _open, 1) == 1)
+                {
+                    return null;
+                }
                 var entered = Interlocked.Exchange(ref _commandLine, null) ?? Ask();
+                Interlocked.Exchange(ref _open, 0);
                 var input = entered.Length == 0 ? new CredentialsInput { Canceled = true }
                     : new CredentialsInput { Username = entered[0], Password = entered.Length > 1 ? entered[1] : "" };
                 CredentialsEntered?.Invoke(this, input);

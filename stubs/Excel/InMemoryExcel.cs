@@ -327,7 +327,8 @@ namespace ExcelStandIn
             {
                 cell.Value = flag;
             }
-            else if (text != null && DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+            // Text with a time-zone offset, such as an interval "00:00-06:00", stays text, as in Excel.
+            else if (text != null && DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) && date.Kind == DateTimeKind.Unspecified)
             {
                 cell.Value = date.ToOADate();
                 cell.IsDate = true;

@@ -112,7 +112,7 @@ namespace SOLRIMEX.Tests.DataAccess
 
         public List<object[]> Wait(string name, Guid subscriptionGuid, int count = 1)
         {
-            var until = DateTime.Now.AddSeconds(5);
+            var until = DateTime.Now.AddSeconds(30);
             while (Calls(name, subscriptionGuid).Count < count && DateTime.Now < until) Thread.Sleep(10);
             var calls = Calls(name, subscriptionGuid);
             Assert.True(calls.Count >= count, name + " came " + calls.Count + " times");

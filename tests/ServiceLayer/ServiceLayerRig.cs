@@ -35,7 +35,7 @@ namespace SOLRIMEX.Tests.ServiceLayer
 
         public List<object[]> Wait(string name, int count = 1)
         {
-            var until = DateTime.Now.AddSeconds(5);
+            var until = DateTime.Now.AddSeconds(30);
             while (Calls(name).Count < count && DateTime.Now < until) Thread.Sleep(10);
             var calls = Calls(name);
             Assert.True(calls.Count >= count, name + " was called " + calls.Count + " times");

@@ -141,9 +141,6 @@ namespace VelreVia.Excel
                             // time as a read.
                             lock (_mainExcelLock)
                             {
-                                // Element types with no case here, such as Note and AutoFitRange,
-                                // leave TryHandleResult untouched. The retry decision then depends
-                                // on its initial state.
                                 switch (queueElement.QueueElementType)
                                 {
                                     case ExcelQueueElementType.CellValue:
@@ -202,6 +199,15 @@ namespace VelreVia.Excel
                                         {
                                             TryHandleAutofitCellQueueElement(queueElement);
                                         }
+                                        break;
+                                    case ExcelQueueElementType.AutoFitRange:
+                                        if (!_colorsAndAutofitDisabled)
+                                        {
+                                            TryHandleAutofitRangeQueueElement(queueElement);
+                                        }
+                                        break;
+                                    case ExcelQueueElementType.Note:
+                                        TryHandleNoteQueueElement(queueElement);
                                         break;
                                     case ExcelQueueElementType.InsertEmptyCellsAndShiftDown:
                                         TryHandleInsertEmptyCellsAndShiftDown(queueElement);
@@ -1053,6 +1059,72 @@ namespace VelreVia.Excel
             }
         }
 
+        private void TryHandleAutofitRangeQueueElement(ExcelQueueElement queueElement)
+        {
+            Range topLeftCell = null, bottomRightCell = null, rng = null, entireColumn = null;
+
+            try
+            {
+                var rangePointer = (RangePointer)queueElement.Pointer;
+                var worksheet = _worksheetHandler.GetWorksheet(rangePointer.UpperLeftCell.WorksheetId);
+                dynamic cell1 = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
+                topLeftCell = cell1;
+                dynamic cell2 = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
+                bottomRightCell = cell2;
+                rng = ((_Worksheet)worksheet).Range[topLeftCell, bottomRightCell];
+                entireColumn = rng.EntireColumn;
+                entireColumn.AutoFit();
+                queueElement.TryHandleResult.Success = true;
+            }
+            catch (Exception ex)
+            {
+                _jalnoTix.Warning("Exception in ExcelProxy.TryHandleAutofitRangeQueueElement(): +" + ex.Message + " Try number: " + queueElement.TryHandleResult.NumberOfTries);
+                queueElement.TryHandleResult.NumberOfTries++;
+                queueElement.TryHandleResult.Exception = ex;
+                queueElement.TryHandleResult.Success = false;
+            }
+            finally
+            {
+                foreach (var comObject in new object[] { entireColumn, rng, bottomRightCell, topLeftCell })
+                {
+                    if (comObject != null)
+                    {
+                        ReleaseComObject(comObject);
+                    }
+                }
+            }
+        }
+
+        private void TryHandleNoteQueueElement(ExcelQueueElement queueElement)
+        {
+            Range rng = null;
+
+            try
+            {
+                var cellPointer = (CellPointer)queueElement.Pointer;
+                var worksheet = _worksheetHandler.GetWorksheet(cellPointer.WorksheetId);
+                dynamic cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
+                rng = cell;
+                cell.ClearComments();
+                cell.AddComment((string)queueElement.Value);
+                queueElement.TryHandleResult.Success = true;
+            }
+            catch (Exception ex)
+            {
+                _jalnoTix.Warning("Exception in ExcelProxy.TryHandleNoteQueueElement(): +" + ex.Message + " Try number: " + queueElement.TryHandleResult.NumberOfTries);
+                queueElement.TryHandleResult.NumberOfTries++;
+                queueElement.TryHandleResult.Exception = ex;
+                queueElement.TryHandleResult.Success = false;
+            }
+            finally
+            {
+                if (rng != null)
+                {
+                    ReleaseComObject(rng);
+                }
+            }
+        }
+
         private void TryHandleAutofitCellQueueElement(ExcelQueueElement queueElement)
         {
             Range rng = null;
@@ -1308,8 +1380,7 @@ namespace VelreVia.Excel
                 _jalnoTix.Info("ExcelProxy.Autofit(rangePointer): ERROR cellpointer is null");
                 throw new PointerNullException();
             }
-            // Note that this returns early when the range is on the visible sheet.
-            if (IsCallerOnCurrentWorkSheet(rangePointer.UpperLeftCell.WorksheetId))
+            if (!IsCallerOnCurrentWorkSheet(rangePointer.UpperLeftCell.WorksheetId))
             {
                 return;
             }

@@ -105,6 +105,7 @@ namespace VelreVia.TableBuffer
 					}
 				}
 				Data = newData;
+				Modified = true;
 			}
 		}
 
