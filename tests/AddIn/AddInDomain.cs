@@ -31,13 +31,15 @@ namespace SOLRIMEX.Tests.AddIn
         private readonly StringWriter _said = new StringWriter();
         private TextWriter _out;
         private ExcelHost _excel;
+        private ConsoleLogin _login;
 
         public void Load(string dnaPath, string username, string password)
         {
             _out = TextWriter.Synchronized(_said);
             Console.SetOut(_out);
             _excel = ExcelHost.Start();
-            NinjectMapper.Kernel.Rebind<ILoginFormHandler>().ToConstant(new ConsoleLogin(username, password));
+            _login = new ConsoleLogin(username, password);
+            NinjectMapper.Kernel.Rebind<ILoginFormHandler>().ToConstant(_login);
             NinjectMapper.Kernel.Rebind<IRequestOverivew>().ToConstant(new ConsoleRequestOverview());
             NinjectMapper.Kernel.Rebind<IContractPicker>().ToConstant(new ConsoleContractPicker());
             _excel.LoadAddIn(dnaPath);
@@ -52,6 +54,9 @@ namespace SOLRIMEX.Tests.AddIn
         }
 
         public void Type(string address, string text) => _excel.Type(address, text);
+
+        public bool LoginAsks => _login.IsAsking;
+        public void Answer(string line) => _login.Answer(line);
         public void Select(string address) => _excel.Select(address);
         public void Delete(string address) => _excel.Delete(address);
         public void Macro(string name) => _excel.RunMacro(name);

@@ -6,86 +6,40 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
-using CompositionRoot;
-using ContractPickerWpf;
-using ExcelDna.Integration;
-using ExcelStandIn;
-using Microsoft.Office.Interop.Excel;
 using SOLRIMEX.Server;
-using VelreVia.Authentication;
-using VelreVia.Requests;
-using Workbook;
 using Xunit;
 
 namespace SOLRIMEX.Tests.AddIn
 {
-    /// <summary>
-    /// The host's part, in the application domain the add-in is loaded into, as Excel-DNA gives it
-    /// a domain and its .xll.config: Excel with one workbook, the console stand-ins for the three
-    /// WPF windows, the add-in loaded from its .dna.
-    /// </summary>
-    public class FunctionSheet : MarshalByRefObject
-    {
-        private ExcelHost _excel;
-        private ConsoleLogin _login;
-
-        public void Load(string dnaPath, string username, string password)
-        {
-            _excel = ExcelHost.Start();
-            _login = new ConsoleLogin(username, password);
-            NinjectMapper.Kernel.Rebind<ILoginFormHandler>().ToConstant(_login);
-            NinjectMapper.Kernel.Rebind<IRequestOverivew>().ToConstant(new ConsoleRequestOverview());
-            NinjectMapper.Kernel.Rebind<IContractPicker>().ToConstant(new ConsoleContractPicker());
-            _excel.LoadAddIn(dnaPath);
-        }
-
-        public void Type(string address, params string[] texts)
-        {
-            var cell = ((Worksheet)((Application)ExcelDnaUtil.Application).ActiveSheet).Range[address];
-            for (var i = 0; i < texts.Length; i++)
-            {
-                _excel.Type(cell.Offset[i, 0].Address[false, false, XlReferenceStyle.xlA1], texts[i]);
-            }
-        }
-
-        public void Delete(string address) => _excel.Delete(address);
-
-        public bool LoginAsks => _login.IsAsking;
-
-        public void Answer(string line) => _login.Answer(line);
-
-        public string Value(string address)
-        {
-            object value = ((Worksheet)((Application)ExcelDnaUtil.Application).ActiveSheet).Range[address].Value2;
-            return Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
-        }
-    }
-
     /// <summary>
     /// The data server hosted in process, and the add-in in a domain of its own whose settings
     /// point at it and whose user folders are a temporary folder.
     /// </summary>
     public sealed class FunctionDomain : IDisposable
     {
-        private readonly AppDomain _domain;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        private readonly string _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly AddInDomain _addIn;
         public readonly DataServer Server;
-        public readonly FunctionSheet Sheet;
+        public readonly AddInHost Sheet;
 
         public FunctionDomain(string username, string password)
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
-            Server = new DataServer(Path.Combine(bin, "data.json"));
+            Server = new DataServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
             Server.Start();
-            Directory.CreateDirectory(_folder);
-            var config = Path.Combine(_folder, "VelreVia.dll.config");
-            File.WriteAllText(config, File.ReadAllText(Path.Combine(bin, "VelreVia.dll.config")).Replace("http://localhost:8085/", Server.BaseUrl));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _folder);
-            _domain = AppDomain.CreateDomain("Excel", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = config });
-            Sheet = (FunctionSheet)_domain.CreateInstanceAndUnwrap(typeof(FunctionSheet).Assembly.FullName, typeof(FunctionSheet).FullName);
-            Sheet.Load(Path.Combine(bin, "VelreVia-AddIn.dna"), username, password);
+            _addIn = new AddInDomain(_folder, Server.BaseUrl, username, password);
+            Sheet = _addIn.Host;
+        }
+
+        /// <summary>Types the texts into the cell, as "E2", and the cells below it.</summary>
+        public void Type(string address, params string[] texts)
+        {
+            var cell = Regex.Match(address, @"^([A-Z]+)(\d+)$");
+            for (var i = 0; i < texts.Length; i++)
+            {
+                Sheet.Type(cell.Groups[1].Value + (int.Parse(cell.Groups[2].Value) + i), texts[i]);
+            }
         }
 
         public string Until(string address, Func<string, bool> shown)
@@ -121,9 +75,8 @@ namespace SOLRIMEX.Tests.AddIn
 
         public void Dispose()
         {
-            AppDomain.Unload(_domain);
+            _addIn.Dispose();
             Server.Dispose();
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
             if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
         }
     }
@@ -137,10 +90,10 @@ namespace SOLRIMEX.Tests.AddIn
 
         public SignedInSheet()
         {
-            Domain.Sheet.Type("A3", "NPBLJAN-27", "NPBLQ1-27");
-            Domain.Sheet.Type("B2", "Bid");
-            Domain.Sheet.Type("C2", "Ask");
-            Domain.Sheet.Type("A2", "=TortatiaQuote(A3,B2)");
+            Domain.Type("A3", "NPBLJAN-27", "NPBLQ1-27");
+            Domain.Type("B2", "Bid");
+            Domain.Type("C2", "Ask");
+            Domain.Type("A2", "=TortatiaQuote(A3,B2)");
         }
 
         public void Dispose()
@@ -175,10 +128,10 @@ namespace SOLRIMEX.Tests.AddIn
         [Fact]
         public void OhlcFillsTheDateRangeAndSaysWhenTheSeriesIsComplete()
         {
-            _excel.Sheet.Type("F1", "Date");
-            _excel.Sheet.Type("G1", "Close");
-            _excel.Sheet.Type("E2", "NPBLDEC-26", "2026-11-16", "2026-11-30", "ascending", "skipdays", "none");
-            _excel.Sheet.Type("E1", "=TortatiaOHLC(E2,F1,E3,E4,E5,E6,E7)");
+            _excel.Type("F1", "Date");
+            _excel.Type("G1", "Close");
+            _excel.Type("E2", "NPBLDEC-26", "2026-11-16", "2026-11-30", "ascending", "skipdays", "none");
+            _excel.Type("E1", "=TortatiaOHLC(E2,F1,E3,E4,E5,E6,E7)");
 
             _excel.Until("E1", "Series complete");
             Assert.Equal(Day(2026, 11, 16), _excel.Sheet.Value("F2"));
@@ -190,16 +143,16 @@ namespace SOLRIMEX.Tests.AddIn
         [Fact]
         public void TradesFillADateRangeAndTheLastTradesByCount()
         {
-            _excel.Sheet.Type("J1", "TradeId");
-            _excel.Sheet.Type("K1", "TradingTime");
-            _excel.Sheet.Type("L1", "LatestModified");
-            _excel.Sheet.Type("I2", "NPBLJAN-27", "2026-12-10", "2026-12-10", "ascending");
-            _excel.Sheet.Type("I1", "=TortatiaTrades(I2,J1,I3,I4,I5)");
-            _excel.Sheet.Type("O1", "TradeId");
-            _excel.Sheet.Type("P1", "TradingTime");
-            _excel.Sheet.Type("Q1", "LatestModified");
-            _excel.Sheet.Type("N2", "NPBLJAN-27", "T5", "", "descending");
-            _excel.Sheet.Type("N1", "=TortatiaTrades(N2,O1,N3,N4,N5)");
+            _excel.Type("J1", "TradeId");
+            _excel.Type("K1", "TradingTime");
+            _excel.Type("L1", "LatestModified");
+            _excel.Type("I2", "NPBLJAN-27", "2026-12-10", "2026-12-10", "ascending");
+            _excel.Type("I1", "=TortatiaTrades(I2,J1,I3,I4,I5)");
+            _excel.Type("O1", "TradeId");
+            _excel.Type("P1", "TradingTime");
+            _excel.Type("Q1", "LatestModified");
+            _excel.Type("N2", "NPBLJAN-27", "T5", "", "descending");
+            _excel.Type("N1", "=TortatiaTrades(N2,O1,N3,N4,N5)");
 
             _excel.Until("J6", "1005");
             Assert.Equal("1001", _excel.Sheet.Value("J2"));
@@ -212,10 +165,10 @@ namespace SOLRIMEX.Tests.AddIn
         [Fact]
         public void SpotFillsTheSeriesInTheAskedDenomination()
         {
-            _excel.Sheet.Type("T1", "Date");
-            _excel.Sheet.Type("U1", "Base");
-            _excel.Sheet.Type("S2", "SYS", "2026-12-01", "2026-12-05", "ascending", "NOK");
-            _excel.Sheet.Type("S1", "=TortatiaSpot(S2,T1,S3,S4,S5,S6)");
+            _excel.Type("T1", "Date");
+            _excel.Type("U1", "Base");
+            _excel.Type("S2", "SYS", "2026-12-01", "2026-12-05", "ascending", "NOK");
+            _excel.Type("S1", "=TortatiaSpot(S2,T1,S3,S4,S5,S6)");
 
             _excel.Until("U2", "953.04");
             Assert.Equal(Day(2026, 12, 5), _excel.Sheet.Value("T6"));
@@ -224,10 +177,10 @@ namespace SOLRIMEX.Tests.AddIn
         [Fact]
         public void FundaFillsTheRowsOfTheDateRange()
         {
-            _excel.Sheet.Type("W3", "NPWIND", "2026-12-01", "2026-12-04", "ascending");
-            _excel.Sheet.Type("W1", "Wind");
-            _excel.Sheet.Type("X2", "Date");
-            _excel.Sheet.Type("W2", "=TortatiaFunda(W1,W3,X2,W4,W5,W6)");
+            _excel.Type("W3", "NPWIND", "2026-12-01", "2026-12-04", "ascending");
+            _excel.Type("W1", "Wind");
+            _excel.Type("X2", "Date");
+            _excel.Type("W2", "=TortatiaFunda(W1,W3,X2,W4,W5,W6)");
 
             _excel.Until("X6", Day(2026, 12, 4));
             Assert.Equal(Day(2026, 12, 1), _excel.Sheet.Value("X3"));
@@ -237,10 +190,10 @@ namespace SOLRIMEX.Tests.AddIn
         [Fact]
         public void ForecastFillsItsLengthAndDropsARemovedDay()
         {
-            _excel.Sheet.Type("Z3", "NPWINDFC", "7", "ascending");
-            _excel.Sheet.Type("Z1", "Wind forecast");
-            _excel.Sheet.Type("AA2", "Date");
-            _excel.Sheet.Type("Z2", "=TortatiaForecast(Z1,Z3,AA2,Z4,Z5)");
+            _excel.Type("Z3", "NPWINDFC", "7", "ascending");
+            _excel.Type("Z1", "Wind forecast");
+            _excel.Type("AA2", "Date");
+            _excel.Type("Z2", "=TortatiaForecast(Z1,Z3,AA2,Z4,Z5)");
 
             _excel.Until("AA9", Day(2026, 12, 19));
             Assert.Equal(Day(2026, 12, 15), _excel.Sheet.Value("AA5"));
@@ -253,10 +206,10 @@ namespace SOLRIMEX.Tests.AddIn
         [Fact]
         public void AnEmptySymbolShowsTheValidatorsText()
         {
-            _excel.Sheet.Type("AD4", "2026-12-01", "", "ascending");
-            _excel.Sheet.Type("AD1", "Wind");
-            _excel.Sheet.Type("AE2", "Date");
-            _excel.Sheet.Type("AD2", "=TortatiaFunda(AD1,AD3,AE2,AD4,AD5,AD6)");
+            _excel.Type("AD4", "2026-12-01", "", "ascending");
+            _excel.Type("AD1", "Wind");
+            _excel.Type("AE2", "Date");
+            _excel.Type("AD2", "=TortatiaFunda(AD1,AD3,AE2,AD4,AD5,AD6)");
 
             _excel.Until("AD2", "Symbol paramter must contain a value");
         }
@@ -264,9 +217,9 @@ namespace SOLRIMEX.Tests.AddIn
         [Fact]
         public void DeletingAFormulaEndsItsSubscriptionOnTheServer()
         {
-            _excel.Sheet.Type("AH2", "Last");
-            _excel.Sheet.Type("AG3", "NPBLJAN-27");
-            _excel.Sheet.Type("AG2", "=TortatiaQuote(AG3,AH2)");
+            _excel.Type("AH2", "Last");
+            _excel.Type("AG3", "NPBLJAN-27");
+            _excel.Type("AG2", "=TortatiaQuote(AG3,AH2)");
             _excel.Until("AH3", "78.4");
             var subscriptions = _excel.Subscriptions("quote");
 
@@ -281,9 +234,9 @@ namespace SOLRIMEX.Tests.AddIn
         {
             using (var notSignedIn = new FunctionDomain(null, null))
             {
-                notSignedIn.Sheet.Type("A3", "NPBLJAN-27");
-                notSignedIn.Sheet.Type("B2", "Bid");
-                notSignedIn.Sheet.Type("A2", "=TortatiaQuote(A3,B2)");
+                notSignedIn.Type("A3", "NPBLJAN-27");
+                notSignedIn.Type("B2", "Bid");
+                notSignedIn.Type("A2", "=TortatiaQuote(A3,B2)");
                 var end = DateTime.Now.AddSeconds(30);
                 while (!notSignedIn.Sheet.LoginAsks && DateTime.Now < end) Thread.Sleep(50);
                 notSignedIn.Sheet.Answer("");
