@@ -5,7 +5,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using ContractPickerWpf;
@@ -22,6 +24,7 @@ namespace Workbook
         private string[] _commandLine;
         private int _asking;
         private int _open;
+        private volatile bool _signedIn;
 
         public ConsoleLogin(string username = null, string password = null)
         {
@@ -49,29 +52,66 @@ namespace Workbook
             return (_answers.Take() ?? "").Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        /// <summary>As the login window: what is entered goes out through CredentialsEntered; no username cancels.</summary>
+        /// <summary>
+        /// As the login window: what is entered goes out through CredentialsEntered, and the
+        /// username to the add-in's configuration as CurrentUser; no username cancels.
+        /// </summary>
         public Task<CredentialsInput> PromptForUsernameAndPassword(string reasonForRequest)
         {
             return Task.Run(() =>
             {
                 Console.WriteLine("login: " + reasonForRequest);
                 OnVissible?.Invoke(this, EventArgs.Empty);
-                // As the one login window, a prompt that comes while another is open is answered by it.
+                // As the one login window, a prompt that comes while it is shown, or while the
+                // credentials it handed over are checked, only brings it to the front.
                 if (Interlocked.Exchange(ref _open, 1) == 1)
                 {
                     return null;
                 }
-                var entered = Interlocked.Exchange(ref _commandLine, null) ?? Ask();
+                CredentialsInput input;
+                do
+                {
+                    var entered = Interlocked.Exchange(ref _commandLine, null) ?? Ask();
+                    input = entered.Length == 0 ? new CredentialsInput { Canceled = true }
+                        : new CredentialsInput { Username = entered[0], Password = entered.Length > 1 ? entered[1] : "" };
+                    if (!input.Canceled)
+                    {
+                        SaveCurrentUser(input.Username);
+                    }
+                    _signedIn = false;
+                    CredentialsEntered?.Invoke(this, input);
+                }
+                // After a failed sign-in the window stays open with the server's answer and waits
+                // for new input.
+                while (!input.Canceled && !_signedIn);
                 Interlocked.Exchange(ref _open, 0);
-                var input = entered.Length == 0 ? new CredentialsInput { Canceled = true }
-                    : new CredentialsInput { Username = entered[0], Password = entered.Length > 1 ? entered[1] : "" };
-                CredentialsEntered?.Invoke(this, input);
                 return input;
             });
         }
 
+        private static void SaveCurrentUser(string username)
+        {
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var settings = config.AppSettings.Settings;
+            if (settings["CurrentUser"] == null)
+            {
+                settings.Add("CurrentUser", username);
+            }
+            else
+            {
+                settings["CurrentUser"].Value = username;
+            }
+            config.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection(config.AppSettings.SectionInformation.Name);
+            // Mono's RefreshSection does nothing; dropping its cached configuration makes
+            // AppSettings read the file again, as RefreshSection does on .NET.
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+            system?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(system, null);
+        }
+
         public void AuthenticationSucceeded()
         {
+            _signedIn = true;
             Console.WriteLine("login: signed in");
             OnHidden?.Invoke(this, EventArgs.Empty);
             OnLoginSucceeded?.Invoke(this, EventArgs.Empty);

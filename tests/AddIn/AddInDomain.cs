@@ -164,7 +164,6 @@ namespace SOLRIMEX.Tests.AddIn
             {
                 var key = (string)setting.Attribute("key");
                 if (key.StartsWith("DataAccessLayerTortatiaDataProviderUri")) setting.SetAttributeValue("value", serverUrl);
-                if (key == "CurrentUser") setting.SetAttributeValue("value", username ?? "");
             }
             Directory.CreateDirectory(folder);
             var configFile = Path.Combine(folder, "VelreVia.dll.config");

@@ -230,15 +230,18 @@ namespace SOLRIMEX.Tests.AddIn
         }
 
         [Fact]
-        public void ACancelledLoginShowsNotAuthorized()
+        public void AWrongPasswordAsksAgainAndACancelledLoginShowsNotAuthorized()
         {
             using (var notSignedIn = new FunctionDomain(null, null))
             {
                 notSignedIn.Type("A3", "NPBLJAN-27");
                 notSignedIn.Type("B2", "Bid");
                 notSignedIn.Type("A2", "=TortatiaQuote(A3,B2)");
-                var end = DateTime.Now.AddSeconds(30);
-                while (!notSignedIn.Sheet.LoginAsks && DateTime.Now < end) Thread.Sleep(50);
+                // A wrong password is answered with the server's message and a new prompt.
+                Assert.True(AddInDomain.Until(() => notSignedIn.Sheet.LoginAsks, 30));
+                notSignedIn.Sheet.Answer("demo wrong");
+                Assert.True(AddInDomain.Until(() => notSignedIn.Sheet.LoginAsks, 30));
+                Assert.Contains("login: No access", notSignedIn.Sheet.Said());
                 notSignedIn.Sheet.Answer("");
 
                 notSignedIn.Until("A2", "Not authorized");

@@ -120,7 +120,7 @@ namespace VelreVia.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
         public bool RequestOverviewAvailable {
             get {
                 return ((bool)(this["RequestOverviewAvailable"]));
