@@ -103,10 +103,10 @@ namespace Workbook
             }
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection(config.AppSettings.SectionInformation.Name);
-            // Mono's RefreshSection does nothing; dropping its cached configuration makes
-            // AppSettings read the file again, as RefreshSection does on .NET.
+            // Mono's RefreshSection does nothing; putting the saved configuration in place of the
+            // one Mono keeps gives AppSettings the new value, as RefreshSection does on .NET.
             var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
-            system?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(system, null);
+            system?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(system, config);
         }
 
         public void AuthenticationSucceeded()
