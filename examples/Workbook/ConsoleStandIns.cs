@@ -10,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using CompositionRoot;
 using ContractPickerWpf;
 using ContractPickerWpf.Windows.Preferences;
 using VelreVia.Authentication;
@@ -121,6 +122,17 @@ namespace Workbook
         {
             Console.WriteLine("login: the server closed the connection (the same user signed in elsewhere)");
             OnVissible?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public static class ConsoleStandIns
+    {
+        /// <summary>Puts the console stand-ins in place of the three WPF windows in NinjectMapper's kernel.</summary>
+        public static void Bind(ConsoleLogin login)
+        {
+            NinjectMapper.Kernel.Rebind<ILoginFormHandler>().ToConstant(login);
+            NinjectMapper.Kernel.Rebind<IRequestOverivew>().ToConstant(new ConsoleRequestOverview());
+            NinjectMapper.Kernel.Rebind<IContractPicker>().ToConstant(new ConsoleContractPicker());
         }
     }
 

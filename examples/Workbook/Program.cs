@@ -14,11 +14,7 @@ using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
-using CompositionRoot;
-using ContractPickerWpf;
 using ExcelStandIn;
-using VelreVia.Authentication;
-using VelreVia.Requests;
 
 namespace Workbook
 {
@@ -28,9 +24,7 @@ namespace Workbook
         {
             var login = new ConsoleLogin(args.Length > 0 ? args[0] : null, args.Length > 1 ? args[1] : null);
             var excel = ExcelHost.Start();
-            NinjectMapper.Kernel.Rebind<ILoginFormHandler>().ToConstant(login);
-            NinjectMapper.Kernel.Rebind<IRequestOverivew>().ToConstant(new ConsoleRequestOverview());
-            NinjectMapper.Kernel.Rebind<IContractPicker>().ToConstant(new ConsoleContractPicker());
+            ConsoleStandIns.Bind(login);
             excel.LoadAddIn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VelreVia-AddIn.dna"));
 
             string line;

@@ -197,18 +197,8 @@ namespace ExcelDna.Integration
 
     public static class ExcelComAddInHelper
     {
-        internal static readonly List<ExcelComAddIn> Loaded = new List<ExcelComAddIn>();
-
         public static void LoadComAddIn(ExcelComAddIn addIn)
         {
-            if (addIn.DnaLibrary == null)
-            {
-                addIn.DnaLibrary = DnaLibrary.CurrentLibrary;
-            }
-            lock (Loaded)
-            {
-                Loaded.Add(addIn);
-            }
         }
     }
 }

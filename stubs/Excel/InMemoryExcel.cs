@@ -33,7 +33,6 @@ namespace ExcelStandIn
         internal readonly object Sync = new object();
         internal readonly List<XlWorkbook> Books = new List<XlWorkbook>();
         internal XlWorkbook Book;
-        internal bool HasQuit;
         /// <summary>Set by the host: a formula was entered into the cell.</summary>
         internal Action<Cell> FormulaEntered;
         private int _nextSheetId;
@@ -178,7 +177,6 @@ namespace ExcelStandIn
 
         public void Quit()
         {
-            HasQuit = true;
         }
 
         int Workbooks.Count => Books.Count;

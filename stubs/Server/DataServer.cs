@@ -177,7 +177,7 @@ namespace SOLRIMEX.Server
                     case "trades":
                         return _store.Trades(id, q["symbol"], fields, q["from"], date("to"), q["sortType"], date("lastModifiedTime"), null);
                     case "funda":
-                        return _store.Funda(id, q["symbol"], fields, date("from"), date("to") ?? DateTime.Today.AddDays(-1), q["sortType"], null);
+                        return _store.Funda(id, q["symbol"], fields, date("from"), date("to"), q["sortType"], null);
                     default: return null;
                 }
             }

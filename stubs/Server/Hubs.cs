@@ -223,8 +223,7 @@ namespace SOLRIMEX.Server
                         });
                         continue;
                     }
-                    Push(subscription, subscription.Method, result);
-                    if (kind == "trade" && removed) Push(subscription, "RemovedTradeMessage", result);
+                    Push(subscription, kind == "trade" && removed ? "RemovedTradeMessage" : subscription.Method, result);
                 }
                 if (removed) row.Remove();
             }

@@ -1,8 +1,7 @@
 // Compile stand-in for the Telerik UI for WPF controls (namespace Telerik.Windows.Controls) that the
 // contract picker uses; no package registry serves that library. Each control derives from the
-// nearest WPF control and adds only the members the picker calls. The grid keeps its columns (one
-// per property or key of the first row), descriptors, items and selection as plain collections; it
-// draws no rows.
+// nearest WPF control and adds only the members the picker calls. The grid keeps its columns,
+// descriptors, items and selection as plain collections; it fills, sorts and draws nothing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -22,14 +21,13 @@ namespace Telerik.Windows.Controls
 {
     public class RadGridView : Control
     {
-        private object _itemsSource;
-
         public GridViewColumnCollection Columns { get; } = new GridViewColumnCollection();
         public FilterDescriptorCollection FilterDescriptors { get; } = new FilterDescriptorCollection();
         public ObservableCollection<ColumnGroupDescriptor> GroupDescriptors { get; } = new ObservableCollection<ColumnGroupDescriptor>();
         public ObservableCollection<SortDescriptor> SortDescriptors { get; } = new ObservableCollection<SortDescriptor>();
         public ObservableCollection<object> SelectedItems { get; } = new ObservableCollection<object>();
         public ObservableCollection<object> Items { get; } = new ObservableCollection<object>();
+        public object ItemsSource { get; set; }
         public object SelectedItem { get; set; }
         public int FrozenColumnCount { get; set; }
         public SelectionMode SelectionMode { get; set; }
@@ -42,41 +40,8 @@ namespace Telerik.Windows.Controls
         public event EventHandler<GridViewFilteredEventArgs> Filtered;
         public event EventHandler<GridViewDistinctValuesLoadingEventArgs> DistinctValuesLoading;
 
-        public object ItemsSource
-        {
-            get { return _itemsSource; }
-            set
-            {
-                _itemsSource = value;
-                Items.Clear();
-                SelectedItems.Clear();
-                SelectedItem = null;
-                if (value is IEnumerable items)
-                {
-                    foreach (var item in items)
-                    {
-                        Items.Add(item);
-                    }
-                }
-                if (AutoGenerateColumns && Columns.Count == 0 && Items.Count > 0)
-                {
-                    var names = Items[0] is IDictionary<string, object> row ? row.Keys : Items[0].GetType().GetProperties().Select(property => property.Name);
-                    foreach (var name in names)
-                    {
-                        Columns.Add(new GridViewColumn { UniqueName = name, Header = name });
-                    }
-                }
-                DataLoaded?.Invoke(this, EventArgs.Empty);
-            }
-        }
-
         public void SelectAll()
         {
-            SelectedItems.Clear();
-            foreach (var item in Items)
-            {
-                SelectedItems.Add(item);
-            }
         }
 
         public void CollapseAllGroups()
@@ -87,12 +52,9 @@ namespace Telerik.Windows.Controls
         {
         }
 
-        /// <summary>
-        /// The distinct values of the column's property over the items.
-        /// </summary>
         public IEnumerable GetDistinctValues(GridViewColumn column, bool filter, int? maximumCount)
         {
-            return Items.Select(item => item?.GetType().GetProperty(column.UniqueName)?.GetValue(item)).Distinct().ToList();
+            return new object[0];
         }
     }
 
@@ -126,12 +88,6 @@ namespace Telerik.Windows.Controls
 
     public struct GridViewLength
     {
-        public GridViewLength(double value)
-        {
-            Value = value;
-        }
-
-        public double Value { get; }
     }
 
     public class RadListBox : ListBox

@@ -29,18 +29,7 @@ namespace Telerik.Windows.Data
 
         public FilterDescriptor(string member, FilterOperator filterOperator, object value, bool isCaseSensitive, Type memberType)
         {
-            Member = member;
-            Operator = filterOperator;
-            Value = value;
-            IsCaseSensitive = isCaseSensitive;
-            MemberType = memberType;
         }
-
-        public string Member { get; }
-        public FilterOperator Operator { get; }
-        public object Value { get; }
-        public bool IsCaseSensitive { get; }
-        public Type MemberType { get; }
     }
 
     public class CompositeFilterDescriptor : IFilterDescriptor

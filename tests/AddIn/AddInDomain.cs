@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using CompositionRoot;
@@ -14,7 +17,7 @@ using ContractPickerWpf.Windows.Preferences;
 using ExcelDna.Integration;
 using ExcelStandIn;
 using Microsoft.Office.Interop.Excel;
-using VelreVia.Authentication;
+using SOLRIMEX.Server;
 using VelreVia.Excel;
 using VelreVia.Requests;
 using Workbook;
@@ -39,9 +42,7 @@ namespace SOLRIMEX.Tests.AddIn
             Console.SetOut(_out);
             _excel = ExcelHost.Start();
             _login = new ConsoleLogin(username, password);
-            NinjectMapper.Kernel.Rebind<ILoginFormHandler>().ToConstant(_login);
-            NinjectMapper.Kernel.Rebind<IRequestOverivew>().ToConstant(new ConsoleRequestOverview());
-            NinjectMapper.Kernel.Rebind<IContractPicker>().ToConstant(new ConsoleContractPicker());
+            ConsoleStandIns.Bind(_login);
             _excel.LoadAddIn(dnaPath);
         }
 
@@ -192,6 +193,91 @@ namespace SOLRIMEX.Tests.AddIn
             AppDomain.Unload(_domain);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        }
+    }
+
+    /// <summary>
+    /// The data server hosted in process, and the add-in in a domain of its own whose settings
+    /// point at it and whose user folders are a temporary folder.
+    /// </summary>
+    public class FunctionDomain : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private readonly AddInDomain _addIn;
+        public readonly DataServer Server;
+        public readonly AddInHost Sheet;
+
+        public FunctionDomain(string username, string password)
+        {
+            Server = new DataServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+            Server.Start();
+            _addIn = new AddInDomain(Folder, Server.BaseUrl, username, password);
+            Sheet = _addIn.Host;
+        }
+
+        /// <summary>Types the texts into the cell, as "E2", and the cells below it.</summary>
+        public void Type(string address, params string[] texts)
+        {
+            var cell = Regex.Match(address, @"^([A-Z]+)(\d+)$");
+            for (var i = 0; i < texts.Length; i++)
+            {
+                Sheet.Type(cell.Groups[1].Value + (int.Parse(cell.Groups[2].Value) + i), texts[i]);
+            }
+        }
+
+        public string Until(string address, Func<string, bool> shown)
+        {
+            Assert.True(AddInDomain.Until(() => shown(Sheet.Value(address)), 30), address + " shows " + Sheet.Value(address));
+            return Sheet.Value(address);
+        }
+
+        public string Until(string address, string text) => Until(address, shown => shown == text);
+
+        public string Log()
+        {
+            using (var log = new FileStream(Folder + @"\Tortatia\SOLRIMEX\Logs\log.sil", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                return new StreamReader(log).ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// The server's live subscriptions of the kind.
+        /// </summary>
+        public int Subscriptions(string kind)
+        {
+            var hubs = typeof(DataServer).GetField("_hubs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Server);
+            var all = (IList)hubs.GetType().GetField("_subscriptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hubs);
+            lock (all)
+            {
+                return all.Cast<object>().Count(s => (string)s.GetType().GetField("Kind").GetValue(s) == kind);
+            }
+        }
+
+        public void Dispose()
+        {
+            _addIn.Dispose();
+            Server.Dispose();
+            if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+        }
+    }
+
+    /// <summary>
+    /// Signed in as admin through the first formula, a quote of Bid and Ask of NPBLJAN-27 and
+    /// NPBLQ1-27 at A2 on Sheet1.
+    /// </summary>
+    public sealed class SignedInAddIn : FunctionDomain
+    {
+        public readonly string RibbonBeforeSignIn;
+
+        public SignedInAddIn() : base("admin", "admin")
+        {
+            RibbonBeforeSignIn = Sheet.Ribbon();
+            Type("A3", "NPBLJAN-27", "NPBLQ1-27");
+            Type("B2", "Bid");
+            Type("C2", "Ask");
+            Type("A2", "=TortatiaQuote(A3,B2)");
+            Assert.True(AddInDomain.Until(() => Sheet.Value("C4") == "72.05", 30), "No quote came: " + Sheet.Said());
         }
     }
 }

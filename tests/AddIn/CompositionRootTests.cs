@@ -5,10 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using CompositionRoot;
-using ContractPickerWpf;
 using ExcelStandIn;
-using VelreVia.Authentication;
-using VelreVia.Requests;
 using Workbook;
 using Xunit;
 
@@ -25,9 +22,7 @@ namespace SOLRIMEX.Tests.AddIn
             public string[] Unresolved(string[] typeNames)
             {
                 ExcelHost.Start();
-                NinjectMapper.Kernel.Rebind<ILoginFormHandler>().ToConstant(new ConsoleLogin());
-                NinjectMapper.Kernel.Rebind<IRequestOverivew>().ToConstant(new ConsoleRequestOverview());
-                NinjectMapper.Kernel.Rebind<IContractPicker>().ToConstant(new ConsoleContractPicker());
+                ConsoleStandIns.Bind(new ConsoleLogin());
                 var assemblies = AppDomain.CurrentDomain.GetAssemblies();
                 var unresolved = new List<string>();
                 foreach (var name in typeNames)

@@ -1,70 +1,18 @@
 using System;
 using System.IO;
-using System.Net.Http;
-using System.Text;
 using System.Text.RegularExpressions;
 using SOLRIMEX.Server;
+using SOLRIMEX.Tests.DataAccess;
 using VelreVia.Ribbon;
 using Xunit;
 
 namespace SOLRIMEX.Tests.AddIn
 {
-    /// <summary>
-    /// The add-in on the Excel stand-in, signed in as admin on the data server hosted in process,
-    /// with one quote formula (A2: Bid and Ask of NPBLJAN-27 and NPBLQ1-27) on Sheet1.
-    /// </summary>
-    public sealed class SignedInAddIn : IDisposable
-    {
-        public readonly DataServer Server;
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        public readonly AddInDomain Domain;
-        public readonly string RibbonBeforeSignIn;
-
-        public SignedInAddIn()
-        {
-            Server = new DataServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
-            Server.Start();
-            Domain = new AddInDomain(Folder, Server.BaseUrl, "admin", "admin");
-            RibbonBeforeSignIn = Excel.Ribbon();
-            Excel.Type("A3", "NPBLJAN-27");
-            Excel.Type("A4", "NPBLQ1-27");
-            Excel.Type("B2", "Bid");
-            Excel.Type("C2", "Ask");
-            Excel.Type("A2", "=TortatiaQuote(A3,B2)");
-            Assert.True(AddInDomain.Until(() => Excel.Value("C4") == "72.05", 30), "No quote came: " + Excel.Said());
-        }
-
-        public AddInHost Excel => Domain.Host;
-
-        public string Log()
-        {
-            using (var log = new FileStream(Folder + @"\Tortatia\SOLRIMEX\Logs\log.sil", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                return new StreamReader(log).ReadToEnd();
-            }
-        }
-
-        public void Post(string kind, string row)
-        {
-            using (var client = new HttpClient())
-            {
-                client.PostAsync(Server.BaseUrl + "admin/" + kind, new StringContent(row, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            }
-        }
-
-        public void Dispose()
-        {
-            Domain.Dispose();
-            Server.Dispose();
-            if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
-        }
-    }
-
     [Collection("Logging")]
     public class RibbonEventsTests : IClassFixture<SignedInAddIn>
     {
         private readonly SignedInAddIn _addIn;
-        private AddInHost Excel => _addIn.Excel;
+        private AddInHost Excel => _addIn.Sheet;
 
         public RibbonEventsTests(SignedInAddIn addIn)
         {
@@ -140,7 +88,7 @@ namespace SOLRIMEX.Tests.AddIn
             Assert.Contains("Pressed=True", Excel.Ribbon("tglPauseAll"));
             try
             {
-                _addIn.Post("quote", "{\"Symbol\":\"TTFFEB-27\",\"Bid\":34.5}");
+                ServerFixture.Post(_addIn.Server, "quote", "{\"Symbol\":\"TTFFEB-27\",\"Bid\":34.5}");
                 Excel.Type("E3", "NPBLQ1-27");
                 System.Threading.Thread.Sleep(1500);
                 Assert.Equal("33.05", Excel.Value("F3"));

@@ -1,115 +1,18 @@
 using System;
-using System.Collections;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Reflection;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using SOLRIMEX.Server;
+using SOLRIMEX.Tests.DataAccess;
 using Xunit;
 
 namespace SOLRIMEX.Tests.AddIn
 {
-    /// <summary>
-    /// The data server hosted in process, and the add-in in a domain of its own whose settings
-    /// point at it and whose user folders are a temporary folder.
-    /// </summary>
-    public sealed class FunctionDomain : IDisposable
-    {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        private readonly AddInDomain _addIn;
-        public readonly DataServer Server;
-        public readonly AddInHost Sheet;
-
-        public FunctionDomain(string username, string password)
-        {
-            Server = new DataServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
-            Server.Start();
-            _addIn = new AddInDomain(_folder, Server.BaseUrl, username, password);
-            Sheet = _addIn.Host;
-        }
-
-        /// <summary>Types the texts into the cell, as "E2", and the cells below it.</summary>
-        public void Type(string address, params string[] texts)
-        {
-            var cell = Regex.Match(address, @"^([A-Z]+)(\d+)$");
-            for (var i = 0; i < texts.Length; i++)
-            {
-                Sheet.Type(cell.Groups[1].Value + (int.Parse(cell.Groups[2].Value) + i), texts[i]);
-            }
-        }
-
-        public string Until(string address, Func<string, bool> shown)
-        {
-            var end = DateTime.Now.AddSeconds(30);
-            while (!shown(Sheet.Value(address)) && DateTime.Now < end) Thread.Sleep(50);
-            Assert.True(shown(Sheet.Value(address)), address + " shows " + Sheet.Value(address));
-            return Sheet.Value(address);
-        }
-
-        public string Until(string address, string text) => Until(address, shown => shown == text);
-
-        public void Post(string kind, string row)
-        {
-            using (var client = new HttpClient())
-            {
-                client.PostAsync(Server.BaseUrl + "admin/" + kind, new StringContent(row, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            }
-        }
-
-        /// <summary>
-        /// The server's live subscriptions of the kind.
-        /// </summary>
-        public int Subscriptions(string kind)
-        {
-            var hubs = typeof(DataServer).GetField("_hubs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Server);
-            var all = (IList)hubs.GetType().GetField("_subscriptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hubs);
-            lock (all)
-            {
-                return all.Cast<object>().Count(s => (string)s.GetType().GetField("Kind").GetValue(s) == kind);
-            }
-        }
-
-        public void Dispose()
-        {
-            _addIn.Dispose();
-            Server.Dispose();
-            if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
-        }
-    }
-
-    /// <summary>
-    /// Signed in as demo through the first formula, a quote of Bid and Ask of two contracts at A2.
-    /// </summary>
-    public sealed class SignedInSheet : IDisposable
-    {
-        public readonly FunctionDomain Domain = new FunctionDomain("demo", "demo");
-
-        public SignedInSheet()
-        {
-            Domain.Type("A3", "NPBLJAN-27", "NPBLQ1-27");
-            Domain.Type("B2", "Bid");
-            Domain.Type("C2", "Ask");
-            Domain.Type("A2", "=TortatiaQuote(A3,B2)");
-        }
-
-        public void Dispose()
-        {
-            Domain.Dispose();
-        }
-    }
-
     [Collection("Logging")]
-    public class WorksheetFunctionTests : IClassFixture<SignedInSheet>
+    public class WorksheetFunctionTests : IClassFixture<SignedInAddIn>
     {
         private readonly FunctionDomain _excel;
 
-        public WorksheetFunctionTests(SignedInSheet signedIn)
+        public WorksheetFunctionTests(SignedInAddIn signedIn)
         {
-            _excel = signedIn.Domain;
+            _excel = signedIn;
         }
 
         private static string Day(int year, int month, int day) => new DateTime(year, month, day).ToOADate().ToString(CultureInfo.InvariantCulture);
@@ -121,7 +24,7 @@ namespace SOLRIMEX.Tests.AddIn
             Assert.Equal("78.25", _excel.Sheet.Value("B3"));
             Assert.StartsWith("Last update: ", _excel.Sheet.Value("A2"));
 
-            _excel.Post("quote", "{\"Symbol\":\"NPBLQ1-27\",\"Ask\":70.9}");
+            ServerFixture.Post(_excel.Server, "quote", "{\"Symbol\":\"NPBLQ1-27\",\"Ask\":70.9}");
             _excel.Until("C4", "70.9");
         }
 
@@ -198,7 +101,7 @@ namespace SOLRIMEX.Tests.AddIn
             _excel.Until("AA9", Day(2026, 12, 19));
             Assert.Equal(Day(2026, 12, 15), _excel.Sheet.Value("AA5"));
 
-            _excel.Post("forecast", "{\"Symbol\":\"NPWINDFC\",\"Date\":\"2026-12-15T00:00:00\",\"AsOfDate\":\"2026-12-13T06:00:00\",\"Removed\":true}");
+            ServerFixture.Post(_excel.Server, "forecast", "{\"Symbol\":\"NPWINDFC\",\"Date\":\"2026-12-15T00:00:00\",\"AsOfDate\":\"2026-12-13T06:00:00\",\"Removed\":true}");
             _excel.Until("AA5", Day(2026, 12, 16));
             Assert.Equal("", _excel.Sheet.Value("AA9"));
         }
@@ -224,8 +127,7 @@ namespace SOLRIMEX.Tests.AddIn
             var subscriptions = _excel.Subscriptions("quote");
 
             _excel.Sheet.Delete("AG2");
-            var end = DateTime.Now.AddSeconds(30);
-            while (_excel.Subscriptions("quote") == subscriptions && DateTime.Now < end) Thread.Sleep(50);
+            AddInDomain.Until(() => _excel.Subscriptions("quote") != subscriptions, 30);
             Assert.Equal(subscriptions - 1, _excel.Subscriptions("quote"));
         }
 

@@ -22,6 +22,7 @@ using SOLRIMEX.ServiceLayer.Ohlc;
 using SOLRIMEX.ServiceLayer.Quote;
 using SOLRIMEX.ServiceLayer.Spot;
 using SOLRIMEX.ServiceLayer.Trade;
+using SOLRIMEX.Tests.AddIn;
 using SOLRIMEX.Tests.ServiceLayer;
 using Xunit;
 using ZalriTia;
@@ -112,8 +113,7 @@ namespace SOLRIMEX.Tests.DataAccess
 
         public List<object[]> Wait(string name, Guid subscriptionGuid, int count = 1)
         {
-            var until = DateTime.Now.AddSeconds(30);
-            while (Calls(name, subscriptionGuid).Count < count && DateTime.Now < until) Thread.Sleep(10);
+            AddInDomain.Until(() => Calls(name, subscriptionGuid).Count >= count, 30);
             var calls = Calls(name, subscriptionGuid);
             Assert.True(calls.Count >= count, name + " came " + calls.Count + " times");
             return calls;
@@ -151,18 +151,17 @@ namespace SOLRIMEX.Tests.DataAccess
         {
             for (var i = 0; i < 5 && Admin.Calls(name, subscriptionGuid).Count < count; i++)
             {
-                Post(kind, row);
-                var until = DateTime.Now.AddSeconds(1);
-                while (Admin.Calls(name, subscriptionGuid).Count < count && DateTime.Now < until) Thread.Sleep(10);
+                Post(Server, kind, row);
+                AddInDomain.Until(() => Admin.Calls(name, subscriptionGuid).Count >= count, 1);
             }
             return Admin.Wait(name, subscriptionGuid, count);
         }
 
-        public void Post(string kind, string row)
+        public static void Post(DataServer server, string kind, string row)
         {
             using (var client = new HttpClient())
             {
-                client.PostAsync(Server.BaseUrl + "admin/" + kind, new StringContent(row, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+                client.PostAsync(server.BaseUrl + "admin/" + kind, new StringContent(row, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
             }
         }
 

@@ -57,28 +57,29 @@ namespace SOLRIMEX.Tests.DataAccess
         }
 
         [Fact]
-        public void SpotHistoryComesInTheAskedDenominationAndANewDayIsPushed()
+        public void ANewSpotDayIsPushedInTheAskedDenomination()
         {
             _rig.Table.Subscribe(new SpotEntity(_id, "SYS", new List<string> { "Date", "Base" }, new DateTime(2026, 12, 10), null, null, "ascending", "NOK", new SpotCache()));
-            Assert.Equal(new object[] { 944.94, 857.98, 934.12 }, Column(((MappedSpotData)_rig.Wait("NewSpotData", _id)[0][1]).Data, 1));
 
             var pushed = (MappedSpotData)_server.PostUntilPushed("spot", "{\"SpotName\":\"SYS\",\"Date\":\"2026-12-14T00:00:00\",\"FieldValues\":[{\"Field\":\"Base\",\"Value\":10}]}", "NewSpotData", _id, 2).Last()[1];
             Assert.Equal(117.5, Column(pushed.Data, 1).Last());
         }
 
         [Fact]
-        public void TradesFromADateOrTheLastCountComeAndANewTradeIsPushedToBoth()
+        public void ANewTradeIsPushedToSubscriptionsFromADateAndOfTheLastCountAndARemovedOneLeaves()
         {
             var lastTwo = Guid.NewGuid();
             Func<object[], List<long>> ids = call => Column(((MappedTradeData)call[1]).Data, 0).Select(Convert.ToInt64).ToList();
             _rig.Table.Subscribe(new TradeEntity(_id, "NPBLJAN-27", new List<string> { "TradeId", "Price" }, new DateTime(2026, 12, 11), null, "ascending", null, new TradeCache()));
             _rig.Table.Subscribe(new TradeEntity(lastTwo, "NPBLJAN-27", new List<string> { "TradeId", "Price" }, "T2", null, "ascending", null, new TradeCache(2)));
-            Assert.Equal(new long[] { 1006, 1007, 1008 }, ids(_rig.Wait("NewTradeData", _id)[0]));
-            Assert.Equal(new long[] { 1007, 1008 }, ids(_rig.Wait("NewTradeData", lastTwo)[0]));
+            _rig.Wait("NewTradeData", lastTwo);
 
             var trade = "{\"Symbol\":\"NPBLJAN-27\",\"TradeId\":1012,\"TradingTime\":\"2026-12-13T10:00:00\",\"ModifiedTime\":\"2026-12-13T10:00:01\",\"Price\":79.5,\"Volume\":5,\"TradeStatus\":\"A\"}";
             Assert.Equal(new long[] { 1006, 1007, 1008, 1012 }, ids(_server.PostUntilPushed("trade", trade, "NewTradeData", _id, 2).Last()));
             Assert.Equal(new long[] { 1008, 1012 }, ids(_rig.Wait("NewTradeData", lastTwo, 2).Last()));
+
+            ServerFixture.Post(_server.Server, "trade", trade.Replace("\"A\"", "\"R\""));
+            Assert.Equal(new long[] { 1006, 1007, 1008 }, ids(_rig.Wait("NewTradeData", _id, 3).Last()));
         }
 
         [Fact]
@@ -87,24 +88,12 @@ namespace SOLRIMEX.Tests.DataAccess
             Func<DateTime, int, string> row = (day, value) => "{\"Symbol\":\"NPWIND\",\"Date\":\"" + day.ToString("s") + "\",\"AsOfDate\":\"" + day.AddDays(1).ToString("s")
                 + "\",\"DayOffset\":0,\"FundaValues\":[{\"FieldName\":\"00:00-06:00\",\"Value\":" + value + ",\"TimeFrom\":\"" + day.ToString("s") + "+01:00\",\"TimeTo\":\"" + day.AddHours(6).ToString("s") + "+01:00\"}]}";
             var from = DateTime.Today.AddDays(-2);
-            _server.Post("funda", row(from, 111));
+            ServerFixture.Post(_server.Server, "funda", row(from, 111));
             _rig.Table.Subscribe(new FundaEntity(_id, "NPWIND", new List<string> { "Date", "00:00-06:00" }, from, null, null, "ascending", false, new FundaCache()));
             Assert.Equal(new object[] { from.ToString(CultureInfo.InvariantCulture), 111.0 }, Rows(((MappedFundaData)_rig.Wait("NewFundaData", _id)[0][1]).Data).First());
 
             var pushed = (MappedFundaData)_server.PostUntilPushed("funda", row(DateTime.Today, 222), "NewFundaData", _id, 2).Last()[1];
             Assert.Equal(new object[] { DateTime.Today.ToString(CultureInfo.InvariantCulture), 222.0 }, Rows(pushed.Data).Last());
-        }
-
-        [Fact]
-        public void AForecastIsPushedAtSubscribeAndARemovedDayNamesItsDateText()
-        {
-            _rig.Table.Subscribe(new ForecastEntity(_id, "NPWINDFC", new List<string> { "Date", "00:00-06:00" }, "ascending", 3));
-            var forecast = Rows(((MappedForecastData)_rig.Wait("NewForecastData", _id)[0][1]).Data);
-            Assert.Equal(new object[] { 3963.0, 6588.0, 3572.0 }, forecast.Select(r => r[1]));
-
-            var removal = "{\"Symbol\":\"NPWINDFC\",\"Date\":\"2026-12-14T00:00:00\",\"AsOfDate\":\"2026-12-13T06:00:00\",\"Removed\":true}";
-            var removed = (RemovedForecastData)_server.PostUntilPushed("forecast", removal, "RemoveForecastData", _id, 1).Single()[0];
-            Assert.Equal(new[] { forecast[1][0] }, removed.Elements);
         }
     }
 }

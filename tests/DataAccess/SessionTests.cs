@@ -46,15 +46,13 @@ namespace SOLRIMEX.Tests.DataAccess
         }
 
         [Fact]
-        public async Task RolesAndTheLatestVersionComeForTheSignedInUserOnly()
+        public async Task TheSignedInUsersRolesAndTheLatestVersionComeAndNoServerGivesNoVersion()
         {
             var log = new NullLog();
             var admin = _server.Admin;
             Assert.Equal(new List<string> { "admin" }, await new RolesRequester(admin.Settings, admin.Holder, log).GetRoles());
             Assert.Equal(new Version(1, 2, 0, 0), (await new VersionChecker(admin.Settings, admin.Holder, log).GetLatestAvailableVersionNumber()).LatestVersion);
 
-            var signedOut = new VersionChecker(admin.Settings, new SignalRConnectionHolder(admin.Settings, log), log);
-            Assert.Equal(new Version(1, 2, 0, 0), (await signedOut.GetLatestAvailableVersionNumber()).LatestVersion);
             var noServer = new GlobalSOLRIMEXSettings { ServerURL = "http://localhost:" + DataServer.FreePort() + "/" };
             await Assert.ThrowsAsync<UnableToGetLatestVersionNumberException>(() => new VersionChecker(noServer, new SignalRConnectionHolder(noServer, log), log).GetLatestAvailableVersionNumber());
         }

@@ -8,6 +8,7 @@ using IDataAccessLayer.Trade;
 using SOLRIMEX.ServiceLayer.Forecast;
 using SOLRIMEX.ServiceLayer.Funda;
 using SOLRIMEX.ServiceLayer.Trade;
+using SOLRIMEX.Tests.AddIn;
 using Xunit;
 using static SOLRIMEX.Tests.ServiceLayer.ServiceLayerRig;
 
@@ -45,8 +46,7 @@ namespace SOLRIMEX.Tests.ServiceLayer
             rig.Trades.TradeMessageReceived(Trades(_id, Day.AddHours(1), Trade(2, 1, 21, "A"), Trade(1, 2, 10, "R")));
             Assert.Equal(new List<object[]> { new object[] { 2L, 21.0 }, new object[] { 3L, 30.0 } }, TradeTable(rig, 2));
 
-            var until = DateTime.Now.AddSeconds(5);
-            while (rig.Collection.GetTradeRequest(_id).LastModifiedTime != Day.AddHours(1) && DateTime.Now < until) Thread.Sleep(10);
+            AddInDomain.Until(() => rig.Collection.GetTradeRequest(_id).LastModifiedTime == Day.AddHours(1), 5);
             rig.Trades.TradeMessageReceived(Trades(_id, Day.AddMinutes(30), Trade(4, 4, 40, "A")));
             rig.Trades.TradeRemovedMessageReceived(Trades(_id, null, Trade(3, 3, 30, null)));
             Assert.Equal(new List<object[]> { new object[] { 2L, 21.0 } }, TradeTable(rig, 3));

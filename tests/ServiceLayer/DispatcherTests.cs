@@ -6,6 +6,7 @@ using IDataAccessLayer;
 using IDataAccessLayer.Trade;
 using SOLRIMEX.ServiceLayer;
 using SOLRIMEX.ServiceLayer.Trade;
+using SOLRIMEX.Tests.AddIn;
 using Xunit;
 
 namespace SOLRIMEX.Tests.ServiceLayer
@@ -45,8 +46,7 @@ namespace SOLRIMEX.Tests.ServiceLayer
 
             rig.Dispatcher.Pause();
             rig.Trades.TradeMessageReceived(batch(1));
-            var until = DateTime.Now.AddSeconds(5);
-            while (!rig.Sink.Messages(id).Contains("Paused") && DateTime.Now < until) Thread.Sleep(10);
+            AddInDomain.Until(() => rig.Sink.Messages(id).Contains("Paused"), 5);
             Assert.Contains("Paused", rig.Sink.Messages(id));
 
             rig.Dispatcher.Resume();

@@ -12,6 +12,7 @@ using SOLRIMEX.ServiceLayer.Ohlc;
 using SOLRIMEX.ServiceLayer.Quote;
 using SOLRIMEX.ServiceLayer.Spot;
 using SOLRIMEX.ServiceLayer.Trade;
+using SOLRIMEX.Tests.AddIn;
 using Xunit;
 
 namespace SOLRIMEX.Tests.ServiceLayer
@@ -35,8 +36,7 @@ namespace SOLRIMEX.Tests.ServiceLayer
 
         public List<object[]> Wait(string name, int count = 1)
         {
-            var until = DateTime.Now.AddSeconds(30);
-            while (Calls(name).Count < count && DateTime.Now < until) Thread.Sleep(10);
+            AddInDomain.Until(() => Calls(name).Count >= count, 30);
             var calls = Calls(name);
             Assert.True(calls.Count >= count, name + " was called " + calls.Count + " times");
             return calls;

@@ -141,6 +141,9 @@ namespace VelreVia.Excel
                             // time as a read.
                             lock (_mainExcelLock)
                             {
+                                // Element types with no case here, such as Note,
+                                // leave TryHandleResult untouched. The retry decision then depends
+                                // on its initial state.
                                 switch (queueElement.QueueElementType)
                                 {
                                     case ExcelQueueElementType.CellValue:
@@ -205,9 +208,6 @@ namespace VelreVia.Excel
                                         {
                                             TryHandleAutofitRangeQueueElement(queueElement);
                                         }
-                                        break;
-                                    case ExcelQueueElementType.Note:
-                                        TryHandleNoteQueueElement(queueElement);
                                         break;
                                     case ExcelQueueElementType.InsertEmptyCellsAndShiftDown:
                                         TryHandleInsertEmptyCellsAndShiftDown(queueElement);
@@ -1091,36 +1091,6 @@ namespace VelreVia.Excel
                     {
                         ReleaseComObject(comObject);
                     }
-                }
-            }
-        }
-
-        private void TryHandleNoteQueueElement(ExcelQueueElement queueElement)
-        {
-            Range rng = null;
-
-            try
-            {
-                var cellPointer = (CellPointer)queueElement.Pointer;
-                var worksheet = _worksheetHandler.GetWorksheet(cellPointer.WorksheetId);
-                dynamic cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
-                rng = cell;
-                cell.ClearComments();
-                cell.AddComment((string)queueElement.Value);
-                queueElement.TryHandleResult.Success = true;
-            }
-            catch (Exception ex)
-            {
-                _jalnoTix.Warning("Exception in ExcelProxy.TryHandleNoteQueueElement(): +" + ex.Message + " Try number: " + queueElement.TryHandleResult.NumberOfTries);
-                queueElement.TryHandleResult.NumberOfTries++;
-                queueElement.TryHandleResult.Exception = ex;
-                queueElement.TryHandleResult.Success = false;
-            }
-            finally
-            {
-                if (rng != null)
-                {
-                    ReleaseComObject(rng);
                 }
             }
         }

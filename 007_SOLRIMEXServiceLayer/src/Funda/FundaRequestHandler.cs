@@ -8,7 +8,7 @@ using SOLRIMEX.ServiceLayer.Forecast;
 namespace SOLRIMEX.ServiceLayer.Funda {
     /// <summary>
     /// Starts fundamental and forecast subscriptions on background threads and cancels fundamental
-    /// ones.
+    /// and forecast ones.
     /// </summary>
     public class FundaRequestHandler: IFundaRequestHandler {
 
