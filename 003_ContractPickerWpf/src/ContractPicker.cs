@@ -301,7 +301,6 @@ namespace ContractPickerWpf
                 convertedelement.Add("ProductCode", element.ProductCode);
                 convertedelement.Add("ProductDescription", element.ProductDescription);
                 convertedelement.Add("ExpectedElementsPerDay", element.ExpectedElementsPerDay);
-                convertedelement.Add("ExpectedElementNames", element.ExpectedElementNames);
 
                 foreach (FundaMetadataAttribute attribute in element.Attributes)
                 {
@@ -311,7 +310,7 @@ namespace ContractPickerWpf
                     if (attribute.AttributeName.ToLower() != "forecast")
                     {
                         // ExpandoObject's IDictionary.Add throws on a duplicate key, so an
-                        // attribute named like one of the fixed keys, or a repeated
+                        // attribute named like one of the three fixed keys, or a repeated
                         // attribute, aborts the conversion.
                         convertedelement.Add(attribute.AttributeName, attribute.AttributeValue);
                     }

@@ -86,6 +86,10 @@ namespace Workbook
                 // for new input.
                 while (!input.Canceled && !_signedIn);
                 Interlocked.Exchange(ref _open, 0);
+                if (input.Canceled)
+                {
+                    OnHidden?.Invoke(this, EventArgs.Empty);
+                }
                 return input;
             });
         }

@@ -23,8 +23,8 @@ namespace Telerik.Windows.Controls
     {
         public GridViewColumnCollection Columns { get; } = new GridViewColumnCollection();
         public FilterDescriptorCollection FilterDescriptors { get; } = new FilterDescriptorCollection();
-        public ObservableCollection<ColumnGroupDescriptor> GroupDescriptors { get; } = new ObservableCollection<ColumnGroupDescriptor>();
-        public ObservableCollection<SortDescriptor> SortDescriptors { get; } = new ObservableCollection<SortDescriptor>();
+        public GroupDescriptorCollection GroupDescriptors { get; } = new GroupDescriptorCollection();
+        public SortDescriptorCollection SortDescriptors { get; } = new SortDescriptorCollection();
         public ObservableCollection<object> SelectedItems { get; } = new ObservableCollection<object>();
         public ObservableCollection<object> Items { get; } = new ObservableCollection<object>();
         public object ItemsSource { get; set; }

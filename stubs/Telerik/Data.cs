@@ -49,9 +49,27 @@ namespace Telerik.Windows.Data
         }
     }
 
-    public class SortDescriptor
+    public interface ISortDescriptor
+    {
+        ListSortDirection SortDirection { get; set; }
+    }
+
+    public class SortDescriptor : ISortDescriptor
     {
         public string Member { get; set; }
         public ListSortDirection SortDirection { get; set; }
+    }
+
+    public class SortDescriptorCollection : ObservableCollection<ISortDescriptor>
+    {
+    }
+
+    public interface IGroupDescriptor
+    {
+        ListSortDirection? SortDirection { get; set; }
+    }
+
+    public class GroupDescriptorCollection : ObservableCollection<IGroupDescriptor>
+    {
     }
 }

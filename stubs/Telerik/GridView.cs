@@ -1,12 +1,13 @@
 // Compile stand-in for the Telerik UI for WPF grid helpers (namespace
 // Telerik.Windows.Controls.GridView) that the contract picker uses: the row, the grid's event
-// arguments, the column group descriptor and the column filter descriptors, with only the members
-// the picker calls.
+// arguments, the column group and sort descriptors and the column filter descriptors, with only
+// the members the picker calls.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Controls;
+using Telerik.Windows.Data;
 
 namespace Telerik.Windows.Controls.GridView
 {
@@ -30,10 +31,16 @@ namespace Telerik.Windows.Controls.GridView
         public IEnumerable ItemsSource { get; set; }
     }
 
-    public class ColumnGroupDescriptor
+    public class ColumnGroupDescriptor : IGroupDescriptor
     {
         public GridViewColumn Column { get; set; }
         public ListSortDirection? SortDirection { get; set; }
+    }
+
+    public class ColumnSortDescriptor : ISortDescriptor
+    {
+        public GridViewColumn Column { get; set; }
+        public ListSortDirection SortDirection { get; set; }
     }
 
     public interface IColumnFilterDescriptor

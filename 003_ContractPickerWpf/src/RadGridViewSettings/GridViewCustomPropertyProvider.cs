@@ -57,13 +57,15 @@ namespace ContractPickerWpf.RadGridViewSettings
                         Width = column.Width
                     }).ToList();
                 case SortDescriptors:
+                    // A header click sorts by a ColumnSortDescriptor; the picker's own sorts are
+                    // SortDescriptors by member.
                     return gridView.SortDescriptors.Select(sortDescriptor => new SortDescriptorProxy
                     {
-                        ColumnUniqueName = sortDescriptor.Member,
+                        ColumnUniqueName = (sortDescriptor as ColumnSortDescriptor)?.Column?.UniqueName ?? (sortDescriptor as SortDescriptor)?.Member,
                         SortDirection = sortDescriptor.SortDirection
                     }).ToList();
                 default:
-                    return gridView.GroupDescriptors.Where(groupDescriptor => groupDescriptor.Column != null).Select(groupDescriptor => new GroupDescriptorProxy
+                    return gridView.GroupDescriptors.OfType<ColumnGroupDescriptor>().Where(groupDescriptor => groupDescriptor.Column != null).Select(groupDescriptor => new GroupDescriptorProxy
                     {
                         ColumnUniqueName = groupDescriptor.Column.UniqueName,
                         SortDirection = groupDescriptor.SortDirection

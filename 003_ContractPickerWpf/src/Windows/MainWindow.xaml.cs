@@ -113,17 +113,19 @@ namespace ContractPickerWpf.Windows
             {
                 return;
             }
-            Try("show the tab", () =>
+            Try("show the tab", RaiseFieldAndSymbolEventOfShownTab);
+        }
+
+        private void RaiseFieldAndSymbolEventOfShownTab()
+        {
+            switch (GetContractPickerTypeForNewRequest())
             {
-                switch (GetContractPickerTypeForNewRequest())
-                {
-                    case ContractPickerType.Ohlc: ucHistoric.RaiseFieldAndSymbolEvent(); break;
-                    case ContractPickerType.Spot: ucSpot.RaiseFieldAndSymbolEvent(); break;
-                    case ContractPickerType.Trade: ucTrade.RaiseFieldAndSymbolEvent(); break;
-                    case ContractPickerType.Funda: ucFunda.RaiseFieldAndSymbolEvent(); break;
-                    default: ucQuote.ForceSymbolAndFieldEvent(); break;
-                }
-            });
+                case ContractPickerType.Ohlc: ucHistoric.RaiseFieldAndSymbolEvent(); break;
+                case ContractPickerType.Spot: ucSpot.RaiseFieldAndSymbolEvent(); break;
+                case ContractPickerType.Trade: ucTrade.RaiseFieldAndSymbolEvent(); break;
+                case ContractPickerType.Funda: ucFunda.RaiseFieldAndSymbolEvent(); break;
+                default: ucQuote.ForceSymbolAndFieldEvent(); break;
+            }
         }
 
         private void MainWindow_Closing(object sender, CancelEventArgs e)
@@ -358,8 +360,13 @@ namespace ContractPickerWpf.Windows
         {
             OnWindowThread("edit the formula", () =>
             {
-                RadTabControl.SelectedItem = TabOf(contractPickerType);
+                // The formula is loaded first, so that the tab reports its selection: on the tab
+                // change, or here when the tab is already shown.
                 editExistingRequest();
+                if (RadTabControl.SelectedItem == TabOf(contractPickerType))
+                    RaiseFieldAndSymbolEventOfShownTab();
+                else
+                    RadTabControl.SelectedItem = TabOf(contractPickerType);
             });
         }
 

@@ -94,9 +94,20 @@ namespace ContractPickerWpf.Windows
             RaiseFieldAndSymbolEvent();
         }
 
+        /// <summary>
+        /// After an insert the tab edits the formula it wrote, with its first spot, and the new
+        /// formula it leaves has no spots, as on the quote tab.
+        /// </summary>
         private void BtnUpdateExcelClick(object sender, RoutedEventArgs e)
         {
-            UpdateExcelButtonClicked?.Invoke(this, ReadInput());
+            var input = ReadInput();
+            UpdateExcelButtonClicked?.Invoke(this, input);
+            if (!input.UpdateExistingRequest)
+            {
+                var spot = input.ListOfSymbolData[0];
+                _selectedSymbolsCollection.Clear();
+                EditExistingReqeust(spot.Symbol, spot.Fields, input.FromDate, input.ToDate, input.SortType, spot.Denomination);
+            }
         }
 
         /// <summary>

@@ -50,6 +50,8 @@ namespace VelreVia.Authentication
                         _logIn = new LogIn(_settingsHandler,_jalnoTix);
                         _logIn.LoginDetailsEntered += _loginForm_LoginDetailsEntered;
                         _logIn.CancelledByUser += _logInCancelledByUser;
+                        // The window hides after a sign-in and on cancel alike.
+                        _logIn.Hidden += (sender, e) => OnHidden?.Invoke(this, new EventArgs());
                         _jalnoTix.Debug($"XLL: Bringing login window to front");
                         // The window was created on this thread, so BringToFront's dispatcher call
                         // can find _logIn here.
@@ -146,8 +148,6 @@ namespace VelreVia.Authentication
         {
             _jalnoTix.Debug($"XLL: LoginFormHandler.AuthenitcationSucceeded");
             _logIn.LoginSucceeded();
-            _jalnoTix.Debug($"XLL: LoginformHandler invoking event: OnHidden");
-            OnHidden?.Invoke(this, new EventArgs());
             OnLoginSucceeded?.Invoke(this, new EventArgs());
         }
 

@@ -38,9 +38,14 @@ namespace ContractPickerWpf.Windows.Preferences
 
         private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
         {
-            // The colour sent is the one chosen in the selector. Subscribers get the new settings
-            // before the window closes.
-            RaisePreferenceCustomEventArgs?.Invoke(this, new PreferenceCustomEventArgs(UCGeneral.GetAutoFit(), UCGeneral.GetMarkSubscriptionCells(), UCGeneral.GetBlinkOnUpdate(), Color.FromArgb(UCGeneral.Selector.SelectedColor.A, UCGeneral.Selector.SelectedColor.R, UCGeneral.Selector.SelectedColor.G, UCGeneral.Selector.SelectedColor.B), UCLog.GetLogToFile(), UCGeneral.GetTortatiaSymbolsValue(), UCGeneral.GetLiquidityValue()));
+            // The colour sent is the one chosen in the selector, as the named colour the settings
+            // and the ribbon know it by. Subscribers get the new settings before the window closes.
+            var color = Color.FromArgb(UCGeneral.Selector.SelectedColor.A, UCGeneral.Selector.SelectedColor.R, UCGeneral.Selector.SelectedColor.G, UCGeneral.Selector.SelectedColor.B);
+            foreach (var namedColor in new[] { Color.Red, Color.Yellow, Color.Orange, Color.RoyalBlue })
+            {
+                if (namedColor.ToArgb() == color.ToArgb()) color = namedColor;
+            }
+            RaisePreferenceCustomEventArgs?.Invoke(this, new PreferenceCustomEventArgs(UCGeneral.GetAutoFit(), UCGeneral.GetMarkSubscriptionCells(), UCGeneral.GetBlinkOnUpdate(), color, UCLog.GetLogToFile(), UCGeneral.GetTortatiaSymbolsValue(), UCGeneral.GetLiquidityValue()));
             Close();
         }
     }
