@@ -123,40 +123,46 @@ namespace ContractPickerWpf
             lock (_showContractPickerLock)
             {
                 _showContractPickerStarted = true;
-                // A fresh unsignalled event is made on every Show, so LoadMetadata waits again
-                // until this show's window setup has finished.
-                _windowCreatedEvent = new ManualResetEvent(false);
-                if (_mainWindow is null)
+                try
                 {
-                    _jalnoTix.Info("CP: Starting window thread");
-                    // The thread only starts here, so _mainWindow may still be null when
-                    // LoadMetadata runs; LoadMetadata waits on the event before touching it.
-                    CreateAndStartWindowThread(contractPickerType, preferenceCustomEventArgs);
-                    LoadMetadata();
-                }
-                else
-                {
-                    _jalnoTix.Info("CP: Activating main window");
-
-                    _mainWindow.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)delegate
+                    // A fresh unsignalled event is made on every Show, so LoadMetadata waits again
+                    // until this show's window setup has finished.
+                    _windowCreatedEvent = new ManualResetEvent(false);
+                    if (_mainWindow is null)
                     {
-                        WindowInteropHelper windowInteropHelper = new WindowInteropHelper(_mainWindow)
-                        {
-                            Owner = Process.GetCurrentProcess().MainWindowHandle
-                        };
-                        windowInteropHelper.EnsureHandle();
-                        _mainWindow.SetOwnerProcess(windowInteropHelper.Owner);
-                        _mainWindow.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                        _mainWindow.SetContractPicker(contractPickerType);
-                        _mainWindow.SetPreferences(preferenceCustomEventArgs);
-                        _windowCreatedEvent.Set();
-                    });
+                        _jalnoTix.Info("CP: Starting window thread");
+                        // The thread only starts here, so _mainWindow may still be null when
+                        // LoadMetadata runs; LoadMetadata waits on the event before touching it.
+                        CreateAndStartWindowThread(contractPickerType, preferenceCustomEventArgs);
+                        LoadMetadata();
+                    }
+                    else
+                    {
+                        _jalnoTix.Info("CP: Activating main window");
 
-                    LoadMetadata();
+                        _mainWindow.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)delegate
+                        {
+                            WindowInteropHelper windowInteropHelper = new WindowInteropHelper(_mainWindow)
+                            {
+                                Owner = Process.GetCurrentProcess().MainWindowHandle
+                            };
+                            windowInteropHelper.EnsureHandle();
+                            _mainWindow.SetOwnerProcess(windowInteropHelper.Owner);
+                            _mainWindow.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                            _mainWindow.SetContractPicker(contractPickerType);
+                            _mainWindow.SetPreferences(preferenceCustomEventArgs);
+                            _windowCreatedEvent.Set();
+                        });
+
+                        LoadMetadata();
+                    }
                 }
-                // The flag is cleared only after the metadata requests are done, so the busy
-                // window covers the whole synchronous load.
-                _showContractPickerStarted = false;
+                finally
+                {
+                    // The flag is cleared after the metadata requests are done, so the busy window
+                    // covers the whole synchronous load, and also when one of them throws.
+                    _showContractPickerStarted = false;
+                }
             }
         }
 
@@ -170,6 +176,11 @@ namespace ContractPickerWpf
                 Thread.CurrentThread.Name = "SOLRIMEX.ContractPickerThread";
                 _mainWindow = new MainWindow(_userInputReceiver, _jalnoTix);
                 _mainWindow.RequestExpiredSymbols += _mainWindow_RequestExpiredSymbols;
+                // CurrentDispatcher here is the window thread's dispatcher, because the handler
+                // runs on that thread. Shutting it down lets Dispatcher.Run return, and the thread
+                // then leaves its tracer scope.
+                _mainWindow.Closed += (s, e) => System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Background);
+                _mainWindow.WindowHidden += (sender, args) => _userInputReceiver.ContractPickerClosed();
                 _mainWindow.SetContractPicker(contractPickerType);
                 _mainWindow.SetPreferences(preferenceCustomEventArgs);
                 WindowInteropHelper windowInteropHelper = new WindowInteropHelper(_mainWindow)
@@ -381,14 +392,6 @@ namespace ContractPickerWpf
                 {
                     _selectedFieldsWhileWindowClosed = _mainWindow.GetDefaultFields();
                 }
-
-                // CurrentDispatcher here is the window thread's dispatcher, because the handler
-                // runs on that thread. Shutting it down lets Dispatcher.Run return, and the thread
-                // then leaves its tracer scope.
-                _mainWindow.Closed += (s, e) => System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Background);
-                // These handlers are added every time LoadMetadata runs, so after each reconnect
-                // or reshow the host gets one more ContractPickerClosed call per hide.
-                _mainWindow.WindowHidden += (sender, args) => _userInputReceiver.ContractPickerClosed();
             }));
         }
 

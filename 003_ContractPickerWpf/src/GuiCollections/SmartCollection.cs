@@ -23,15 +23,17 @@ namespace ContractPickerWpf.GuiCollections
         }
 
         public SmartCollection(IEnumerable<T> collection)
-            : base(collection)
+            : base()
         {
             DictionaryLookupName = new Dictionary<string, bool>();
+            AddRange(collection);
         }
 
         public SmartCollection(List<T> list)
-            : base(list)
+            : base()
         {
             DictionaryLookupName = new Dictionary<string, bool>();
+            AddRange(list);
         }
 
         public void AddRange(IEnumerable<T> range)

@@ -79,9 +79,8 @@ namespace ContractPickerWpf.Windows
             }
             _radGridViewToBeControlled.FilterDescriptors.ResumeNotifications();
             SetLblFilters();
-            // The label is blanked after SetLblFilters, so any kept Category or Liquidity filter
-            // is not listed until the next refresh.
-            lblFilters.Content = "";
+            // The CommodityGroup filter is cleared above, so All is highlighted again.
+            SetAllButtonSelected();
         }
 
         private void BtnAllFilter_Click(object sender, RoutedEventArgs e)

@@ -578,9 +578,9 @@ namespace ContractPickerWpf.Windows
             bool forecast = newItem[0].Forecast == "Forecast";
             if (!forecast || addAsHistoric)
             {
-                // The limit check looks at the current count only, so a multi-row add that starts
-                // below five can end up above it.
-                if (_selectedSymbolsCollection.Count() >= 5)
+                // The rows being added count toward the limit, so a multi-row add cannot go above
+                // five.
+                if (_selectedSymbolsCollection.Count() + newItem.Count > 5)
                 {
                     string messageLimit = "Only 5 symbols can be added";
                     MessageBox.Show(messageLimit, "", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -589,7 +589,7 @@ namespace ContractPickerWpf.Windows
             }
             if (forecast)
             {
-                if (_selectedSymbolsCollectionForecast.Count() >= 5)
+                if (_selectedSymbolsCollectionForecast.Count() >= 5 || (!addAsHistoric && _selectedSymbolsCollectionForecast.Count() + newItem.Count > 5))
                 {
                     string messageLimit = "Only 5 forcast can be added";
                     MessageBox.Show(messageLimit, "", MessageBoxButton.OK, MessageBoxImage.Hand);

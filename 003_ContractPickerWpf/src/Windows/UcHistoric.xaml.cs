@@ -684,7 +684,7 @@ namespace ContractPickerWpf.Windows
 		}
 		
 		/// <summary>
-		/// Editing removes by lookup string from the string list, the form the entry was added in.
+		/// Editing takes the string list again from the symbols left, in the form each one shows now.
 		/// </summary>
 		private void RemoveItemFromSelectedSymbols(SelectedSymbol selectedSymbol)
 		{
@@ -693,7 +693,7 @@ namespace ContractPickerWpf.Windows
 				_selectedSymbolsCollection.Remove(selectedSymbol);
 				if (_editingExistingRequest)
 				{
-					_selectionOfSymbolsForExistingFormula.Remove(selectedSymbol.LookupString);
+					_selectionOfSymbolsForExistingFormula = _selectedSymbolsCollection.Select(symbol => symbol.LookupString).ToList();
 					if (_selectionOfSymbolsForExistingFormula.Count == 0)
 					{
 						BtnUpdateExcel.IsEnabled = false;

@@ -728,9 +728,10 @@ namespace ContractPickerWpf.Windows
                 _selectedSymbolsCollection.Remove(selectedSymbol);
                 if (_editingExistingRequest)
                 {
-                    // Removal in edit mode is by lookup string and removes the first equal string
-                    // only. The Insert button is disabled once no symbols remain.
-                    _selectionOfSymbolsForExistingFormula.Remove(selectedSymbol.LookupString);
+                    // In edit mode the lookup strings are taken again from the list, so an entry
+                    // toggled to static or relative goes too. The Insert button is disabled once
+                    // no symbols remain.
+                    _selectionOfSymbolsForExistingFormula = _selectedSymbolsCollection.Select(symbol => symbol.LookupString).ToList();
                     if (_selectionOfSymbolsForExistingFormula.Count == 0) BtnUpdateExcel.IsEnabled = false;
 
                     if (RaiseFieldAndSymbolChangeEvent != null) RaiseFieldAndSymbolChangeEvent(this, new FieldAndSymbolChangeEventArgs(_selectionOfSymbolsForExistingFormula, _selectionOfFieldsForExistingFormula, 0, true));

@@ -642,7 +642,7 @@ namespace ContractPickerWpf.Windows
 
 				if (_editingExistingRequest)
 				{
-					_selectionOfSymbolsForExistingFormula.Remove(selectedSymbol.LookupString);
+					_selectionOfSymbolsForExistingFormula = _selectedSymbolsCollection.Select(symbol => symbol.LookupString).ToList();
 					if (_selectionOfSymbolsForExistingFormula.Count == 0)
 					{
 						// The insert button is disabled once no symbols remain.
@@ -1305,11 +1305,11 @@ namespace ContractPickerWpf.Windows
 				return;
 			}
 
-			if(_editingExistingRequest == false)
+			if(_editingExistingRequest == false && int.TryParse(txtBoxTradeValue.Text, out var numberOfTrades))
 			{
 				// Only the trade count for a new request is remembered. Edits to an existing
-				// request are not stored here.
-				_numberOfTradesForNewRequest = Convert.ToInt32(txtBoxTradeValue.Text);
+				// request are not stored here, nor is text that is no whole number.
+				_numberOfTradesForNewRequest = numberOfTrades;
 			}
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO.Compression;
 using System.Net;
 using System.Windows;
@@ -45,7 +46,7 @@ namespace ContractPickerWpf.Windows.Preferences
                 {
                     txtBoxFilePath.Text = openFileDialog.FileName;
                     txtBoxFileName.Text = openFileDialog.SafeFileName;
-                    BtnSend.IsEnabled = true;
+                    BtnSend.IsEnabled = false;
                 }
             }
             catch (Exception ex)
@@ -59,14 +60,13 @@ namespace ContractPickerWpf.Windows.Preferences
         {
             try
             {
-                // Replace changes every ".sil" in the path, not just the extension. For example,
-                // "app.sil" becomes "appCopy.sil". The archive is built from this copy, not from
-                // the selected file.
-                var newFileName = txtBoxFileName.Text.Replace(".sil", "Copy.sil");
-                var newFilePath = txtBoxFilePath.Text.Replace(".sil", "Copy.sil");
-                // File.Copy does not overwrite, so an existing copy makes it throw. The catch
-                // below reports that.
-                System.IO.File.Copy(txtBoxFilePath.Text, newFilePath);
+                // "Copy" goes before the extension, so "app.sil" becomes "appCopy.sil" and the copy
+                // never is the selected file. The archive is built from this copy, not from the
+                // selected file.
+                var newFileName = System.IO.Path.GetFileNameWithoutExtension(txtBoxFileName.Text) + "Copy" + System.IO.Path.GetExtension(txtBoxFileName.Text);
+                var newFilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(txtBoxFilePath.Text), newFileName);
+                // A copy left by an earlier failed send is overwritten.
+                System.IO.File.Copy(txtBoxFilePath.Text, newFilePath, true);
                 lblInfoError.Text = "";
                 // The time format uses dashes because colons are not allowed in Windows file
                 // names.
@@ -118,7 +118,7 @@ namespace ContractPickerWpf.Windows.Preferences
             }
             // The zip name becomes the remote file name.
             var request = (FtpWebRequest)WebRequest.Create("ftp://upload.example" + "/" +zipFileName);
-            request.Credentials = new NetworkCredential("<FTP_USER>", "<FTP_PASSWORD>");
+            request.Credentials = new NetworkCredential(ConfigurationManager.AppSettings["LogUploadUser"], ConfigurationManager.AppSettings["LogUploadPassword"]);
             request.KeepAlive = true;
             request.UseBinary = true;
             request.Method = WebRequestMethods.Ftp.UploadFile;
