@@ -162,6 +162,14 @@ namespace SOLRIMEX.ServiceLayer
             }).ContinueWith( // This will be part of the task, but execute after task has completed      
                 task =>
                 {
+                    // A failed batch is reported instead of sending the cache as if it were whole.
+                    if (task.IsFaulted)
+                    {
+                        _logger.Exception("Mapping trade data failed for subscription " + tradeDataResult.SubscriptionId, task.Exception);
+                        _tableDataReceiver.MessageForRequest(tradeDataResult.SubscriptionId, "An error occured ");
+                        return;
+                    }
+
                     // If pause option is turned on, no new data should be sent.
                     if (_isPaused)
                     {
@@ -171,31 +179,36 @@ namespace SOLRIMEX.ServiceLayer
                     else
                     {
                         // With polling off, every batch pushes the whole cache at once; with
-                        // polling on, the timer does the sending.
+                        // polling on, the timer does the sending. The cache is read and sent
+                        // under its lock, as the timer does, so another batch is never read
+                        // half-applied.
                         if (_pollInterval == 0)
                         {
-                            MappedTradeData mappedTradeData;
-                            if (tradeEntity.SortType == "ascending")
+                            lock (tradeEntity.Cache.CacheLock)
                             {
-                                mappedTradeData = new MappedTradeData(
-                                    tradeDataResult.SubscriptionId,
-                                    tradeEntity.Cache.GetAscending());
-                            }
-                            else
-                            {
-                                mappedTradeData = new MappedTradeData(
-                                    tradeDataResult.SubscriptionId,
-                                    tradeEntity.Cache.GetDescending());
-                            }
+                                MappedTradeData mappedTradeData;
+                                if (tradeEntity.SortType == "ascending")
+                                {
+                                    mappedTradeData = new MappedTradeData(
+                                        tradeDataResult.SubscriptionId,
+                                        tradeEntity.Cache.GetAscending());
+                                }
+                                else
+                                {
+                                    mappedTradeData = new MappedTradeData(
+                                        tradeDataResult.SubscriptionId,
+                                        tradeEntity.Cache.GetDescending());
+                                }
 
-                            if (mappedTradeData.Data != null)
-                            {
-                                _tableDataReceiver.NewTradeData(
-                                    tradeEntity.SubscriptionGuid, mappedTradeData);
-                            }
-                            else
-                            {
-                                _logger.Warning("No data in trade cache for subscription " + tradeDataResult.SubscriptionId + ". Will not be sent to table data receiver");
+                                if (mappedTradeData.Data != null)
+                                {
+                                    _tableDataReceiver.NewTradeData(
+                                        tradeEntity.SubscriptionGuid, mappedTradeData);
+                                }
+                                else
+                                {
+                                    _logger.Warning("No data in trade cache for subscription " + tradeDataResult.SubscriptionId + ". Will not be sent to table data receiver");
+                                }
                             }
                         }
                     }
@@ -366,11 +379,12 @@ namespace SOLRIMEX.ServiceLayer
                         {
                             lock (fundaEntity.Cache.CacheLock)
                             {
-                                // Fundamental can be or not a time series, so dates might be null
+                                // Fundamental can be or not a time series, so dates might be null;
+                                // an element without a date is kept by its as-of date
                                 fundaEntity.Cache.AddOrUpdate(
                                     fundaElement.AsOfDate,
-                                    fundaElement.Date.Value,
-                                    fundaElement.Date.Value,
+                                    fundaElement.Date ?? fundaElement.AsOfDate,
+                                    fundaElement.Date ?? fundaElement.AsOfDate,
                                     mappedFundaElement);
                             }
                         }
@@ -409,6 +423,13 @@ namespace SOLRIMEX.ServiceLayer
             }).ContinueWith( // This will be part of the task, but execute after task has completed      
                 task =>
                 {
+                    if (task.IsFaulted)
+                    {
+                        _logger.Exception("Mapping funda data failed for subscription " + fundaDataResult.SubscriptionId, task.Exception);
+                        _tableDataReceiver.MessageForRequest(fundaDataResult.SubscriptionId, "An error occured ");
+                        return;
+                    }
+
                     // If pause option is turned on, no new data should be sent.
                     if (_isPaused)
                     {
@@ -419,28 +440,31 @@ namespace SOLRIMEX.ServiceLayer
                     {
                         if (_pollInterval == 0)
                         {
-                            MappedFundaData mappedFundaData;
-                            if (fundaEntity.SortType == "ascending")
+                            lock (fundaEntity.Cache.CacheLock)
                             {
-                                mappedFundaData = new MappedFundaData(
-                                    fundaDataResult.SubscriptionId,
-                                    fundaEntity.Cache.GetAscending());
-                            }
-                            else
-                            {
-                                mappedFundaData = new MappedFundaData(
-                                    fundaDataResult.SubscriptionId,
-                                    fundaEntity.Cache.GetDescending());
-                            }
+                                MappedFundaData mappedFundaData;
+                                if (fundaEntity.SortType == "ascending")
+                                {
+                                    mappedFundaData = new MappedFundaData(
+                                        fundaDataResult.SubscriptionId,
+                                        fundaEntity.Cache.GetAscending());
+                                }
+                                else
+                                {
+                                    mappedFundaData = new MappedFundaData(
+                                        fundaDataResult.SubscriptionId,
+                                        fundaEntity.Cache.GetDescending());
+                                }
 
-                            if (mappedFundaData.Data != null)
-                            {
-                                _tableDataReceiver.NewFundaData(
-                                    fundaEntity.SubscriptionGuid, mappedFundaData);
-                            }
-                            else
-                            {
-                                _logger.Warning("No data in funda cache for subscription " + fundaDataResult.SubscriptionId + ". Will not be sent to table data receiver");
+                                if (mappedFundaData.Data != null)
+                                {
+                                    _tableDataReceiver.NewFundaData(
+                                        fundaEntity.SubscriptionGuid, mappedFundaData);
+                                }
+                                else
+                                {
+                                    _logger.Warning("No data in funda cache for subscription " + fundaDataResult.SubscriptionId + ". Will not be sent to table data receiver");
+                                }
                             }
                         }
                     }

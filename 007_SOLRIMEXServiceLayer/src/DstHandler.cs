@@ -19,9 +19,9 @@ namespace SOLRIMEX.ServiceLayer
             
             if (timeZoneInfo.IsAmbiguousTime(dateTimeToCheck))
             {
-                // Only the hour part of the offsets is compared, and only against the first of the
-                // ambiguous offsets returned.
-                if (dateTimeToCheck.Offset.Hours == timeZoneInfo.GetAmbiguousTimeOffsets(dateTimeToCheck)[0].Hours)
+                // Only the hour part of the offsets is compared. The ambiguous offsets come sorted
+                // smallest first, so the second one is the daylight offset.
+                if (dateTimeToCheck.Offset.Hours == timeZoneInfo.GetAmbiguousTimeOffsets(dateTimeToCheck)[1].Hours)
                 {
                     return true;
                 }

@@ -91,6 +91,40 @@ namespace SOLRIMEX.Tests.ServiceLayer
                 new object[] { "01/01/2024 00:00:00", "01/01/2024 01:00:00", "01/01/2024 02:00:00", 2.0 },
                 new object[] { "01/01/2024 00:00:00", "01/01/2024 00:00:00", "01/01/2024 01:00:00", 5.0 }
             }, Rows(((MappedFundaData)rig.Sink.Wait("NewFundaData", 2)[1][1]).Data));
+
+            // A product that is no time series has no dates; its rows are kept by as-of date.
+            var undated = new FundaEntity(Guid.NewGuid(), "F", new List<string> { "AsOfDate", "00:00-24:00" }, Day, null, null, "ascending", false, new FundaCache());
+            rig.Requester.Subscribe(undated);
+            rig.Dispatcher.NewFundaData(undated, new FundaDataResult
+            {
+                SubscriptionId = undated.SubscriptionGuid,
+                Elements = new List<FundaDataElement>
+                {
+                    new FundaDataElement { AsOfDate = Day.AddDays(1), FundaValues = new List<FieldValue> { new FieldValue { FieldName = "00:00-24:00", Value = 2 } } },
+                    new FundaDataElement { AsOfDate = Day, FundaValues = new List<FieldValue> { new FieldValue { FieldName = "00:00-24:00", Value = 1 } } }
+                }
+            });
+            Assert.Equal(new List<object[]> { new object[] { "01/01/2024 00:00:00", 1.0 }, new object[] { "01/02/2024 00:00:00", 2.0 } },
+                Rows(((MappedFundaData)rig.Sink.Wait("NewFundaData", 3)[2][1]).Data));
+
+            // In the repeated hour of the autumn clock change the daylight pass is the DLS one.
+            var autumn = Guid.NewGuid();
+            rig.Requester.Subscribe(new FundaEntity(autumn, "F", new List<string> { "02:00-03:00", "DLS" }, Day, null, null, "ascending", false, new FundaCache()));
+            var daylight = new DateTimeOffset(2024, 10, 27, 2, 0, 0, TimeSpan.FromHours(2));
+            var standard = daylight.ToOffset(TimeSpan.FromHours(1)).AddHours(1);
+            rig.Funda.FundaMessageReceived(new FundaDataResult
+            {
+                SubscriptionId = autumn,
+                Elements = new List<FundaDataElement>
+                {
+                    new FundaDataElement { Date = daylight.Date, FundaValues = new List<FieldValue>
+                    {
+                        new FieldValue { TimeFrom = daylight, TimeTo = standard, Value = 1 },
+                        new FieldValue { TimeFrom = standard, TimeTo = standard.AddHours(1), Value = 2 }
+                    } }
+                }
+            });
+            Assert.Equal(new object[] { 2.0, 1.0 }, Rows(((MappedFundaData)rig.Sink.Wait("NewFundaData", 4)[3][1]).Data).Single());
         }
 
         [Fact]

@@ -56,6 +56,7 @@ namespace SOLRIMEX.DataAccessLayer.Forecast
         /// <exclude />
         public override void CancelRequest()
         {
+            _cancelled = true;
             _credentialsRequester.RequestStatus(_subscriptionId, "Not authorized");
             // Setting a result twice throws, so the source is replaced straight away. A repeated
             // cancel then completes a fresh source.

@@ -51,8 +51,6 @@ namespace SOLRIMEX.DataAccessLayer.Funda
         /// <exclude />
         public override void RunRequest()
         {
-            // Nothing in this class sets _cancelled, so this guard only stops a run if the flag is
-            // changed elsewhere.
             if (!_cancelled)
             {
                 OnRunning?.Invoke(this, new RequestRunningEventArgs(_subscriptionId));
@@ -82,6 +80,7 @@ namespace SOLRIMEX.DataAccessLayer.Funda
         /// <exclude />
         public override void CancelRequest()
         {
+            _cancelled = true;
             // The sheet is marked unauthorized before waiting callers are released with the error
             // result.
             _credentialsRequester.RequestStatus(_subscriptionId, "Not authorized");

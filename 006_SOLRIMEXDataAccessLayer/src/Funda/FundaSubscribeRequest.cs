@@ -20,9 +20,6 @@ namespace SOLRIMEX.DataAccessLayer.Funda
         private readonly string _sortType;
         private readonly ISignalrClient _signalrClient;
         private readonly IRequestCredentials _credentialsRequester;
-        /// <summary>
-        /// Nothing in this class sets this flag, so every call runs the subscription.
-        /// </summary>
         private bool _cancelled = false;
 
         /// <exclude />
@@ -59,8 +56,9 @@ namespace SOLRIMEX.DataAccessLayer.Funda
         /// <exclude />
         public override void CancelRequest()
         {
-            // Only records the status. No result object is completed, because a subscription has
-            // no awaited result.
+            // Stops a later run and records the status. No result object is completed, because a
+            // subscription has no awaited result.
+            _cancelled = true;
             _credentialsRequester.RequestStatus(_subscriptionGuid, "Not authorized");
         }
 

@@ -47,11 +47,12 @@ namespace SOLRIMEX.ServiceLayer.Funda
         }
 
         /// <summary>
-        /// Returns an empty 0x0 array when nothing is cached, so callers need no null check.
+        /// Returns an empty 0x0 array when nothing is cached, so callers need no null check. Rows
+        /// are ordered by their intervals' instants, so the repeated autumn hour keeps time order.
         /// </summary>
         public object[,] GetAscending()
         {
-            var listOfArrays = _fundaDictionary.OrderBy(e => e.Key).Select(e => e.Value.Values).ToList();
+            var listOfArrays = _fundaDictionary.OrderBy(e => e.Value.ValueFromTime).ThenBy(e => e.Value.ValueToTime).Select(e => e.Value.Values).ToList();
             if (listOfArrays.Count > 0)
                 return CreateRectangularArray(listOfArrays.ToList());
             return new object[0, 0];
@@ -59,7 +60,7 @@ namespace SOLRIMEX.ServiceLayer.Funda
 
         public object[,] GetDescending()
         {
-            var listOfArrays = _fundaDictionary.OrderByDescending(e => e.Key).Select(e => e.Value.Values).ToList();
+            var listOfArrays = _fundaDictionary.OrderByDescending(e => e.Value.ValueFromTime).ThenByDescending(e => e.Value.ValueToTime).Select(e => e.Value.Values).ToList();
             if (listOfArrays.Count > 0)
                 return CreateRectangularArray(listOfArrays.ToList());
             return new object[0, 0];

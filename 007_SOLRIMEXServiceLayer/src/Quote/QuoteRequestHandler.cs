@@ -13,6 +13,7 @@ namespace SOLRIMEX.ServiceLayer.Quote
         private readonly IRequestCollection _requestCollection;
         private readonly IRequestTortatiaData _tortatiaDataRequester;
         private readonly IRequestMetadata _metadataRequester;
+        private readonly object _subscriptionLock = new object();
 
         public QuoteRequestHandler(IJalnoTix jalnoTix,
             ITortatiaTracer tortatiaTracer,
@@ -54,7 +55,15 @@ namespace SOLRIMEX.ServiceLayer.Quote
             {
                 this._tortatiaTracer.EnterThread("SubscribeToPushData");
                 var result = _metadataRequester.GetMetadata();
-                _tortatiaDataRequester.SubscribeQuotes(subscriptionGuid, symbols, fields, result);
+                // A subscription cancelled while the metadata loaded is not made; the lock keeps
+                // its unsubscribe from running between this check and the subscribe.
+                lock (_subscriptionLock)
+                {
+                    if (_requestCollection.GetRequestMappingDetails(subscriptionGuid) != null)
+                    {
+                        _tortatiaDataRequester.SubscribeQuotes(subscriptionGuid, symbols, fields, result);
+                    }
+                }
                 this._tortatiaTracer.LeaveThread("SubscribeToPushData");
             })
             { Name = "subscribeToPushQuoteDataThread" };
@@ -74,7 +83,10 @@ namespace SOLRIMEX.ServiceLayer.Quote
 
                 this._jalnoTix.Info("Unsubribing push data");
 
-                _tortatiaDataRequester.UnsubscribeQuotes(subscriptionGuid);
+                lock (_subscriptionLock)
+                {
+                    _tortatiaDataRequester.UnsubscribeQuotes(subscriptionGuid);
+                }
                 this._tortatiaTracer.LeaveThread("unsubscribeToPushQuoteDataThread");
             })
             {
