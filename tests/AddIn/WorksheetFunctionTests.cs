@@ -34,6 +34,8 @@ namespace SOLRIMEX.Tests.AddIn
             _excel.Type("F1", "Date");
             _excel.Type("G1", "Close");
             _excel.Type("E2", "NPBLDEC-26", "2026-11-16", "2026-11-30", "ascending", "skipdays", "none");
+            // A row left from an earlier result, up to the to date.
+            _excel.Type("F2", Day(2026, 11, 30));
             _excel.Type("E1", "=TortatiaOHLC(E2,F1,E3,E4,E5,E6,E7)");
 
             _excel.Until("E1", "Series complete");
@@ -63,6 +65,11 @@ namespace SOLRIMEX.Tests.AddIn
             _excel.Until("O6", "1004");
             Assert.Equal("1008", _excel.Sheet.Value("O2"));
             Assert.Equal("", _excel.Sheet.Value("O7"));
+
+            // A pushed removal leaves one row fewer: the old last row goes.
+            ServerFixture.Post(_excel.Server, "trade", "{\"Symbol\":\"NPBLJAN-27\",\"TradeId\":1005,\"TradingTime\":\"2026-12-10T15:02:00\",\"ModifiedTime\":\"2026-12-13T10:00:01\",\"Price\":78.7,\"Volume\":25,\"TradeStatus\":\"R\"}");
+            _excel.Until("J6", "");
+            Assert.Equal("1004", _excel.Sheet.Value("J5"));
         }
 
         [Fact]
@@ -83,10 +90,13 @@ namespace SOLRIMEX.Tests.AddIn
             _excel.Type("W3", "NPWIND", "2026-12-01", "2026-12-04", "ascending");
             _excel.Type("W1", "Wind");
             _excel.Type("X2", "Date");
+            // Five rows left from an earlier result; this one has four.
+            _excel.Type("X3", "1", "2", "3", "4", "5");
             _excel.Type("W2", "=TortatiaFunda(W1,W3,X2,W4,W5,W6)");
 
             _excel.Until("X6", Day(2026, 12, 4));
             Assert.Equal(Day(2026, 12, 1), _excel.Sheet.Value("X3"));
+            Assert.Equal("", _excel.Sheet.Value("X7"));
             Assert.StartsWith("Last update: ", _excel.Sheet.Value("W2"));
         }
 

@@ -28,6 +28,7 @@ namespace VelreVia.Forecast
         readonly IExcelFunctionParameter _sortOrderFunctionParameter;
         readonly IReadFromExcel _excelReader;
         readonly IForecastRequestValidator _forecastRequestValidator;
+        Thread _subscribeThread;
 
         public ForecastObservable(ISubscriptionHandler subscriptionHandler, 
             IRequestMap requestMap,
@@ -62,7 +63,7 @@ namespace VelreVia.Forecast
 
         public IDisposable Subscribe(IExcelObserver observer)
         {
-            new Thread(() =>
+            (_subscribeThread = new Thread(() =>
                 {
                     _tortatiaTracer.EnterThread("SubscribeForecastThread " + _requestId);
                     _jalnoTix.Debug("XLL: ForecastObservable initializing new subscribtion with request id " + _requestId);
@@ -101,7 +102,7 @@ namespace VelreVia.Forecast
                     _subscriptionHandler.NewRequest(excelForecastRequest);
                     _tortatiaTracer.LeaveThread("SubscribeForecastThread " + _requestId);
                 })
-                {Name = "SubscribeForecastThread"}
+                {Name = "SubscribeForecastThread"})
                 .Start();
 
             // Returning this makes Excel-DNA call Dispose when the formula is removed or
@@ -115,6 +116,8 @@ namespace VelreVia.Forecast
                 {
                     _tortatiaTracer.EnterThread("ForecastObservableDispose " + _requestId);
                     _jalnoTix.Info("XLL: Disposing forecast observable " + _requestId);
+                    // The subscribe thread may not have registered the request and observer yet.
+                    _subscribeThread.Join();
                     // The request may have no subscription yet, e.g. if it failed validation, so
                     // only existing ones are cancelled on the server.
                     var subscription = _requestMap.GetSubscriptionForRequest(_requestId);

@@ -30,6 +30,7 @@ namespace VelreVia.Funda
 		private readonly IExcelFunctionParameter _sortOrderParameter;
 		private readonly IReadFromExcel _excelReader;
 		private readonly IFundaRequestValidator _fundaRequestValidator;
+		private Thread _subscribeThread;
 
 		public FundaObservable(
 		  ISubscriptionHandler subscriptionHandler,
@@ -67,7 +68,7 @@ namespace VelreVia.Funda
 
 		public IDisposable Subscribe(IExcelObserver observer)
 		{
-			var thread = new Thread(() =>
+			var thread = _subscribeThread = new Thread(() =>
 			 {
 				 _tortatiaTracer.EnterThread("SubscribeFundaThread " + _requestId);
 				 _jalnoTix.Debug($"XLL: {nameof(FundaObservable)} initializing new subscribtion with request id {_requestId}");
@@ -127,6 +128,8 @@ namespace VelreVia.Funda
 			{
 				_tortatiaTracer.EnterThread("FundaObservableDispose " + _requestId);
 				_jalnoTix.Info($"XLL: Disposing funda observable {_requestId}");
+				// The subscribe thread may not have registered the request and observer yet.
+				_subscribeThread.Join();
 
 				var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
 				if (subscription != null)

@@ -32,6 +32,7 @@ namespace VelreVia.Ohlc
 		private readonly IExcelFunctionParameter _sortOrderParameter;
 		private readonly IExcelFunctionParameter _missingValueModelParameter;
 		private readonly IExcelFunctionParameter _glueRelativeParameter;
+		private Thread _subscribeThread;
 
 		public OhlcObservable(
 		  ISubscriptionHandler subscriptionHandler,
@@ -74,7 +75,7 @@ namespace VelreVia.Ohlc
 		{
 			// The observer is registered before "Working..." is shown, so later updates for this
 			// request id can reach the cell.
-			var thread = new Thread(() =>
+			var thread = _subscribeThread = new Thread(() =>
 			 {
 				 _tortatiaTracer.EnterThread("SubscribeHistoryThread " + _requestId);
 				 _jalnoTix.Debug($"XLL: {nameof(OhlcObservable)} initializing new subscribtion with request id {_requestId}");
@@ -136,6 +137,8 @@ namespace VelreVia.Ohlc
 			{
 				_tortatiaTracer.EnterThread("OhlcObservableDispose " + _requestId);
 				_jalnoTix.Info($"XLL: Disposing ohlc observable {_requestId}");
+				// The subscribe thread may not have registered the request and observer yet.
+				_subscribeThread.Join();
 
 				// No subscription may exist, for example when building the request failed, so the
 				// server cancel is skipped.

@@ -19,6 +19,7 @@ namespace VelreVia.Quote
         private readonly CellPointer _functionCell;
         private readonly CellPointer _symbolCell;
         private readonly CellPointer _fieldCell;
+        private Thread _subscribeThread;
 
         public QuoteObservable(ISubscriptionHandler subscriptionHandler, IReadFromExcel excelReader, IRequestMap requestMap,
             IObservableTextHandler observableHandler, ITortatiaTracer tortatiaTracer, IJalnoTix jalnoTix, CellPointer functionCell,
@@ -43,7 +44,7 @@ namespace VelreVia.Quote
         /// </summary>
         public IDisposable Subscribe(IExcelObserver observer)
         {
-            var subscribeThread = new Thread(() =>
+            var subscribeThread = _subscribeThread = new Thread(() =>
             {
                 _tortatiaTracer.EnterThread("SubscribeQuoteThread " + _requestId);
 
@@ -98,6 +99,8 @@ namespace VelreVia.Quote
                 _tortatiaTracer.EnterThread("QuoteObservableDispose " + _requestId);
 
                 _jalnoTix.Info("XLL: Disposing quote observable " + _requestId);
+                // The subscribe thread may not have registered the request and observer yet.
+                _subscribeThread.Join();
 
                 var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
 

@@ -211,10 +211,12 @@ namespace VelreVia.Requests
                 if (newRequest is ExcelOhlcRequest)
                 {
                     // With GlueRelative "none" the sheet is scanned again and that range is
-                    // cleared, so new bars do not get mixed with old output.
+                    // cleared, so new bars do not get mixed with old output, and the cleared rows
+                    // no longer make the request complete.
                     if(((OhlcArgumentValueStrings)(((ExcelOhlcRequest)newRequest).ArguemntValues)).GlueRelative == "none")    
                     {
                         ClearValueRangeInExcel(((ExcelOhlcRequest)newRequest).ScanExcelSheetForValues());
+                        latestUpdate = null;
                     }
                 }
 
@@ -307,9 +309,17 @@ namespace VelreVia.Requests
                 _excelMonitor.RemoveAllCellsLinkedToARequestId(request.RequestId);
 
                 var usedCells = request.GetUsedCells();
-                var additionalFormulaCells = request.GetAdditionalFormulaCells();
+                List<MonitorElement> additionalFormulaCells = null;
+                try
+                {
+                    additionalFormulaCells = request.GetAdditionalFormulaCells();
+                }
+                catch (Exception exception)// e.g null range
+                {
+                    _jalnoTix.Exception("Xll: Subscriptionhandler.ChangeSubscription() failed to run GetAdditionalFormulaCells", exception);
+                }
 
-                var allMonitorElements = usedCells.Concat(additionalFormulaCells).ToList();
+                var allMonitorElements = usedCells.Concat(additionalFormulaCells ?? new List<MonitorElement>()).ToList();
 
                 _excelMonitor.BindCellsToRequest(request.RequestId, allMonitorElements);
 
@@ -342,6 +352,14 @@ namespace VelreVia.Requests
                 // The old subscription is cancelled locally even when the new arguments later turn
                 // out to be invalid.
                 oldSubscription.Cancel();
+
+                if (additionalFormulaCells == null)
+                {
+                    _observableTextHandler.Set(request.RequestId, "Fatal error");
+                    ClearValueRangeInExcel(oldSubscription.FullValueRange);
+                    _excelMonitor.RemoveValueCellsForRequest(request.RequestId);
+                    return;
+                }
 
                 ArgumentValueStrings valueStrings;
                 try

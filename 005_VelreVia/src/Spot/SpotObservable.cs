@@ -31,6 +31,7 @@ namespace VelreVia.Spot
 		private readonly IExcelFunctionParameter _denominationFunctionParameter;
 		private readonly IReadFromExcel _excelReader;
 		private readonly ISpotRequestValidator _spotRequestValidator;
+		private Thread _subscribeThread;
 
 		public SpotObservable(
 		  ISubscriptionHandler subscriptionHandler,
@@ -70,7 +71,7 @@ namespace VelreVia.Spot
 		{
 			// The observer is registered before "Working..." is shown, so later updates for this
 			// request id reach the cell.
-			var thread = new Thread(() =>
+			var thread = _subscribeThread = new Thread(() =>
 			 {
 				 _tortatiaTracer.EnterThread("SubscribeSpotThread " + _requestId);
 				 _jalnoTix.Debug($"XLL: {nameof(SpotObservable)} initializing new subscribtion with request id {_requestId}");
@@ -132,6 +133,8 @@ namespace VelreVia.Spot
 			{
 				_tortatiaTracer.EnterThread("SpotObservableDispose " + _requestId);
 				_jalnoTix.Info($"XLL: Disposing spot observable {_requestId}");
+				// The subscribe thread may not have registered the request and observer yet.
+				_subscribeThread.Join();
 
 				var subscription2 = _requestMap.GetSubscriptionForRequest(_requestId);
 				if (subscription2 != null)

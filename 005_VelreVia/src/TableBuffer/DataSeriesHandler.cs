@@ -61,11 +61,11 @@ namespace VelreVia.TableBuffer
                 if (fundaSubscription.FullValueRange != null)
                 {
                     // This is the row span of the previous range, which is one less than its row
-                    // count. For example, rows 5 to 9 give 4. The range is only cleared when fewer
-                    // rows arrive, so a result that is the same size or larger overwrites in
-                    // place.
+                    // count. For example, rows 5 to 9 give 4, so 4 rows or less are fewer rows. The
+                    // range is only cleared when fewer rows arrive, so a result that is the same
+                    // size or larger overwrites in place.
                     var fullrows = fundaSubscription.FullValueRange.BottomRightCell.Row - fundaSubscription.FullValueRange.UpperLeftCell.Row;
-                    if (data.GetLength(0) < fullrows)
+                    if (data.GetLength(0) <= fullrows)
                     {
                         _excelWriter.ClearRange(fundaSubscription.FullValueRange);
                     }
@@ -148,7 +148,7 @@ namespace VelreVia.TableBuffer
                 if (tradeSubscription.FullValueRange != null)
                 {
                     var fullrows = tradeSubscription.FullValueRange.BottomRightCell.Row - tradeSubscription.FullValueRange.UpperLeftCell.Row;
-                    if (data.GetLength(0) < fullrows)
+                    if (data.GetLength(0) <= fullrows)
                     {
                         _excelWriter.ClearRange(tradeSubscription.FullValueRange);
                     }
@@ -220,7 +220,7 @@ namespace VelreVia.TableBuffer
                 if (spotSubscription.FullValueRange != null)
                 {
                     var fullrows = spotSubscription.FullValueRange.BottomRightCell.Row - spotSubscription.FullValueRange.UpperLeftCell.Row;
-                    if (data.GetLength(0) < fullrows)
+                    if (data.GetLength(0) <= fullrows)
                     {
                         _excelWriter.ClearRange(spotSubscription.FullValueRange);
                     }
@@ -295,7 +295,7 @@ namespace VelreVia.TableBuffer
                 if (ohlcSubscription.FullValueRange != null)
                 {
                     var fullrows = ohlcSubscription.FullValueRange.BottomRightCell.Row - ohlcSubscription.FullValueRange.UpperLeftCell.Row;
-                    if (data.GetLength(0) < fullrows)
+                    if (data.GetLength(0) <= fullrows)
                     {
                         _excelWriter.ClearRange(ohlcSubscription.FullValueRange);
                     }

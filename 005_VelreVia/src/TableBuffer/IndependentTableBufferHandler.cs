@@ -20,6 +20,7 @@ namespace VelreVia.TableBuffer
         private readonly Dictionary<int, TableBufferElement> _feedBufferforRequests;
         private readonly object _feedBufferLock;
         private readonly Timer _timer;
+        private bool _paused;
 
         public IndependentTableBufferHandler(
             ITableBufferOutputHandler tableBufferOutputHandler, 
@@ -42,8 +43,17 @@ namespace VelreVia.TableBuffer
 
         public void SetBufferSize(int requestId, int? numberOfSymbols, int? numberOfFields)
         {
-            // A buffer is only created when both sizes are known. Otherwise the request gets no
-            // buffer, and its feeds will be logged as unknown.
+            // A null size keeps that size of the request's buffer. A buffer is only created when
+            // both sizes are known. Otherwise the request gets no buffer, and its feeds will be
+            // logged as unknown.
+            lock (_feedBufferLock)
+            {
+                if (_feedBufferforRequests.TryGetValue(requestId, out var oldElement))
+                {
+                    numberOfSymbols = numberOfSymbols ?? oldElement.Data.GetLength(0);
+                    numberOfFields = numberOfFields ?? oldElement.Data.GetLength(1);
+                }
+            }
             if (numberOfSymbols == null || numberOfFields == null)
             {
                 return;
@@ -157,7 +167,7 @@ namespace VelreVia.TableBuffer
 
         /// <summary>
         /// Runs on a thread-pool thread. The timer is stopped while it works, so a slow push cannot
-        /// overlap the next tick, and the finally block always restarts it.
+        /// overlap the next tick, and the finally block restarts it unless Pause stopped it.
         /// </summary>
         private void TimerOnElapsed(object sender, ElapsedEventArgs elapsedEventArgs)
         {
@@ -190,7 +200,10 @@ namespace VelreVia.TableBuffer
                 _jalnoTix.Exception(e);
             } finally
             {
-                _timer.Start();
+                lock (_timer)
+                {
+                    if (!_paused) _timer.Start();
+                }
             }
         }
 
@@ -200,13 +213,17 @@ namespace VelreVia.TableBuffer
         /// </summary>
         public void Pause(bool pressed)
         {
-            if (pressed)
+            lock (_timer)
             {
-                _timer.Stop();
-            }
-            else
-            {
-                _timer.Start();
+                _paused = pressed;
+                if (pressed)
+                {
+                    _timer.Stop();
+                }
+                else
+                {
+                    _timer.Start();
+                }
             }
         }
     }

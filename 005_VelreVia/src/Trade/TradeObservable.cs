@@ -29,6 +29,7 @@ namespace VelreVia.Trade
         private readonly CellPointer _fromDateCell;
         private readonly CellPointer _toDateCell;
         private readonly IExcelFunctionParameter _sortOrderParameter;
+        private Thread _subscribeThread;
 
         public TradeObservable(ISubscriptionHandler subscriptionHandler, IRequestMap requestMap,
             IObservableTextHandler observableHandler, ITortatiaTracer tortatiaTracer, IJalnoTix jalnoTix,
@@ -56,9 +57,9 @@ namespace VelreVia.Trade
         {
             // A new thread is started so the Excel calling thread is not blocked while cells are
             // read and the request is registered.
-            var subscribtionThread = new Thread(() =>
+            var subscribtionThread = _subscribeThread = new Thread(() =>
             {
-                _tortatiaTracer.EnterThread($"SubscribetradeThread {_requestId}");
+                _tortatiaTracer.EnterThread($"SubscribeTradeThread {_requestId}");
                 _jalnoTix.Info($"XLL: TradeObservable initializing new subscribtion with request id {_requestId}");
                 // The observer is registered before any work, so later status text and values can
                 // reach the cell.
@@ -83,7 +84,7 @@ namespace VelreVia.Trade
                 {
                     _jalnoTix.Exception(ex);
                     observer.OnNext("Fatal error");
-                    _tortatiaTracer.LeaveThread($"SubscribeSpotThread {_requestId}");
+                    _tortatiaTracer.LeaveThread($"SubscribeTradeThread {_requestId}");
                     return;
                 }
                 // This is reached only when the request was built. On failure the cell is left
@@ -106,6 +107,8 @@ namespace VelreVia.Trade
             {
                 _tortatiaTracer.EnterThread($"TradeObservableDispose {_requestId}");
                 _jalnoTix.Info("XLL: Disposing Trade observable " + _requestId);
+                // The subscribe thread may not have registered the request and observer yet.
+                _subscribeThread.Join();
                 var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
                 if (subscription != null)
                 {
