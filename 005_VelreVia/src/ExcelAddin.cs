@@ -65,7 +65,7 @@ namespace VelreVia
                 });
 
                 // Returns before any other setup, so the logger, the static proxy and all
-                // registrations are left unset. AutoClose then fails on the null logger.
+                // registrations are left unset; AutoClose passes over the null logger and proxy.
                 if (!DotNetChecker.Is451Installed())
                 {
                     MessageBox.Show("Tortatia SOLRIMEX requires .NET Framework 4.5.1 or later to run.", "Missing .NET Framework",
@@ -253,13 +253,13 @@ namespace VelreVia
         }
 
         /// <summary>
-        /// Disposes the same objects as AutoClose. Whichever of the two runs second calls Dispose
-        /// on a null ExcelProxy.
+        /// Disposes the same objects as AutoClose. Whichever of the two runs second finds the
+        /// ExcelProxy already null and passes over it.
         /// </summary>
         private void ComAddIn_ExcelClosing(object sender, EventArgs e)
         {
             JalnoTix.Info("XLL: Excel is shutting down. Calling NinjectMapper.Dispose()");
-            ExcelProxy.Dispose();
+            ExcelProxy?.Dispose();
             ExcelProxy = null;
             NinjectMapper.Dispose();
         }
@@ -288,8 +288,8 @@ namespace VelreVia
 
         public void AutoClose()
         {
-            JalnoTix.Info("XLL: SOLRIMEX add-in is shutting down. Calling NinjectMapper.Dispose()");
-            ExcelProxy.Dispose();
+            JalnoTix?.Info("XLL: SOLRIMEX add-in is shutting down. Calling NinjectMapper.Dispose()");
+            ExcelProxy?.Dispose();
             ExcelProxy = null;
             NinjectMapper.Dispose();
         }

@@ -114,8 +114,7 @@ namespace VelreVia
                 // different request type is stored there.
                 var excelQuoteRequest = (ExcelQuoteRequest)_excelMonitor.GetExcelRequest(pointer.GetCellPath());
 
-                // Only the quote path checks for a missing request; the other change paths
-                // dereference the result directly.
+                // A cell with no request in the monitor has nothing to change.
                 if (excelQuoteRequest == null)
                 {
                     _jalnoTix.Warning("XLL: Request for cell " + pointer.GetCellPath() + " not found in monitor");
@@ -177,6 +176,11 @@ namespace VelreVia
                 // The subscription is read before anything is cleared, so its value range is still
                 // known afterwards.
                 var subscription = _excelMonitor.GetExistingSubscription(pointer.GetCellPath());
+                if (excelOhlcRequest == null)
+                {
+                    _jalnoTix.Warning("XLL: Request for cell " + pointer.GetCellPath() + " not found in monitor");
+                    return;
+                }
 
                 _excelWriter.ClearCell(excelOhlcRequest.FunctionCell);
                 // Cells are unlinked from the request id before their ranges are cleared.
@@ -212,6 +216,11 @@ namespace VelreVia
                 var pointer = _excelProxy.GetCurrentCellPointer();
                 var subscription = _excelMonitor.GetExistingSubscription(pointer.GetCellPath());
                 var excelSpotRequest = (ExcelSpotRequest)_excelMonitor.GetExcelRequest(pointer.GetCellPath());
+                if (excelSpotRequest == null)
+                {
+                    _jalnoTix.Warning("XLL: Request for cell " + pointer.GetCellPath() + " not found in monitor");
+                    return;
+                }
                 _excelWriter.ClearCell(excelSpotRequest.FunctionCell);
                 _excelMonitor.RemoveAllCellsLinkedToARequestId(excelSpotRequest.RequestId);
                 excelSpotRequest.ClearSpotNameParameter();
@@ -307,6 +316,11 @@ namespace VelreVia
                 var pointer = _excelProxy.GetCurrentCellPointer();
                 var excelTradeRequest = (ExcelTradeRequest)_excelMonitor.GetExcelRequest(pointer.GetCellPath());
                 var subscription = _excelMonitor.GetExistingSubscription(pointer.GetCellPath());
+                if (excelTradeRequest == null)
+                {
+                    _jalnoTix.Warning("XLL: Request for cell " + pointer.GetCellPath() + " not found in monitor");
+                    return;
+                }
 
                 _excelWriter.ClearCell(excelTradeRequest.FunctionCell);
                 _excelMonitor.RemoveAllCellsLinkedToARequestId(excelTradeRequest.RequestId);

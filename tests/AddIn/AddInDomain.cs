@@ -20,6 +20,7 @@ using Microsoft.Office.Interop.Excel;
 using SOLRIMEX.Server;
 using VelreVia.Excel;
 using VelreVia.Requests;
+using VelreVia.Ribbon;
 using Workbook;
 using Xunit;
 
@@ -142,6 +143,19 @@ namespace SOLRIMEX.Tests.AddIn
         public void PreferencesSaved(bool logToFile, string color)
         {
             Receiver.GeneralPreferencesSaved(new PreferenceCustomEventArgs(true, true, true, Color.FromName(color), logToFile, true, "high"));
+        }
+
+        /// <summary>What the login window hands the settings at a sign-in with "remember" ticked or not.</summary>
+        public void SignedInRemembering(string username, string password, bool remember)
+        {
+            var settings = NinjectMapper.ResolveDependency<ISettingsHandler>();
+            if (remember) settings.SaveUsernameAndPassword(username, password, false); else settings.ForgetUsernameAndPassword();
+        }
+
+        public string SavedLogin()
+        {
+            var settings = NinjectMapper.ResolveDependency<ISettingsHandler>();
+            return settings.GetSavedUsername() + "/" + settings.GetSavedPassword();
         }
     }
 

@@ -192,6 +192,9 @@ namespace SOLRIMEX.Tests.AddIn
             }, "the OHLC formula is not followed");
             Excel.Picked("Ohlc", true, "NPBLJAN-27", "Date,Close");
             Until(() => Excel.Value("D21") == "NPBLJAN-27" && Excel.Formula("D20").StartsWith("=TortatiaOHLC("), "the OHLC formula was not rewritten");
+            Excel.Select("D40");
+            Excel.Picked("Ohlc", true, "NPBLJAN-27", "Date,Close");
+            Assert.Equal("", Excel.Formula("D40"));
 
             Excel.Select("G20");
             Excel.Picked("Spot", false, "SYS", "Base");
@@ -247,6 +250,8 @@ namespace SOLRIMEX.Tests.AddIn
                     using (var first = new AddInDomain(folder, server.BaseUrl))
                     {
                         first.Host.PreferencesSaved(false, "RoyalBlue");
+                        first.Host.SignedInRemembering("demo", "demo", true);
+                        first.Host.SignedInRemembering("demo", "demo", false);
                         foreach (var toggle in new[] { "tglBlinkOnUpdate", "tglAutofit", "tglMarkSubscriptionCells" })
                         {
                             Assert.Contains("Pressed=False", first.Host.Ribbon(toggle));
@@ -257,6 +262,7 @@ namespace SOLRIMEX.Tests.AddIn
                     using (var second = new AddInDomain(folder, server.BaseUrl))
                     {
                         var ribbon = second.Host.Ribbon();
+                        Assert.Equal("/", second.Host.SavedLogin());
                         second.Host.Select("B2");
                         System.Threading.Thread.Sleep(1000);
                         Assert.DoesNotContain("NoRequestsSelected", second.Host.Said());

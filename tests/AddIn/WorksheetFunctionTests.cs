@@ -63,6 +63,14 @@ namespace SOLRIMEX.Tests.AddIn
             _excel.Until("O6", "1004");
             Assert.Equal("1008", _excel.Sheet.Value("O2"));
             Assert.Equal("", _excel.Sheet.Value("O7"));
+
+            // A date in place of the count: the request keeps only the rows of its three trades.
+            _excel.Type("N3", "2026-12-11");
+            _excel.Until("O5", "");
+            _excel.Until("O4", "1006");
+            var said = _excel.Sheet.Said().Length;
+            _excel.Sheet.Select("O6");
+            Assert.True(AddInDomain.Until(() => _excel.Sheet.Said().Substring(said).Contains("NoRequestsSelected()")), "O6 below the trades still belongs to the request");
         }
 
         [Fact]

@@ -175,6 +175,8 @@ namespace VelreVia.Authentication
         {
             // Cancels the close so the window object and its thread stay usable for later prompts.
             e.Cancel = true;
+            // A running countdown ends with the window, so no login follows on the hidden window.
+            StopAutomaticLogin();
             Hide();
             Hidden?.Invoke(this,new EventArgs());
         }

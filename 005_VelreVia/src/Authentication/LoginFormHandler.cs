@@ -77,8 +77,8 @@ namespace VelreVia.Authentication
             }
 
             _jalnoTix.Debug($"XLL: Waiting for credentials input");
-            // Nothing in this class completes this source; the reply also goes out through
-            // CredentialsEntered.
+            // Completed when the user enters credentials or closes the window; the reply also goes
+            // out through CredentialsEntered.
             var result = await _credentialsEnteredTask.Task;
             // A fresh source is created so that the next prompt does not return an old result.
             _credentialsEnteredTask = new TaskCompletionSource<CredentialsInput>();
@@ -93,6 +93,7 @@ namespace VelreVia.Authentication
                 _jalnoTix.Info($"XLL: Login window was closed");
                 var credentialsInput = new CredentialsInput { Canceled = true };
                 CredentialsEntered?.Invoke(this, credentialsInput);
+                _credentialsEnteredTask.TrySetResult(credentialsInput);
             });
             thread.Start();
 
@@ -110,6 +111,7 @@ namespace VelreVia.Authentication
                 };
 
                 CredentialsEntered?.Invoke(this, res);
+                _credentialsEnteredTask.TrySetResult(res);
             });
             _loginThread.Start();
         }

@@ -36,8 +36,7 @@ namespace VelreVia.ContractPicker
         
 
         /// <summary>
-        /// Shared field handed from the Show* methods to the new thread. If two requests come close
-        /// together, a thread may read the type set by the later call.
+        /// The type last asked for by the Show* methods; each new thread is handed its own type.
         /// </summary>
         private ContractPickerWpf.ContractPicker.ContractPickerType _requestedContractPickerType;
         /// <summary>
@@ -148,17 +147,17 @@ namespace VelreVia.ContractPicker
         private void ShowContractPickerInNewThread(ContractPickerWpf.ContractPicker.ContractPickerType contractPickerType)
         {
             _requestedContractPickerType = contractPickerType;
-            _launchContractPickerThread = new Thread(ShowContractPicker);
+            _launchContractPickerThread = new Thread(() => ShowContractPicker(contractPickerType));
             _launchContractPickerThread.Start();
         }
 
-        private void ShowContractPicker()
+        private void ShowContractPicker(ContractPickerWpf.ContractPicker.ContractPickerType contractPickerType)
         {
-            _jalnoTix.Info("XLL: Showing contract picker for " + _requestedContractPickerType.ToString());
+            _jalnoTix.Info("XLL: Showing contract picker for " + contractPickerType.ToString());
             // The settings are read each time a picker opens, so a change made in preferences
             // shows up the next time a picker is shown.
             var sendConfigToArgs = convertSolrimexSettingsToPreferenceCustomEventArgs(_settingsHandler.GetSettings());
-            _contractPicker.Show(_requestedContractPickerType, sendConfigToArgs);
+            _contractPicker.Show(contractPickerType, sendConfigToArgs);
         }
         
 

@@ -127,7 +127,7 @@ namespace VelreVia.Forecast
                 return false;
             }
 
-            if (FunctionCell.GetCellPath() == HeaderTextCellPointer.GetCellPath())
+            if (FunctionCell.GetCellPath() == HeaderTextCellPointer.GetCellPath() || FunctionCell.GetCellPath() == ForecastLengthCellPointer.GetCellPath())
             {
                 return false;
             }
@@ -241,10 +241,10 @@ namespace VelreVia.Forecast
                 numHorizontalCells = 0;
             }
 
-            // The end row is InsertPosition.Row plus the length, so e.g. length 10 from row 6 ends
-            // at row 16, one row more than the length.
+            // The end row is InsertPosition.Row plus the length minus one, so e.g. length 10 from
+            // row 6 ends at row 15; a length of 0 keeps the one row at InsertPosition.
             endCellPointer = new CellPointer(FunctionCell.WorksheetId, FunctionCell.WorksheetName, FunctionCell.WorkbookName,
-                row: InsertPosition.Row + _forecastLength,
+                row: InsertPosition.Row + Math.Max(_forecastLength - 1, 0),
                 column:
                 FieldsStartCellPointer.Column + numHorizontalCells);
 

@@ -235,6 +235,8 @@ namespace VelreVia.Requests
 					for (int i = 0; i < DataGridSubscriptions.Items.Count; i++)
 					{
 						var row = (DataGridRow)DataGridSubscriptions.ItemContainerGenerator.ContainerFromIndex(i);
+						if (row == null)
+							continue;
 						
 						var cell = DataGridSubscriptions.Columns[0].GetCellContent(row) as TextBlock;
 							if (cell != null)
@@ -266,9 +268,8 @@ namespace VelreVia.Requests
 											cell.Background = Brushes.DarkRed;	
 										}
 							
-										// Hour 18 itself matches neither test, so between 18:00
-										// and 18:59 no Ohlc row is flagged.
-										if (DateTime.Now.Hour > 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime)
+										// From 18:00, data older than today midnight is stale.
+										if (DateTime.Now.Hour >= 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime)
 										{
 											cell.Background = Brushes.DarkRed;	
 										}
@@ -283,7 +284,7 @@ namespace VelreVia.Requests
 											continue;
 										}
 							
-										if (DateTime.Now.Hour > 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime)
+										if (DateTime.Now.Hour >= 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime)
 										{
 											cell.Background = Brushes.DarkRed;	
 										}
@@ -291,9 +292,8 @@ namespace VelreVia.Requests
 								}
 								else if(((Subscription)row.Item).Entity is SpotEntity)
 								{
-									// From 12:00 onward, Spot data earlier than tomorrow midnight
-									// is flagged, so any value received today is flagged too. At
-									// hour 11 nothing is flagged.
+									// From 12:00 onward, Spot data whose latest row is dated before
+									// tomorrow is flagged.
 									if (DateTime.Now.Hour > 11)
 									{ 
 										if (((SpotEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime.AddDays(1))
@@ -303,11 +303,11 @@ namespace VelreVia.Requests
 									}
 									else
 									{
-										// Before 11:00, Spot data earlier than today midnight is
+										// Before 12:00, Spot data earlier than today midnight is
 										// stale.
 										if (((SpotEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime.AddDays(0))
 										{
-											if (DateTime.Now.Hour < 11)
+											if (DateTime.Now.Hour <= 11)
 											{
 												cell.Background = Brushes.DarkRed;																		
 											}

@@ -99,6 +99,8 @@ namespace VelreVia.Ribbon
 
         public void ForgetUsernameAndPassword()
         {
+            Settings.Default.Username = "";
+            Settings.Default.Password = "";
             Settings.Default.RememberCredentials = false;
             Settings.Default.AutomaticLogin = false;
             Settings.Default.Save();

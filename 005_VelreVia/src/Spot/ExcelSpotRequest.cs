@@ -163,10 +163,10 @@ namespace VelreVia.Spot
                     for (int i = 1; i <= values.GetLength(0); i++)
                     {
                         var dateObj = values[i,dateOffset];
-                        // Rows with an empty date cell are skipped rather than cached.
-                        if (dateObj != null)
+                        // Rows with an empty or non-numeric date cell are skipped rather than cached.
+                        if (dateObj != null && double.TryParse(dateObj.ToString(), out var oaDate))
                         {
-                            var date = DateTime.FromOADate(double.Parse(dateObj.ToString()));
+                            var date = DateTime.FromOADate(oaDate);
                             // Each cached row is copied into a zero-based array of the same width,
                             // keyed by its date, so a later row with the same date replaces an
                             // earlier one.

@@ -80,6 +80,7 @@ namespace VelreVia.Trade
             {
                 from = DateTime.FromOADate(double.Parse(_excelReader.ReadCellValue(FromCellPointer)))
                     .ToString(System.Globalization.CultureInfo.CurrentCulture);
+                _fixedNumberLimit = -1;
             }
             catch (Exception)
             {

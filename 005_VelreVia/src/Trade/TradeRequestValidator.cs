@@ -73,7 +73,7 @@ namespace VelreVia.Trade
 
         private static int CleanStringOfNonDigits(string s)
         {
-            var rgx = new Regex("[^\\d]+");
+            var rgx = new Regex("[^\\d.-]+");
             var value = rgx.Replace(s, "");
             if (string.IsNullOrEmpty(value))
                 return 0;
