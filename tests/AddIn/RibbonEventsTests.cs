@@ -136,6 +136,18 @@ namespace SOLRIMEX.Tests.AddIn
             Excel.Select("Z9");
             Until(() => Count(Excel.Said(), "contract picker: NoRequestsSelected()") > before, "the picker left in edit state");
             Until(() => Excel.Ribbon().Contains("btnHistory \"History\" Enabled=True"), "the ribbon left in edit state");
+
+            // A cell of a formula removed before it had a subscription selects no request.
+            Excel.Type("Z12", "Bid");
+            Excel.Type("Y12", "=TortatiaQuote(Y13,Z12)");
+            Until(() => Excel.Value("Y12") == "Fields and symbol can not be empty", "the formula did not fail");
+            Excel.Delete("Y12");
+            before = Count(Excel.Said(), "contract picker: NoRequestsSelected()");
+            Until(() =>
+            {
+                Excel.Select("Z12");
+                return Count(Excel.Said(), "contract picker: NoRequestsSelected()") > before;
+            }, "the removed formula's cell left the picker as it was");
         }
 
         [Fact]

@@ -75,6 +75,15 @@ namespace SOLRIMEX.Tests.AddIn
 
             _excel.Until("U2", "953.04");
             Assert.Equal(Day(2026, 12, 5), _excel.Sheet.Value("T6"));
+
+            // A one-cell table whose formula is entered again is read back from the sheet.
+            _excel.Type("AJ1", "Date");
+            _excel.Type("AI2", "SYS", "2026-12-01", "2026-12-01", "ascending", "EUR");
+            _excel.Type("AI1", "=TortatiaSpot(AI2,AJ1,AI3,AI4,AI5,AI6)");
+            _excel.Until("AI1", "Series complete");
+            _excel.Type("AI1", "=TortatiaSpot(AI2,AJ1,AI3,AI4,AI5,AI6)");
+            _excel.Until("AI1", "Series complete");
+            Assert.Equal(Day(2026, 12, 1), _excel.Sheet.Value("AJ2"));
         }
 
         [Fact]
@@ -115,6 +124,11 @@ namespace SOLRIMEX.Tests.AddIn
             _excel.Type("AD2", "=TortatiaFunda(AD1,AD3,AE2,AD4,AD5,AD6)");
 
             _excel.Until("AD2", "Symbol paramter must contain a value");
+
+            // A quote whose first symbol cell holds another formula has no symbols either.
+            _excel.Type("AF1", "Bid");
+            _excel.Type("AF2", "=TortatiaQuote(AD2,AF1)");
+            _excel.Until("AF2", "Fields and symbol can not be empty");
         }
 
         [Fact]

@@ -61,10 +61,13 @@ namespace VelreVia.Excel
 
         public void OnWorkBookAfterSave(string newWorkBookName)
         {
-            // Compares against the name captured on the last workbook activation; an empty name
-            // means none has been activated yet.
+            // Compares against the name captured on the last workbook activation or rename; an
+            // empty name means none has been activated yet.
             if (_activeWorkbookName != newWorkBookName)
+            {
                 _worksheetHandler.WorkBookNameChanged(_activeWorkbookName, newWorkBookName);
+                _activeWorkbookName = newWorkBookName;
+            }
         }
 
         public void OnSheetActivate()
@@ -270,7 +273,12 @@ namespace VelreVia.Excel
                 return;
             }
             var excelRequest = _excelMonitor.GetExcelRequest(cellPointer.GetCellPath());
-            // Safe to dereference because IsCellMonitored returned true just above.
+            // A cell can be marked monitored while its request is already gone.
+            if (excelRequest == null)
+            {
+                _guiLoader.NoRequestsSelected();
+                return;
+            }
             _guiLoader.SelectedRequest(excelRequest.RequestId, excelRequest.ArguemntValues);
             // Force buttons and overview selection apply only to requests that already have a live
             // subscription.

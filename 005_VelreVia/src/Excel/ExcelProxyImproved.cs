@@ -39,6 +39,7 @@ namespace VelreVia.Excel
         private readonly IExcelPerformanceHandler _excelPerformanceHandler;
         private readonly IRequestOverivew _requestOverivew;
         private readonly BlockingCollection<ExcelQueueElement> _excelQueue;
+        private readonly System.Timers.Timer _pollQueueTimer;
         private bool _runQueueHandler = true;
         private bool _colorsAndAutofitDisabled = false;
 
@@ -67,14 +68,13 @@ namespace VelreVia.Excel
             _excelPerformanceHandler = excelPerformanceHandler;
             _requestOverivew = requestOverivew;
             _excelQueue = new BlockingCollection<ExcelQueueElement>();
-            // The timer only reports the queue length every 5 s. It is not kept in a field, so
-            // nothing stops it.
-            var pollQueueTimer = new System.Timers.Timer();
-            pollQueueTimer.Elapsed += PollQueueTimerOnElapsed;
-            pollQueueTimer.Interval = 5000;
-            pollQueueTimer.Start();
-            // The worker runs for the lifetime of the add-in. GetConsumingEnumerable blocks when
-            // the queue is empty, and the queue is never marked complete.
+            // The timer only reports the queue length every 5 s. Dispose stops it.
+            _pollQueueTimer = new System.Timers.Timer();
+            _pollQueueTimer.Elapsed += PollQueueTimerOnElapsed;
+            _pollQueueTimer.Interval = 5000;
+            _pollQueueTimer.Start();
+            // The worker runs until Dispose. GetConsumingEnumerable blocks when the queue is
+            // empty, and the queue is never marked complete.
             Task.Factory.StartNew(RunExcelQueueThread);
         }
 
@@ -120,6 +120,10 @@ namespace VelreVia.Excel
                 _tortatiaTracer.EnterThread("ExcelQueueThread");
                 foreach (ExcelQueueElement queueElement in _excelQueue.GetConsumingEnumerable())
                 {
+                    // After Dispose nothing more is handled; Dispose queues one element to wake
+                    // the worker.
+                    if (!_runQueueHandler)
+                        break;
                     // Wait while Excel is not interactive, such as while the user edits a cell.
                     // Thread.Join with a timeout pumps COM messages on this thread, where Sleep
                     // would not. The wait is polled once per second and has no upper bound.
@@ -141,9 +145,8 @@ namespace VelreVia.Excel
                             // time as a read.
                             lock (_mainExcelLock)
                             {
-                                // Element types with no case here, such as Note,
-                                // leave TryHandleResult untouched. The retry decision then depends
-                                // on its initial state.
+                                // Element types with no case here leave TryHandleResult
+                                // untouched. The retry decision then depends on its initial state.
                                 switch (queueElement.QueueElementType)
                                 {
                                     case ExcelQueueElementType.CellValue:
@@ -208,6 +211,9 @@ namespace VelreVia.Excel
                                         {
                                             TryHandleAutofitRangeQueueElement(queueElement);
                                         }
+                                        break;
+                                    case ExcelQueueElementType.Note:
+                                        TryHandleNoteQueueElement(queueElement);
                                         break;
                                     case ExcelQueueElementType.InsertEmptyCellsAndShiftDown:
                                         TryHandleInsertEmptyCellsAndShiftDown(queueElement);
@@ -805,9 +811,8 @@ namespace VelreVia.Excel
             try
             {
                 Comb = _myApplication.CommandBars;
-                // When the probe fails, nothing is set on the result. The outcome is left to the
-                // result's existing state, unlike the other removal handlers, which set a busy
-                // exception.
+                // When the probe fails, a busy exception is set, as in the other removal
+                // handlers, so that the element is tried again.
                 if (Comb.GetEnabledMso("AlignCenter"))
                 {
                     foreach (Worksheet worksheet in _myApplication.Worksheets)
@@ -837,6 +842,10 @@ namespace VelreVia.Excel
                         }
                     }
                     queueElement.TryHandleResult.Success = true;
+                }
+                else
+                {
+                    queueElement.TryHandleResult.Exception = new TortatiaExcelBusyException("Excel busy while trying to remove FormatCondition color", null);
                 }
             }
             catch (Exception ex)
@@ -1091,6 +1100,36 @@ namespace VelreVia.Excel
                     {
                         ReleaseComObject(comObject);
                     }
+                }
+            }
+        }
+
+        private void TryHandleNoteQueueElement(ExcelQueueElement queueElement)
+        {
+            Range rng = null;
+
+            try
+            {
+                var cellPointer = (CellPointer)queueElement.Pointer;
+                var worksheet = _worksheetHandler.GetWorksheet(cellPointer.WorksheetId);
+                dynamic cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
+                rng = cell;
+                cell.ClearComments();
+                cell.AddComment((string)queueElement.Value);
+                queueElement.TryHandleResult.Success = true;
+            }
+            catch (Exception ex)
+            {
+                _jalnoTix.Warning("Exception in ExcelProxy.TryHandleNoteQueueElement(): +" + ex.Message + " Try number: " + queueElement.TryHandleResult.NumberOfTries);
+                queueElement.TryHandleResult.NumberOfTries++;
+                queueElement.TryHandleResult.Exception = ex;
+                queueElement.TryHandleResult.Success = false;
+            }
+            finally
+            {
+                if (rng != null)
+                {
+                    ReleaseComObject(rng);
                 }
             }
         }
@@ -1841,9 +1880,15 @@ namespace VelreVia.Excel
                     dynamic bottomRight = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
 
                     range = ((_Worksheet)worksheet).Range[upperLeft, bottomRight];
-                    // The cast fails when the range is a single cell, because Value2 is then a
-                    // scalar. The failure goes into the retry branch.
-                    object[,] result = range.Value2;
+                    // Value2 of a single cell is a scalar, not an array. It is wrapped into a 1×1
+                    // array with Excel's 1-based bounds, as callers index from 1.
+                    object value = range.Value2;
+                    var result = value as object[,];
+                    if (result == null)
+                    {
+                        result = (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
+                        result[1, 1] = value;
+                    }
                     _getValuesRetries = 0;
                     return result;
                 }
@@ -2170,7 +2215,7 @@ namespace VelreVia.Excel
 
         public void GoToSpecificCell(CellPointer activateCell)
         {
-            var excelReference = new ExcelReference(activateCell.Row - 1, activateCell.Row - 1, activateCell.Column - 1, activateCell.Column - 1, activateCell.WorksheetId);
+            var excelReference = new ExcelReference(activateCell.Row - 1, activateCell.Row - 1, activateCell.Column - 1, activateCell.Column - 1, "[" + activateCell.WorkbookName + "]" + activateCell.WorksheetName);
             XlCall.Excel(XlCall.xlcFormulaGoto, excelReference);
         }
 
@@ -2179,8 +2224,9 @@ namespace VelreVia.Excel
         }
 
         /// <summary>
-        /// Stops new requests, forces finalizers to release leftover COM wrappers, then quits Excel
-        /// and drops the last reference. Elements still queued are not handled.
+        /// Stops new requests, the worker and the timer, forces finalizers to release leftover COM
+        /// wrappers, then quits Excel and drops the last reference. Elements still queued are not
+        /// handled.
         /// </summary>
         public void Dispose()
         {
@@ -2189,6 +2235,8 @@ namespace VelreVia.Excel
                 _jalnoTix.Info("ExcelProxy.Dispose begin");
                 _worksheetHandler.Dispose();
                 _runQueueHandler = false;
+                _pollQueueTimer.Stop();
+                _excelQueue.Add(new ExcelQueueElement());
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
                 _myApplication.Quit();

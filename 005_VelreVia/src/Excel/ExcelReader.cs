@@ -70,7 +70,7 @@ namespace VelreVia.Excel
         /// </summary>
         public List<ExcelCellWithValue> ReadSymbolsVerticallyUntilBlank(CellPointer startCellPointer, out CellPointer blankCellPointer)
         {
-            blankCellPointer = null;
+            blankCellPointer = startCellPointer;
             List<ExcelCellWithValue> list;
             try
             {
@@ -89,7 +89,7 @@ namespace VelreVia.Excel
                 _jalnoTix.Debug("XLL: Symbols are in conflict with another formula");
                 list = e.ExcelCellWithValues;
                 // If the very first cell conflicts, the list is empty and blankCellPointer stays
-                // null, not the start cell.
+                // the start cell.
                 if (list.Any())
                 {
                     blankCellPointer = list.Last().CellPointer.Offset(1, 0);
@@ -138,7 +138,7 @@ namespace VelreVia.Excel
 
         /// <summary>
         /// Only the first and last filled cells are compared, so this is the highest value only
-        /// when the column is sorted. The returned pointer is one row above the winning cell.
+        /// when the column is sorted.
         /// </summary>
         public ExcelCellWithValue ReadHighestValueInColumn(CellPointer firstCellPointer)
         {
@@ -157,9 +157,9 @@ namespace VelreVia.Excel
                 return null;
 
             if (firstValueDouble >= lastValueDouble)
-                return new ExcelCellWithValue(firstCellPointer.Offset(-1, 0), firstValueDouble.ToString());
+                return new ExcelCellWithValue(firstCellPointer, firstValueDouble.ToString());
 
-            return new ExcelCellWithValue(lastCellPointer.Offset(-1, 0), lastValueDouble.ToString());
+            return new ExcelCellWithValue(lastCellPointer, lastValueDouble.ToString());
         }
 
         public ExcelCellWithValue ReadNewestDateCellOld(CellPointer firstDateCellPointer)
@@ -227,9 +227,12 @@ namespace VelreVia.Excel
             var lastCellPointer = GetLastCellWithValueInColumn(dateCellPointer);
 
             var excelRange = new RangePointer(dateCellPointer, lastCellPointer);
-            // This is a single-cell column, so there is nothing to search.
+            // This is a single-cell column, so its one date is compared here.
             if (Equals(firstDateCellPointer, lastCellPointer))
-                return firstDateCellPointer.Row;
+            {
+                dateExistFromBefore = searchDateAsOaDate == valueAsOaDate;
+                return searchDateAsOaDate > valueAsOaDate ? firstDateCellPointer.Row + 1 : firstDateCellPointer.Row;
+            }
             var dates = _excelProxy.GetValues(excelRange);
             // The loop starts at 1 because the array returned for a range is 1-based. Row + i - 1
             // maps index i back to a worksheet row.
@@ -252,10 +255,9 @@ namespace VelreVia.Excel
         }
 
         /// <summary>
-        /// This version returns Row + i rather than Row + i - 1, so for a descending column the
-        /// result is one row below the matching or first smaller date. Example: first row 3 holding
-        /// 45005 and 45003, searched for 45003, gives row 5. Empty or non-numeric first cells give
-        /// 0.
+        /// Returns the row where dateToSearchFor sits, or would be inserted, in a descending column
+        /// of OA dates. Example: first row 3 holding 45005 and 45003, searched for 45003, gives
+        /// row 4. Empty or non-numeric first cells give 0.
         /// </summary>
         public int GetRowIndexForDateDescending(CellPointer firstDateCellPointer, DateTime dateToSearchFor, out bool dateExistFromBefore)
         {
@@ -282,11 +284,11 @@ namespace VelreVia.Excel
                 if (Math.Abs(searchDateAsOaDate - valueAsOaDate) == 0)
                 {
                     dateExistFromBefore = true;
-                    return dateCellPointer.Row + i;
+                    return dateCellPointer.Row + i - 1;
                 }
 
                 if (searchDateAsOaDate - valueAsOaDate > 0)
-                    return dateCellPointer.Row + i;
+                    return dateCellPointer.Row + i - 1;
             }
 
             return dateCellPointer.Row + dates.GetLength(0);
@@ -294,9 +296,7 @@ namespace VelreVia.Excel
 
         /// <summary>
         /// Returns the 0-based offset from the first date to the matching date. It returns -1 when
-        /// the first cell is empty or not a number. When no match is found before a blank, the
-        /// result is the count of cells walked minus one, which looks the same as a match on the
-        /// last cell.
+        /// the first cell is empty or not a number, or when no match is found before a blank.
         /// </summary>
         public int GetRowNumberInValueRangeForDate(CellPointer firstDateCellPointer, DateTime dateToSearchFor)
         {
@@ -322,7 +322,7 @@ namespace VelreVia.Excel
                 if (Math.Abs(valueAsOaDate - dateToSearchForOaDate) == 0)
                 {
                     rowNumberOfDate++;
-                    break;
+                    return rowNumberOfDate;
                 }
 
                 rowNumberOfDate++;
@@ -330,7 +330,7 @@ namespace VelreVia.Excel
                 value = _excelProxy.GetValue(dateCellPointer);
             }
 
-            return rowNumberOfDate;
+            return -1;
         }
 
         public string GetNumberFormat(CellPointer dateFromCellPointer)

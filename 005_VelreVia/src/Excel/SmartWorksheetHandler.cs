@@ -84,15 +84,18 @@ namespace VelreVia.Excel
         public void WorkBookNameChanged(string oldWorkBookName, string newWorkBookName)
         {
             var workSheetIdsToChange = new Dictionary<string, string>();
-            foreach (var workSheetId in _workSheetIdsWithWorkBookName.Keys)
+            lock (_worksheetsLock)
             {
-                if (_workSheetIdsWithWorkBookName[workSheetId] == oldWorkBookName)
-                    workSheetIdsToChange.Add(workSheetId, newWorkBookName);
-            }
+                foreach (var workSheetId in _workSheetIdsWithWorkBookName.Keys)
+                {
+                    if (_workSheetIdsWithWorkBookName[workSheetId] == oldWorkBookName)
+                        workSheetIdsToChange.Add(workSheetId, newWorkBookName);
+                }
 
-            foreach (var workSheetIdToChange in workSheetIdsToChange)
-            {
-                _workSheetIdsWithWorkBookName[workSheetIdToChange.Key] = workSheetIdToChange.Value;
+                foreach (var workSheetIdToChange in workSheetIdsToChange)
+                {
+                    _workSheetIdsWithWorkBookName[workSheetIdToChange.Key] = workSheetIdToChange.Value;
+                }
             }
         }
 

@@ -96,11 +96,9 @@ namespace VelreVia.ExcelStyling
             }
         }
 
-        /// <summary>
-        /// Unlike the other Mark methods, this one does not take _lockObject.
-        /// </summary>
         public void MarkRangeForOhlc(int numberOfSymbols, int numberOfFields, int numberOfEmptyCellsBetweenSymbols)
         {
+            lock (_lockObject)
             try
             {
                 _excelProxy.RemoveFunctionColor();
