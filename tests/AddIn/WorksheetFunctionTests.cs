@@ -97,8 +97,10 @@ namespace SOLRIMEX.Tests.AddIn
             _excel.Type("AI1", "=TortatiaSpot(AI2,AJ1,AI3,AI4,AI5,AI6)");
             _excel.Until("AI1", "Series complete");
             _excel.Type("AI1", "=TortatiaSpot(AI2,AJ1,AI3,AI4,AI5,AI6)");
+            // The new subscription shows "Working..." first; a failed read back keeps it there.
+            System.Threading.Thread.Sleep(1000);
             _excel.Until("AI1", "Series complete");
-            Assert.Equal(Day(2026, 12, 1), _excel.Sheet.Value("AJ2"));
+            _excel.Until("AJ2", Day(2026, 12, 1));
         }
 
         [Fact]
@@ -175,7 +177,7 @@ namespace SOLRIMEX.Tests.AddIn
                 Assert.True(AddInDomain.Until(() => notSignedIn.Sheet.LoginAsks, 30));
                 notSignedIn.Sheet.Answer("demo wrong");
                 Assert.True(AddInDomain.Until(() => notSignedIn.Sheet.LoginAsks, 30));
-                Assert.Contains("login: No access", notSignedIn.Sheet.Said());
+                Assert.True(AddInDomain.Until(() => notSignedIn.Sheet.Said().Contains("login: No access"), 30), "no server answer shown");
                 notSignedIn.Sheet.Answer("");
 
                 notSignedIn.Until("A2", "Not authorized");
