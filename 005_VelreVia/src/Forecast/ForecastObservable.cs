@@ -118,20 +118,26 @@ namespace VelreVia.Forecast
                     _jalnoTix.Info("XLL: Disposing forecast observable " + _requestId);
                     // The subscribe thread may not have registered the request and observer yet.
                     _subscribeThread.Join();
-                    // The request may have no subscription yet, e.g. if it failed validation, so
-                    // only existing ones are cancelled on the server.
-                    var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
-                    if (subscription != null)
+                    var request = _requestMap.GetRequest(_requestId);
+                    // Cancel and delete run under the request's lock, so an edit of the same request
+                    // comes before or after them, never between.
+                    lock (request?.RequestLock ?? new object())
                     {
-                        _subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("forecast", _requestId, subscription.SubscriptionGuid);
+                        // The request may have no subscription yet, e.g. if it failed validation, so
+                        // only existing ones are cancelled on the server.
+                        var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
+                        if (subscription != null)
+                        {
+                            _subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("forecast", _requestId, subscription.SubscriptionGuid);
+                        }
+                        else
+                        {
+                            _jalnoTix.Info("XLL: Request "+ _requestId + " does not have any subscription on dispose.");
+                        }
+                        // Local request and observer entries are removed whether or not a server
+                        // subscription existed.
+                        _subscriptionHandler.DeleteRequest(_requestId);
                     }
-                    else
-                    {
-                        _jalnoTix.Info("XLL: Request "+ _requestId + " does not have any subscription on dispose.");
-                    }
-                    // Local request and observer entries are removed whether or not a server
-                    // subscription existed.
-                    _subscriptionHandler.DeleteRequest(_requestId);
                     _observableHandler.Delete(_requestId);
                     _tortatiaTracer.LeaveThread("ForecastObservableDispose " + _requestId);
                 })

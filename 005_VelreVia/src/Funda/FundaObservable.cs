@@ -131,17 +131,23 @@ namespace VelreVia.Funda
 				// The subscribe thread may not have registered the request and observer yet.
 				_subscribeThread.Join();
 
-				var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
-				if (subscription != null)
+				var request = _requestMap.GetRequest(_requestId);
+				// Cancel and delete run under the request's lock, so an edit of the same request
+				// comes before or after them, never between.
+				lock (request?.RequestLock ?? new object())
 				{
-					_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("funda", _requestId, subscription.SubscriptionGuid);
-				}
-				else
-				{
-					_jalnoTix.Info($"XLL: Request {_requestId} does not have any subscription on dispose");
-				}
+					var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
+					if (subscription != null)
+					{
+						_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("funda", _requestId, subscription.SubscriptionGuid);
+					}
+					else
+					{
+						_jalnoTix.Info($"XLL: Request {_requestId} does not have any subscription on dispose");
+					}
 
-				_subscriptionHandler.DeleteRequest(_requestId);
+					_subscriptionHandler.DeleteRequest(_requestId);
+				}
 				_observableHandler.Delete(_requestId);
 				_tortatiaTracer.LeaveThread("FundaObservableDispose " + _requestId);
 			})

@@ -33,10 +33,11 @@ namespace VelreVia.Observables
 
         /// <summary>
         /// Every Create method reads this counter and then advances it, so the first observable
-        /// gets id 0, the next 1, and so on. The increment is not atomic, so ids stay unique only
-        /// while creations do not overlap.
+        /// gets id 1, the next 2, and so on; 0 stays free for a subscription guid the request map
+        /// does not know. The increment is not atomic, so ids stay unique only while creations do
+        /// not overlap.
         /// </summary>
-        private int _requestIdCounter = 0;
+        private int _requestIdCounter = 1;
 
         public ObservableFactory(ISubscriptionHandler subscriptionHandler, 
             IExcelProxy excelProxy, 

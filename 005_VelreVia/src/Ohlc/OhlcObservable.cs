@@ -140,20 +140,26 @@ namespace VelreVia.Ohlc
 				// The subscribe thread may not have registered the request and observer yet.
 				_subscribeThread.Join();
 
-				// No subscription may exist, for example when building the request failed, so the
-				// server cancel is skipped.
-				var subscription2 = _requestMap.GetSubscriptionForRequest(_requestId);
-				if (subscription2 != null)
+				var request = _requestMap.GetRequest(_requestId);
+				// Cancel and delete run under the request's lock, so an edit of the same request
+				// comes before or after them, never between.
+				lock (request?.RequestLock ?? new object())
 				{
-					_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("ohlc", _requestId, subscription2.SubscriptionGuid);
-				}
-				else
-				{
-					_jalnoTix.Info($"XLL: Request {_requestId} does not have any subscription on dispose");
-				}
+					// No subscription may exist, for example when building the request failed, so the
+					// server cancel is skipped.
+					var subscription2 = _requestMap.GetSubscriptionForRequest(_requestId);
+					if (subscription2 != null)
+					{
+						_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("ohlc", _requestId, subscription2.SubscriptionGuid);
+					}
+					else
+					{
+						_jalnoTix.Info($"XLL: Request {_requestId} does not have any subscription on dispose");
+					}
 
-				// Local cleanup happens even when no subscription was found.
-				_subscriptionHandler.DeleteRequest(_requestId);
+					// Local cleanup happens even when no subscription was found.
+					_subscriptionHandler.DeleteRequest(_requestId);
+				}
 				_observableHandler.Delete(_requestId);
 				_tortatiaTracer.LeaveThread("OhlcObservableDispose " + _requestId);
 			})

@@ -102,23 +102,29 @@ namespace VelreVia.Quote
                 // The subscribe thread may not have registered the request and observer yet.
                 _subscribeThread.Join();
 
-                var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
+                var request = _requestMap.GetRequest(_requestId);
+                // Cancel and delete run under the request's lock, so an edit of the same request
+                // comes before or after them, never between.
+                lock (request?.RequestLock ?? new object())
+                {
+                    var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
 
-                // A request may have no server subscription yet, for example when setup failed. In
-                // that case only the local cleanup runs.
-                if (subscription != null)
-                {
-                    _subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("quote",
-                        _requestId, subscription.SubscriptionGuid);
-                }
-                else
-                {
-                    _jalnoTix.Info("XLL: Request " + _requestId + " does not have any subscription on dispose");
-                }
+                    // A request may have no server subscription yet, for example when setup failed. In
+                    // that case only the local cleanup runs.
+                    if (subscription != null)
+                    {
+                        _subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("quote",
+                            _requestId, subscription.SubscriptionGuid);
+                    }
+                    else
+                    {
+                        _jalnoTix.Info("XLL: Request " + _requestId + " does not have any subscription on dispose");
+                    }
                 
-                // Runs whether or not a subscription was found, so local state for the request id
-                // is always removed.
-                _subscriptionHandler.DeleteRequest(_requestId);
+                    // Runs whether or not a subscription was found, so local state for the request id
+                    // is always removed.
+                    _subscriptionHandler.DeleteRequest(_requestId);
+                }
                 _observableHandler.Delete(_requestId);
                 _tortatiaTracer.LeaveThread("QuoteObservableDispose " + _requestId);
             })

@@ -302,6 +302,13 @@ namespace VelreVia.Requests
             }
             lock (request.RequestLock)
             {
+                // The request may have been cancelled or changed while this call waited for the
+                // lock, for example by its observable's Dispose; then it is left as it is.
+                if (_requestMap.GetSubscriptionForRequest(request.RequestId) != oldSubscription)
+                {
+                    _jalnoTix.Info("XLL: ChangeSubscription: request " + request.RequestId + " no longer holds subscription " + oldSubscription.SubscriptionGuid + ". Returning.");
+                    return;
+                }
                 _jalnoTix.Info("XLL: Subscription handler: Changing subscription for request " + request.RequestId);
 
                 // Old bindings are dropped first, so cells the edited formula no longer uses stop

@@ -136,19 +136,25 @@ namespace VelreVia.Spot
 				// The subscribe thread may not have registered the request and observer yet.
 				_subscribeThread.Join();
 
-				var subscription2 = _requestMap.GetSubscriptionForRequest(_requestId);
-				if (subscription2 != null)
+				var request = _requestMap.GetRequest(_requestId);
+				// Cancel and delete run under the request's lock, so an edit of the same request
+				// comes before or after them, never between.
+				lock (request?.RequestLock ?? new object())
 				{
-					// "spot" tells the handler which kind of request is being cancelled on the
-					// server.
-					_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("spot", _requestId, subscription2.SubscriptionGuid);
-				}
-				else
-				{
-					_jalnoTix.Info($"XLL: Request {_requestId} does not have any subscription on dispose");
-				}
+					var subscription2 = _requestMap.GetSubscriptionForRequest(_requestId);
+					if (subscription2 != null)
+					{
+						// "spot" tells the handler which kind of request is being cancelled on the
+						// server.
+						_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("spot", _requestId, subscription2.SubscriptionGuid);
+					}
+					else
+					{
+						_jalnoTix.Info($"XLL: Request {_requestId} does not have any subscription on dispose");
+					}
 
-				_subscriptionHandler.DeleteRequest(_requestId);
+					_subscriptionHandler.DeleteRequest(_requestId);
+				}
 				_observableHandler.Delete(_requestId);
 				_tortatiaTracer.LeaveThread("SpotObservableDispose " + _requestId);
 			})

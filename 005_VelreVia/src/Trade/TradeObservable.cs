@@ -109,18 +109,24 @@ namespace VelreVia.Trade
                 _jalnoTix.Info("XLL: Disposing Trade observable " + _requestId);
                 // The subscribe thread may not have registered the request and observer yet.
                 _subscribeThread.Join();
-                var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
-                if (subscription != null)
+                var request = _requestMap.GetRequest(_requestId);
+                // Cancel and delete run under the request's lock, so an edit of the same request
+                // comes before or after them, never between.
+                lock (request?.RequestLock ?? new object())
                 {
-                    _subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("Trade", _requestId,
-                        subscription.SubscriptionGuid);
+                    var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
+                    if (subscription != null)
+                    {
+                        _subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("Trade", _requestId,
+                            subscription.SubscriptionGuid);
+                    }
+                    else
+                    {
+                        _jalnoTix.Info("XLL: Request " + _requestId + " does not have any subscription on dispose");
+                    }
+                    // The request is removed whether or not a subscription had been created.
+                    _subscriptionHandler.DeleteRequest(_requestId);
                 }
-                else
-                {
-                    _jalnoTix.Info("XLL: Request " + _requestId + " does not have any subscription on dispose");
-                }
-                // The request is removed whether or not a subscription had been created.
-                _subscriptionHandler.DeleteRequest(_requestId);
 
                 _observableHandler.Delete(_requestId);
                 _tortatiaTracer.LeaveThread($"TradeObservableDispose {_requestId}");
