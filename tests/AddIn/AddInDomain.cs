@@ -262,7 +262,9 @@ namespace SOLRIMEX.Tests.AddIn
         {
             var hubs = typeof(DataServer).GetField("_hubs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Server);
             var all = (IList)hubs.GetType().GetField("_subscriptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hubs);
-            lock (all)
+            // The server changes the list under its store's lock.
+            var store = hubs.GetType().GetField("_store", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hubs);
+            lock (store.GetType().GetField("Sync").GetValue(store))
             {
                 return all.Cast<object>().Count(s => (string)s.GetType().GetField("Kind").GetValue(s) == kind);
             }

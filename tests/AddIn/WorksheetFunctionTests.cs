@@ -91,16 +91,15 @@ namespace SOLRIMEX.Tests.AddIn
             _excel.Until("U2", "953.04");
             Assert.Equal(Day(2026, 12, 5), _excel.Sheet.Value("T6"));
 
-            // A one-cell table whose formula is entered again is read back from the sheet.
+            // A one-cell table whose formula is entered again is read back from the sheet: it holds
+            // data up to the end date, so nothing is asked for and the rows stay.
             _excel.Type("AJ1", "Date");
             _excel.Type("AI2", "SYS", "2026-12-01", "2026-12-01", "ascending", "EUR");
             _excel.Type("AI1", "=TortatiaSpot(AI2,AJ1,AI3,AI4,AI5,AI6)");
             _excel.Until("AI1", "Series complete");
             _excel.Type("AI1", "=TortatiaSpot(AI2,AJ1,AI3,AI4,AI5,AI6)");
-            // The new subscription shows "Working..." first; a failed read back keeps it there.
-            System.Threading.Thread.Sleep(1000);
-            _excel.Until("AI1", "Series complete");
-            _excel.Until("AJ2", Day(2026, 12, 1));
+            _excel.Until("AI1", "Last update: " + new DateTime(2026, 12, 1));
+            Assert.Equal(Day(2026, 12, 1), _excel.Sheet.Value("AJ2"));
         }
 
         [Fact]
