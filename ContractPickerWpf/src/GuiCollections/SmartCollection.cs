@@ -42,13 +42,13 @@ namespace ContractPickerWpf.GuiCollections
             // after the loop. For a repeated LookupString, the first item wins.
             foreach (T item in range)
             {
-                var securityInfoCast = item as SelectedSymbol;
+                var selectedSymbol = item as SelectedSymbol;
 
-                if (securityInfoCast != null)
+                if (selectedSymbol != null)
                 {
-                    if (!DictionaryLookupName.ContainsKey(securityInfoCast.LookupString))
+                    if (!DictionaryLookupName.ContainsKey(selectedSymbol.LookupString))
                     {
-                        DictionaryLookupName.Add(securityInfoCast.LookupString, true);
+                        DictionaryLookupName.Add(selectedSymbol.LookupString, true);
                         Items.Add(item);
                     }
                 }
@@ -70,14 +70,14 @@ namespace ContractPickerWpf.GuiCollections
         /// </summary>
         protected override void InsertItem(int index, T item)
         {
-            var SecurityInfoCast = item as SelectedSymbol;
-            if (SecurityInfoCast != null)
+            var selectedSymbol = item as SelectedSymbol;
+            if (selectedSymbol != null)
             {
-                if (!DictionaryLookupName.ContainsKey(SecurityInfoCast.LookupString))
+                if (!DictionaryLookupName.ContainsKey(selectedSymbol.LookupString))
                 {
-                    if (!DictionaryLookupName.ContainsKey(SecurityInfoCast.LookupString))
+                    if (!DictionaryLookupName.ContainsKey(selectedSymbol.LookupString))
                     {
-                        DictionaryLookupName.Add(SecurityInfoCast.LookupString, true);
+                        DictionaryLookupName.Add(selectedSymbol.LookupString, true);
                         base.InsertItem(index, item);
                     }
                 }
@@ -88,10 +88,10 @@ namespace ContractPickerWpf.GuiCollections
         {
             foreach (T item in range)
             {
-                var securityInfoCast = item as SelectedSymbol;
-                if (securityInfoCast != null)
+                var selectedSymbol = item as SelectedSymbol;
+                if (selectedSymbol != null)
                 {
-                    DictionaryLookupName.Remove(securityInfoCast.LookupString);
+                    DictionaryLookupName.Remove(selectedSymbol.LookupString);
                 }
                 // The item is removed even when it is not a SelectedSymbol.
                 Items.Remove(item);
@@ -105,10 +105,10 @@ namespace ContractPickerWpf.GuiCollections
         {
             // This is read before the base removal, because the index no longer points at this
             // item afterwards.
-            var securityInfoCast = Items[index] as SelectedSymbol;
-            if (securityInfoCast != null)
+            var selectedSymbol = Items[index] as SelectedSymbol;
+            if (selectedSymbol != null)
             {
-                DictionaryLookupName.Remove(securityInfoCast.LookupString);
+                DictionaryLookupName.Remove(selectedSymbol.LookupString);
             }
             base.RemoveItem(index);
         }

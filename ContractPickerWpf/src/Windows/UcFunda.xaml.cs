@@ -192,8 +192,7 @@ namespace ContractPickerWpf.Windows
                 Telerik.Windows.Persistence.PersistenceManager manager = new PersistenceManager();
                 var fileStream = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) +
                                                  @"\Tortatia\SOLRIMEX\FundaGridviewSettings.dat", FileMode.Create);
-                var memoryStream = manager.Save(RadGridViewFunda);
-                memoryStream.CopyTo(fileStream);
+                manager.Save(RadGridViewFunda).CopyTo(fileStream);
                 fileStream.Close();
             }
         }
@@ -249,15 +248,15 @@ namespace ContractPickerWpf.Windows
                 RadGridViewFunda.GroupDescriptors.Clear();
                 RadGridViewFunda.FrozenColumnCount = 1;
                
-                var grp = new ColumnGroupDescriptor();
-                grp.Column = RadGridViewFunda.Columns["ProductCountry"];
-                grp.SortDirection = System.ComponentModel.ListSortDirection.Ascending;
-                RadGridViewFunda.GroupDescriptors.Add(grp);
+                var countryDescriptor = new ColumnGroupDescriptor();
+                countryDescriptor.Column = RadGridViewFunda.Columns["ProductCountry"];
+                countryDescriptor.SortDirection = System.ComponentModel.ListSortDirection.Ascending;
+                RadGridViewFunda.GroupDescriptors.Add(countryDescriptor);
 
-                var grp1 = new ColumnGroupDescriptor();
-                grp1.Column = RadGridViewFunda.Columns["ProductSource"];
-                grp1.SortDirection = System.ComponentModel.ListSortDirection.Ascending;
-                RadGridViewFunda.GroupDescriptors.Add(grp1);
+                var sourceDescriptor = new ColumnGroupDescriptor();
+                sourceDescriptor.Column = RadGridViewFunda.Columns["ProductSource"];
+                sourceDescriptor.SortDirection = System.ComponentModel.ListSortDirection.Ascending;
+                RadGridViewFunda.GroupDescriptors.Add(sourceDescriptor);
 
             }
             catch (Exception ex)
@@ -1163,8 +1162,8 @@ namespace ContractPickerWpf.Windows
 
         private void btnAdd_Click(object sender, RoutedEventArgs e)
         {
-            var selectedElements1 = RadGridViewFunda.SelectedItems.Cast<dynamic>().ToList();
-            AddSelectedGridViewItemsToSelectedItemsListbox(selectedElements1, false);
+            var selectedElements = RadGridViewFunda.SelectedItems.Cast<dynamic>().ToList();
+            AddSelectedGridViewItemsToSelectedItemsListbox(selectedElements, false);
         }
 
         private void btnRemove_Click(object sender, RoutedEventArgs e)
@@ -1175,14 +1174,14 @@ namespace ContractPickerWpf.Windows
 
         private void MenuItem_OnAddClick(object sendevr, RoutedEventArgs e)
         {
-            var selectedElements1 = RadGridViewFunda.SelectedItems.Cast<dynamic>().ToList();
-            AddSelectedGridViewItemsToSelectedItemsListbox(selectedElements1, false);
+            var selectedElements = RadGridViewFunda.SelectedItems.Cast<dynamic>().ToList();
+            AddSelectedGridViewItemsToSelectedItemsListbox(selectedElements, false);
         }
 
         private void MenuItem_OnAddHistoricClick(object sender, RoutedEventArgs e)
         {
-            var selectedElements1 = RadGridViewFunda.SelectedItems.Cast<dynamic>().ToList();
-            AddSelectedGridViewItemsToSelectedItemsListbox(selectedElements1, true);
+            var selectedElements = RadGridViewFunda.SelectedItems.Cast<dynamic>().ToList();
+            AddSelectedGridViewItemsToSelectedItemsListbox(selectedElements, true);
         }
 
         private void lstSelectedSymbols_dblClick(object sender, MouseButtonEventArgs e)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Configuration;
 using System.ComponentModel;
@@ -65,9 +64,7 @@ namespace ContractPickerWpf.Windows
 
 			// Fields are read before InitializeComponent so the tooltip set right after can list
 			// them.
-			var fieldsSettings = ReadFieldSettings();
-			
-			_selectionOfFieldsForNewFormula = fieldsSettings;
+			_selectionOfFieldsForNewFormula = ReadFieldSettings();
 
 			InitializeComponent();
 			SetLblFieldInfoText();
@@ -500,9 +497,9 @@ namespace ContractPickerWpf.Windows
 			string messageBoxText = "Only one contract can be added/changed on an existing request.\nDo you want to replace the current contract?";
 			MessageBoxResult resultMessage;
 
-			// The cast relies on SelectedItems being an ObservableCollection of MetadataElement
-			// rows, which holds while ItemsSource is a MetadataElement array.
-			var items = ((ObservableCollection<object>)RadGridViewHistoric.SelectedItems).Cast<MetadataElement>().ToList();
+			// Cast<MetadataElement> relies on the selected rows being MetadataElement, which holds
+			// while ItemsSource is a MetadataElement array.
+			var items = RadGridViewHistoric.SelectedItems.Cast<MetadataElement>().ToList();
 			if (_selectedSymbolsCollection.Count > 0 && _editingExistingRequest)
 			{
 				if (items.Any(i => !i.AccessLevel.Access))
@@ -844,7 +841,7 @@ namespace ContractPickerWpf.Windows
 					else
 					{
 						md = new MetadataElement();
-						md.Symbol = lookupString as string;
+						md.Symbol = lookupString;
 						_selectedSymbolsCollection.Add(new SelectedSymbol(md, lookupString));
 					}
 				}
@@ -869,7 +866,7 @@ namespace ContractPickerWpf.Windows
 				return null;
 			}
 			return _metadataElements.FirstOrDefault(element => element.Symbol.ToUpper() == lookupString.ToUpper() 
-			                                                   || element.PeriodSymbol.ToUpper() == lookupString.ToString()
+			                                                   || element.PeriodSymbol.ToUpper() == lookupString
 															   || element.RelativeSymbol.ToUpper() == lookupString.ToUpper());
 		}
 
@@ -1092,7 +1089,7 @@ namespace ContractPickerWpf.Windows
 		{
 			if (!_editingExistingRequest)
 			{
-				_dateTimeToForNewFormula = dtPickerTo.SelectedDate == null ? default(DateTime?) : (DateTime)dtPickerTo.SelectedDate;
+				_dateTimeToForNewFormula = dtPickerTo.SelectedDate;
 				if (_dateTimeToForNewFormula == null)
 				{
 					dtPickerTo.DateTimeText = "Use contract end";
@@ -1265,7 +1262,7 @@ namespace ContractPickerWpf.Windows
 					row.IsSelected = true;
 				}
 			}
-			if ((((ObservableCollection<object>)RadGridViewHistoric.SelectedItems).Count == 1))
+			if (RadGridViewHistoric.SelectedItems.Count == 1)
 			{
 				var selectedSymbol = (MetadataElement) RadGridViewHistoric.SelectedItem;
 				if (selectedSymbol.Otc)

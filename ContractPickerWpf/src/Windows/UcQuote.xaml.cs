@@ -73,10 +73,10 @@ namespace ContractPickerWpf.Windows
         {
             if (RadGridViewQuote.Columns.Count > 0)
             {
-                var serviceProvider = new PersistenceManager();
+                var persistenceManager = new PersistenceManager();
 
                 var stream = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Tortatia\SOLRIMEX\QuoteGridviewSettingsV2.dat", FileMode.Create);
-                serviceProvider.Save(RadGridViewQuote).CopyTo(stream);
+                persistenceManager.Save(RadGridViewQuote).CopyTo(stream);
                 stream.Close();
             }
         }
@@ -135,31 +135,31 @@ namespace ContractPickerWpf.Windows
                 RadGridViewQuote.GroupDescriptors.Clear();
                 RadGridViewQuote.FrozenColumnCount = 1;
                 //Grouping
-                var groupDescriptor = new ColumnGroupDescriptor
+                var marketDescriptor = new ColumnGroupDescriptor
                 {
                     Column = RadGridViewQuote.Columns["MarketName"],
                     SortDirection = ListSortDirection.Ascending
                 };
-                RadGridViewQuote.GroupDescriptors.Add(groupDescriptor);
-                var groupDescriptor_1 = new ColumnGroupDescriptor
+                RadGridViewQuote.GroupDescriptors.Add(marketDescriptor);
+                var providerDescriptor = new ColumnGroupDescriptor
                 {
                     Column = RadGridViewQuote.Columns["ProviderCode"],
                     SortDirection = ListSortDirection.Ascending
                 };
-                RadGridViewQuote.GroupDescriptors.Add(groupDescriptor_1);
-                var groupDescriptor_2 = new ColumnGroupDescriptor
+                RadGridViewQuote.GroupDescriptors.Add(providerDescriptor);
+                var periodDescriptor = new ColumnGroupDescriptor
                 {
                     Column = RadGridViewQuote.Columns["PeriodType"],
                     SortDirection = ListSortDirection.Ascending
                 };
-                RadGridViewQuote.GroupDescriptors.Add(groupDescriptor_2);
+                RadGridViewQuote.GroupDescriptors.Add(periodDescriptor);
                 //Sort
-                var sortDescriptor1 = new SortDescriptor
+                var dateDescriptor = new SortDescriptor
                 {
                     Member = "TradingEnd",
                     SortDirection = ListSortDirection.Ascending
                 };
-                RadGridViewQuote.SortDescriptors.Add(sortDescriptor1);
+                RadGridViewQuote.SortDescriptors.Add(dateDescriptor);
             }
             catch (Exception)
             {
@@ -440,8 +440,8 @@ namespace ContractPickerWpf.Windows
             var dependencyObject = e.OriginalSource as FrameworkElement;
             if (dependencyObject != null)
             {
-                var originalSource = dependencyObject.ParentOfType<GridViewRow>();
-                if (originalSource != null)
+                var row = dependencyObject.ParentOfType<GridViewRow>();
+                if (row != null)
                 {
                     AddSelectedGridViewItemsToSelectedItemsListbox(false);
                     if (!BtnUpdateExcel.IsEnabled) BtnUpdateExcel.IsEnabled = true;
@@ -523,29 +523,29 @@ namespace ContractPickerWpf.Windows
 
         private void SetLblFieldInfoText()
         {
-            var has = new StringBuilder();
+            var fields = new StringBuilder();
             if (_editingExistingRequest)
             {
-                foreach (var i in _selectionOfFieldsForExistingFormula)
+                foreach (var field in _selectionOfFieldsForExistingFormula)
                 {
-                    has.Append(i + " ,");
+                    fields.Append(field + " ,");
                 }
 
             }
             else
             {
-                foreach (var i in _selectionOfFieldsForNewFormula)
+                foreach (var field in _selectionOfFieldsForNewFormula)
                 {
-                    has.Append(i + " ,");
+                    fields.Append(field + " ,");
                 }
 
 
             }
-            if (has.Length > 0)
+            if (fields.Length > 0)
             {
                 // Each field is followed by " ,", and the last two characters are trimmed. For
                 // example, fields A and B give "A ,B".
-                BtnFieldChooser.ToolTip = "Selected fields: " + has.ToString().Substring(0, has.Length - 2);
+                BtnFieldChooser.ToolTip = "Selected fields: " + fields.ToString().Substring(0, fields.Length - 2);
             }
             else
             {
@@ -1079,11 +1079,11 @@ namespace ContractPickerWpf.Windows
             SetDefaultGridSettings();
         }
 
-        private void RadGridViewQuote_DistinctValuesLoading(object sender, GridViewDistinctValuesLoadingEventArgs gvdBklArgs)
+        private void RadGridViewQuote_DistinctValuesLoading(object sender, GridViewDistinctValuesLoadingEventArgs e)
         {
             // Distinct values come from the rows left by the other filters, so each column's
             // filter list only offers values still visible.
-            gvdBklArgs.ItemsSource = RadGridViewQuote.GetDistinctValues(gvdBklArgs.Column, true, null);
+            e.ItemsSource = RadGridViewQuote.GetDistinctValues(e.Column, true, null);
         }
 
         private void MenuItem_OnOtcClick(object sender, RoutedEventArgs e)

@@ -62,7 +62,8 @@ namespace ContractPickerWpf.Windows
 			_selectionOfSymbolsForNewFormula = new List<SelectedSymbol>();
 			_selectionOfFieldsForNewFormula = new List<string>();
 			// Midnight at the start of yesterday. At 14:00 on 15 March this gives 14 March 00:00.
-			// The same value is rebuilt at 532, 1078 and 1105, so all four must stay in step.
+			// The same value is rebuilt in BtnUpdateExcelClick, btnClearFromDate_Click and
+			// dtPickerFromDateSelectionChanged, so all four must stay in step.
 			_dateTimeFromForNewFormula = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day).AddDays(-1);
 			_selectionOfSymbolsForExistingFormula = new List<string>();
 			_selectionOfFieldsForExistingFormula = new List<string>();
@@ -73,8 +74,8 @@ namespace ContractPickerWpf.Windows
             _automaticSearchTimer.Interval = 500;
             _automaticSearchTimer.Elapsed += AutomaticSearchTimerOnElapsed;
 
-            // The stored field list is read before InitializeComponent so the field label set at
-            // 280 already has a list to show.
+            // The stored field list is read before InitializeComponent so the field label set by
+            // SetLblFieldInfoText already has a list to show.
             _selectionOfFieldsForNewFormula = ReadFieldSettings();
 			InitializeComponent();
 			SetLblFieldInfoText();
@@ -133,10 +134,10 @@ namespace ContractPickerWpf.Windows
 			FileInfo file = new FileInfo(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Tortatia\SOLRIMEX\TradeGridviewSettingsV2.dat");
 			if (file.Exists)
 			{
-				FileStream myStream2 = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Tortatia\SOLRIMEX\TradeGridviewSettingsV2.dat", FileMode.Open);
+				FileStream myStream = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Tortatia\SOLRIMEX\TradeGridviewSettingsV2.dat", FileMode.Open);
 				PersistenceManager manager = new PersistenceManager();
-				manager.Load(RadGridViewTrade, myStream2);
-				myStream2.Close();
+				manager.Load(RadGridViewTrade, myStream);
+				myStream.Close();
 				// A restored layout brings back column filters, so the filter picker is forced to
 				// match them.
 				_contractPickerFilter.ForceAllBut_click();
@@ -266,8 +267,7 @@ namespace ContractPickerWpf.Windows
 				}
 				// Split does not trim or drop empty parts, so "Price,,Volume" yields an empty
 				// field name.
-				List<string> selectedFields = fields.Split(',').ToList();
-				return selectedFields;
+				return fields.Split(',').ToList();
 			}
 			catch (ConfigurationErrorsException)
 			{
@@ -352,8 +352,8 @@ namespace ContractPickerWpf.Windows
 		{
 			BtnUpdateExcel.IsEnabled = false;
 			UpdateExcelTradeDataEventArgs eventArgs = new UpdateExcelTradeDataEventArgs();
-			// GetSelectedSymbols returns a new list, so trimming the collection at 559 does not
-			// change what this request sends.
+			// GetSelectedSymbols returns a new list, so trimming the collection in
+			// RemoveAllButFirstSymbolAfterUpdateButtonClicked does not change what this request sends.
 			eventArgs.Symbols = GetSelectedSymbols();
 			// Sends the ComboBoxItem name, "ascending" or "descending", the same strings
 			// SetComboBoxSortType maps back.
@@ -840,7 +840,7 @@ namespace ContractPickerWpf.Windows
 			{
 				return null;
 			}
-			return _metadataElements.FirstOrDefault(element => element.Symbol.ToUpper() == lookupString.ToUpper() || element.PeriodSymbol.ToUpper() == lookupString.ToString() || element.RelativeSymbol.ToUpper() == lookupString.ToUpper());
+			return _metadataElements.FirstOrDefault(element => element.Symbol.ToUpper() == lookupString.ToUpper() || element.PeriodSymbol.ToUpper() == lookupString || element.RelativeSymbol.ToUpper() == lookupString.ToUpper());
 		}
 		
 		private void SetLblFieldInfoText()
@@ -1025,7 +1025,7 @@ namespace ContractPickerWpf.Windows
 			if (_editingExistingRequest == false)
 			{
 				// A null end date means the request uses the contract end.
-				_dateTimeToForNewFormula = dtPickerTo.SelectedDate ?? null;
+				_dateTimeToForNewFormula = dtPickerTo.SelectedDate;
 
 				if (_dateTimeToForNewFormula == null)
 				{
@@ -1049,11 +1049,11 @@ namespace ContractPickerWpf.Windows
 				{
 					// Active symbols come first and expired ones after. The count label uses the
 					// combined total.
-					MetadataElement[] _joinedMetadataElements = new MetadataElement[_metadataElements.Length + _expiredMetadataElements.Length];
-					Array.Copy(_metadataElements, _joinedMetadataElements, _metadataElements.Length);
-					Array.Copy(_expiredMetadataElements, 0, _joinedMetadataElements, _metadataElements.Length, _expiredMetadataElements.Length);
-					MetaDataCount = _joinedMetadataElements.Count();
-				    RadGridViewTrade.ItemsSource = _joinedMetadataElements;
+					MetadataElement[] joinedMetadataElements = new MetadataElement[_metadataElements.Length + _expiredMetadataElements.Length];
+					Array.Copy(_metadataElements, joinedMetadataElements, _metadataElements.Length);
+					Array.Copy(_expiredMetadataElements, 0, joinedMetadataElements, _metadataElements.Length, _expiredMetadataElements.Length);
+					MetaDataCount = joinedMetadataElements.Count();
+				    RadGridViewTrade.ItemsSource = joinedMetadataElements;
 				}
 
 				// The liquidity filter is reset to all three levels so expired symbols are not
@@ -1083,11 +1083,11 @@ namespace ContractPickerWpf.Windows
 				{
 					_expiredMetadataElements = expiredMetadataElements.ToArray();
 					//Build a new list of the regular and the expired symbols and show it
-					MetadataElement[] _joinedMetadataElements = new MetadataElement[_metadataElements.Length + _expiredMetadataElements.Length];
-					Array.Copy(_metadataElements, _joinedMetadataElements, _metadataElements.Length);
-					Array.Copy(_expiredMetadataElements, 0, _joinedMetadataElements, _metadataElements.Length, _expiredMetadataElements.Length);
-					MetaDataCount = _joinedMetadataElements.Count();
-				    RadGridViewTrade.ItemsSource = _joinedMetadataElements;
+					MetadataElement[] joinedMetadataElements = new MetadataElement[_metadataElements.Length + _expiredMetadataElements.Length];
+					Array.Copy(_metadataElements, joinedMetadataElements, _metadataElements.Length);
+					Array.Copy(_expiredMetadataElements, 0, joinedMetadataElements, _metadataElements.Length, _expiredMetadataElements.Length);
+					MetaDataCount = joinedMetadataElements.Count();
+				    RadGridViewTrade.ItemsSource = joinedMetadataElements;
 				});
 		}
 
@@ -1111,16 +1111,16 @@ namespace ContractPickerWpf.Windows
 	    {
 	        ClearCompositeFilterDescriptor();
 
-	        CompositeFilterDescriptor wcompositeFilterDescriptor = new CompositeFilterDescriptor();
+	        CompositeFilterDescriptor compositeFilterDescriptor = new CompositeFilterDescriptor();
 
 	        foreach (string split in TxtSearch.Text.Split(' '))
 	        {
 	            FilterDescriptor filterDescriptor = new FilterDescriptor("SearchSource", FilterOperator.Contains, split, false);
-	            wcompositeFilterDescriptor.FilterDescriptors.Add(filterDescriptor);
-	            wcompositeFilterDescriptor.LogicalOperator = FilterCompositionLogicalOperator.And;
+	            compositeFilterDescriptor.FilterDescriptors.Add(filterDescriptor);
+	            compositeFilterDescriptor.LogicalOperator = FilterCompositionLogicalOperator.And;
 	        }
 
-	        RadGridViewTrade.FilterDescriptors.Add(wcompositeFilterDescriptor);
+	        RadGridViewTrade.FilterDescriptors.Add(compositeFilterDescriptor);
 	    }
 
 	    /// <summary>
@@ -1218,11 +1218,11 @@ namespace ContractPickerWpf.Windows
 			// picker changed.
 			if (TxtSearch.Text != "")
 			{
-				var currentFilter = TryFindResource("blinkAnimation") as Storyboard;
+				var storyboard = TryFindResource("blinkAnimation") as Storyboard;
 
-				if (currentFilter != null)
+				if (storyboard != null)
 				{
-					currentFilter.Begin();
+					storyboard.Begin();
 				}
 			}
 		}
