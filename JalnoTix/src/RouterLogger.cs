@@ -95,22 +95,22 @@ namespace JalnoTix
         /// </summary>
         void IJalnoTix.Exception(Exception exception)
         {
-            var innerException = new StringBuilder();
+            var exceptionText = new StringBuilder();
 
-            innerException.Append("Exception message: " + exception.Message);
-            innerException.Append(" - ");
+            exceptionText.Append("Exception message: " + exception.Message);
+            exceptionText.Append(" - ");
             
-            innerException.Append("Exception type: " + exception.GetType());
-            innerException.Append(" - ");
+            exceptionText.Append("Exception type: " + exception.GetType());
+            exceptionText.Append(" - ");
 
             if (exception.InnerException != null)
             {
-                innerException.Append("Inner exception: " + exception.InnerException);
-                innerException.Append(" - ");
-                innerException.Append("Inner exception type: " + exception.InnerException.GetType());
+                exceptionText.Append("Inner exception: " + exception.InnerException);
+                exceptionText.Append(" - ");
+                exceptionText.Append("Inner exception type: " + exception.InnerException.GetType());
             }
             
-            Gurock.SmartInspect.SiAuto.Main.LogError(GetFormattedText(innerException.ToString()));
+            Gurock.SmartInspect.SiAuto.Main.LogError(GetFormattedText(exceptionText.ToString()));
         }
 
         public void Exception(string title, Exception exception)
@@ -147,7 +147,7 @@ namespace JalnoTix
         /// The result looks like "Worker Ns.Type.Method - text"; an unnamed thread leaves the text
         /// starting with a space.
         /// </summary>
-        private string GetFormattedText(string st)
+        private string GetFormattedText(string text)
         {
             StackFrame[] frames = new StackTrace().GetFrames();
             string methodname = "InvalidCallStack";
@@ -164,7 +164,7 @@ namespace JalnoTix
                 
             }
 
-            return string.Format("{0} {1} - {2}", Thread.CurrentThread.Name, methodname , st);
+            return string.Format("{0} {1} - {2}", Thread.CurrentThread.Name, methodname , text);
         }
 
         /// <summary>

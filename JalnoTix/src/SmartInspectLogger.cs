@@ -71,8 +71,7 @@ namespace JalnoTix
         /// </summary>
         private void Si_Error(object sender, Gurock.SmartInspect.ErrorEventArgs e)
         {
-            string message = "";
-            message = e.Exception.Message;
+            string message = e.Exception.Message;
             // Matching runs on the bare exception message, before the prefix is added, because the
             // ignore list compares whole messages.
             if (InIgnoreList(message)) { return; }
@@ -122,9 +121,8 @@ namespace JalnoTix
         }
 
         void IJalnoTix.Exception(Exception exception)
-        {            
-            var logText = _exceptionParser.GetExceptionText(exception);
-            Gurock.SmartInspect.SiAuto.Main.LogError(logText);
+        {
+            Gurock.SmartInspect.SiAuto.Main.LogError(_exceptionParser.GetExceptionText(exception));
         }
 
         public void Exception(string title, Exception exception)
