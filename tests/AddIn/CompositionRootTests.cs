@@ -57,7 +57,7 @@ namespace SOLRIMEX.Tests.AddIn
         [Fact]
         public void EveryServiceTheAddInAsksForIsResolvedAsASingleton()
         {
-            var source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "005_VelreVia", "src");
+            var source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "VelreVia", "src");
             var asked = Directory.GetFiles(source, "*.cs", SearchOption.AllDirectories)
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"ResolveDependency<(I\w+)>").Cast<Match>())
                 .Select(m => m.Groups[1].Value).Distinct().ToArray();
