@@ -634,17 +634,17 @@ namespace VelreVia
         public static object TortatiaQuote([ExcelArgument(AllowReference = true, Name = "Symbol reference", Description = "First cell in a sequence that contains a list of Tortatia symbols")] object symbols,
             [ExcelArgument(AllowReference = true, Name = "Field reference", Description = "First cell in a sequence that contains a list of valid quote data fields")] object fields)
         {
-            var caller = XlCall.Excel(XlCall.solrimexCaller);
+            var caller = XlCall.Excel(XlCall.xlfCaller);
 
             // The caller reference is part of the Observe key, so two cells with identical
             // arguments still get separate observables; without it they would share one stream and
             // one request.
             return ExcelAsyncUtil.Observe("TortatiaQuote", new object[] { caller, symbols, fields }, () =>
             {
-                // solrimexCaller is read again inside the factory delegate because the delegate runs
+                // xlfCaller is read again inside the factory delegate because the delegate runs
                 // later, when Excel-DNA first sets up the observable, and the observable is bound
                 // to the calling cell at that point.
-                return ObservableFactory.CreateQuoteObservable(XlCall.Excel(XlCall.solrimexCaller), symbols, fields);
+                return ObservableFactory.CreateQuoteObservable(XlCall.Excel(XlCall.xlfCaller), symbols, fields);
             });
         }
 
@@ -658,11 +658,11 @@ namespace VelreVia
             [ExcelArgument(AllowReference = true, Name = "Continuous", Description = "Cell to specify if one want continuous hisotry based on front code. Either 'glued' or 'none'")] object glueRelativeCell
             )
         {
-            var caller = XlCall.Excel(XlCall.solrimexCaller);
+            var caller = XlCall.Excel(XlCall.xlfCaller);
 
             return ExcelAsyncUtil.Observe("TortatiaOHLC", new object[] { caller, symbolCell, headerStartCell, dateFromCell, dateToCell, sortOrderCell, missingValueModelCell, glueRelativeCell }, () =>
             {
-                return ObservableFactory.CreateOhlcObservable(XlCall.Excel(XlCall.solrimexCaller), symbolCell, headerStartCell, dateFromCell, dateToCell, sortOrderCell, missingValueModelCell, glueRelativeCell);
+                return ObservableFactory.CreateOhlcObservable(XlCall.Excel(XlCall.xlfCaller), symbolCell, headerStartCell, dateFromCell, dateToCell, sortOrderCell, missingValueModelCell, glueRelativeCell);
             });
         }
 
@@ -673,11 +673,11 @@ namespace VelreVia
             [ExcelArgument(AllowReference = true, Name = "Date to (optional)", Description = "Cell containing a valid to date")] object dateToCell,
             [ExcelArgument(AllowReference = true, Name = "Sort order (optional)", Description = "Cell containing either 'ascending' or 'descending'")] object sortOrderCell)
         {
-            var caller = XlCall.Excel(XlCall.solrimexCaller);
+            var caller = XlCall.Excel(XlCall.xlfCaller);
 
             return ExcelAsyncUtil.Observe("TortatiaTrades", new object[] { caller, symbolCell, headerStartCell, dateFromCell, dateToCell, sortOrderCell }, () =>
             {
-                return ObservableFactory.CreateTradeObservable(XlCall.Excel(XlCall.solrimexCaller), symbolCell, headerStartCell, dateFromCell, dateToCell, sortOrderCell);
+                return ObservableFactory.CreateTradeObservable(XlCall.Excel(XlCall.xlfCaller), symbolCell, headerStartCell, dateFromCell, dateToCell, sortOrderCell);
             });
         }
 
@@ -689,11 +689,11 @@ namespace VelreVia
              [ExcelArgument(AllowReference = true, Name = "Sort order optional", Description = "Cell containing either 'ascending' or 'descending'")] object sortOrder,
              [ExcelArgument(AllowReference = true, Name = "Denomination", Description = "Cell containing denomination")] object denomination)
         {
-            var caller = XlCall.Excel(XlCall.solrimexCaller);
+            var caller = XlCall.Excel(XlCall.xlfCaller);
 
             return ExcelAsyncUtil.Observe("TortatiaSpot", new[] { caller, spotName, headerStartCell, dateFromCell, dateToCell, sortOrder, denomination }, () =>
             {
-                return ObservableFactory.CreateSpotObservable(XlCall.Excel(XlCall.solrimexCaller), spotName, headerStartCell, dateFromCell, dateToCell, sortOrder, denomination);
+                return ObservableFactory.CreateSpotObservable(XlCall.Excel(XlCall.xlfCaller), spotName, headerStartCell, dateFromCell, dateToCell, sortOrder, denomination);
             });
         }
 
@@ -705,13 +705,13 @@ namespace VelreVia
             [ExcelArgument(AllowReference = true, Name = "Date to (optional)", Description = "Cell containing a valid to date")] object dateToCell,
             [ExcelArgument(AllowReference = true, Name = "Sort order (optional)", Description = "Cell containing either 'ascending' or 'descending'")] object sortOrderCell)
         {
-            var caller = XlCall.Excel(XlCall.solrimexCaller);
+            var caller = XlCall.Excel(XlCall.xlfCaller);
 
             // The key array lists headerTextCell last, while the worksheet argument comes first.
             // Only the set of values matters for keying, so this has no effect on matching.
             return ExcelAsyncUtil.Observe("TortatiaFunda", new[] { caller, symbolCell, headerStartCell, dateFromCell, dateToCell, sortOrderCell, headerTextCell }, () =>
             {
-                return ObservableFactory.CreateFundaObservable(XlCall.Excel(XlCall.solrimexCaller), symbolCell, headerStartCell, dateFromCell, dateToCell, sortOrderCell, headerTextCell);
+                return ObservableFactory.CreateFundaObservable(XlCall.Excel(XlCall.xlfCaller), symbolCell, headerStartCell, dateFromCell, dateToCell, sortOrderCell, headerTextCell);
             });
         }
 
@@ -722,11 +722,11 @@ namespace VelreVia
             [ExcelArgument(AllowReference = true, Name = "Length of forecast (optional)", Description = "Cell containing numeric length of forecast")] object forecastLengthCell,
             [ExcelArgument(AllowReference = true, Name = "Sort order (optional)", Description = "Cell containing either 'ascending' or 'descending'")] object sortOrderCell)
         {
-            var caller = XlCall.Excel(XlCall.solrimexCaller);
+            var caller = XlCall.Excel(XlCall.xlfCaller);
 
             return ExcelAsyncUtil.Observe("TortatiaForecast", new[] { caller, headerTextCell, symbolCell, fieldCell, forecastLengthCell, sortOrderCell }, () =>
             {
-                return ObservableFactory.CreateForecastObservable(XlCall.Excel(XlCall.solrimexCaller), headerTextCell, symbolCell, fieldCell, forecastLengthCell, sortOrderCell);
+                return ObservableFactory.CreateForecastObservable(XlCall.Excel(XlCall.xlfCaller), headerTextCell, symbolCell, fieldCell, forecastLengthCell, sortOrderCell);
             });
         }
 

@@ -35,7 +35,7 @@ namespace ExcelDna.Integration
     public static class XlCall
     {
         /// <summary>The reference of the cell whose formula is being calculated.</summary>
-        public const int solrimexCaller = 89;
+        public const int xlfCaller = 89;
         public const int xlSheetNm = 0x4000 | 5;
         internal const int xlCoerce = 0x4000 | 2;
         public const int xlcFormulaGoto = 0x8000 | 63;

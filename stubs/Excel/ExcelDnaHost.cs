@@ -277,7 +277,7 @@ namespace ExcelStandIn
         {
             switch (function)
             {
-                case XlCall.solrimexCaller:
+                case XlCall.xlfCaller:
                     var caller = _caller ?? throw new InvalidOperationException("The caller is asked for outside a worksheet function");
                     return new ExcelReference(caller.Row - 1, caller.Row - 1, caller.Column - 1, caller.Column - 1, caller.Sheet.Id);
                 case XlCall.xlSheetNm:

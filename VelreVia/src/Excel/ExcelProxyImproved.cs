@@ -2190,7 +2190,7 @@ namespace VelreVia.Excel
         {
             // xlSheetNm returns "[Book]Sheet". For example, "[Prices.xlsx]Live" gives workbook
             // "Prices.xlsx" and sheet "Live". Without a match, both names come back empty.
-            var reference = XlCall.Excel(XlCall.xlSheetNm, XlCall.Excel(XlCall.solrimexCaller)).ToString();
+            var reference = XlCall.Excel(XlCall.xlSheetNm, XlCall.Excel(XlCall.xlfCaller)).ToString();
             var regex = new Regex(@"^\[(.+)\](.+)$");
             var match = regex.Match(reference);
             var workbookName = match.Groups[1].ToString();

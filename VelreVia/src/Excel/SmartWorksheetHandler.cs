@@ -46,7 +46,7 @@ namespace VelreVia.Excel
 
         public string EnsureCallerWorksheetHasId()
         {
-            var callerPath = XlCall.Excel(XlCall.xlSheetNm, XlCall.Excel(XlCall.solrimexCaller)).ToString();
+            var callerPath = XlCall.Excel(XlCall.xlSheetNm, XlCall.Excel(XlCall.xlfCaller)).ToString();
             // The caller's sheet name comes back as "[Book.xlsx]Sheet1"; group 1 is the workbook
             // and group 2 is the sheet.
             var rgx = new Regex(@"^\[(.+)\](.+)$");
