@@ -91,8 +91,7 @@ namespace VelreVia.Excel
         {
             // Built from the same three fields Equals uses, which keeps the hash consistent with
             // equality.
-            var hashCode = GetCellPath();
-            return hashCode.GetHashCode();
+            return GetCellPath().GetHashCode();
         }
 
         public override string ToString()

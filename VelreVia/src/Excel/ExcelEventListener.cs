@@ -196,11 +196,11 @@ namespace VelreVia.Excel
             var subscription = _excelMonitor.GetExistingSubscription(cellPointer.GetCellPath());
             if (monitorElementType == MonitorElementType.Arguments)
             {
-                string oldFormulaText;
+                string currentFormulaText;
                 try
                 {
                     // For an argument cell the formula is read from the changed cell itself.
-                    oldFormulaText = _excelProxy.GetFormula(cellPointer);
+                    currentFormulaText = _excelProxy.GetFormula(cellPointer);
                 }
                 catch (UnableToGetValueException exception)
                 {
@@ -210,7 +210,7 @@ namespace VelreVia.Excel
                 }
                 // An empty or non-formula text means the formula was deleted, so nothing is
                 // cleared or refreshed.
-                if (string.IsNullOrEmpty(oldFormulaText) || !oldFormulaText.StartsWith("="))
+                if (string.IsNullOrEmpty(currentFormulaText) || !currentFormulaText.StartsWith("="))
                 //if formula is deleted
                 {
                     _logger.Info("XLL: EventListener: Formula was deleted");
@@ -219,7 +219,7 @@ namespace VelreVia.Excel
 
                 // A different formula text means a new request will replace this one, so only the
                 // old output range is cleared.
-                if (excelRequest.FunctionText != oldFormulaText)
+                if (excelRequest.FunctionText != currentFormulaText)
                 {
                     if (subscription != null)
                         if (subscription.FullValueRange != null)
@@ -229,12 +229,12 @@ namespace VelreVia.Excel
             }
             else
             {
-                string oldFormulaText;
+                string currentFormulaText;
                 try
                 {
                     // For other monitored cells the formula is read from the request's function
                     // cell, not the changed cell.
-                    oldFormulaText = _excelProxy.GetFormula(excelRequest.FunctionCell);
+                    currentFormulaText = _excelProxy.GetFormula(excelRequest.FunctionCell);
                 }
 
                 catch (UnableToGetValueException exception)
@@ -244,7 +244,7 @@ namespace VelreVia.Excel
                     return;
                 }
 
-                if (excelRequest.FunctionText != oldFormulaText)
+                if (excelRequest.FunctionText != currentFormulaText)
                 {
                     //Request was changed
                     //Old full value should be cleared

@@ -45,7 +45,7 @@ namespace VelreVia.Excel
 
         //Variables for Retrys
         private int _getLastCellWithValueInColumnRetries=0;
-        private int _retriesConvertToCellPointer = 0;
+        private int _retriesConvertToRangePointer = 0;
         private int _retriesGetCurrentCellPointer = 0;
         private int _getValuesRightUntilBlankRetries = 0;
         private int _getValuesRetries = 0;
@@ -271,8 +271,7 @@ namespace VelreVia.Excel
                 {
                     _jalnoTix.Warning("XLL: Disabling color and autofit.");
                 }
-                var externalException2147417846 = externalException;
-                if (externalException2147417846.ErrorCode == -2147417846)
+                if (externalException.ErrorCode == -2147417846)
                 {
                     if (disabledColorsAutofit)
                     {
@@ -290,12 +289,12 @@ namespace VelreVia.Excel
                     return false;
                 }
 
-                if (externalException2147417846.ErrorCode == -2146777998)
+                if (externalException.ErrorCode == -2146777998)
                 {
                     return false;
                 }
 
-                _jalnoTix.Warning("Dequing because of external exception with error code " + externalException2147417846.ErrorCode);
+                _jalnoTix.Warning("Dequing because of external exception with error code " + externalException.ErrorCode);
                 return true;
             }
 
@@ -315,17 +314,14 @@ namespace VelreVia.Excel
             {
                     var rangePointer = (RangePointer)queueElement.Pointer;
                     worksheet = _worksheetHandler.GetWorksheet(rangePointer.UpperLeftCell.WorksheetId);
-                    dynamic cell1 = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
-                    topLeftCell = cell1;
-                    dynamic cell = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
-                    bottomRightCell = cell;
-                    newRange = ((_Worksheet)worksheet).Range[topLeftCell, bottomRightCell];
-                    dynamic fct = newRange.FormatConditions.Add(
+                    topLeftCell = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
+                    bottomRightCell = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
+                    newRange = worksheet.Range[topLeftCell, bottomRightCell];
+                    fc = newRange.FormatConditions.Add(
                         XlFormatConditionType.xlCellValue /*Type*/,
                         XlFormatConditionOperator.xlNotEqual /*Operator*/,
                         "'TortatiaExcelFunction'" /*Formula1*/, Type.Missing /*Formula2*/,
                         Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                    fc = fct;
                     fc.Interior.Color = ColorTranslator.ToOle(Color.LightSteelBlue);
                     fc.Borders.Color = ColorTranslator.ToOle(Color.LightGray);
                     queueElement.TryHandleResult.Success = true;
@@ -371,18 +367,16 @@ namespace VelreVia.Excel
             {
                 var cellPointer = (CellPointer)queueElement.Pointer;
                 worksheet = _worksheetHandler.GetWorksheet(cellPointer.WorksheetId);
-                dynamic cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
-                rng = cell;
+                rng = worksheet.Cells[cellPointer.Row, cellPointer.Column];
                 // Offset uses NumberOfRows and NumberOfColumns directly, so the block is one
                 // larger than the counts in each direction. For example, 2 rows and 1 column from
                 // A1 give A1:B3.
-                newRange = ((_Worksheet)rng.Worksheet).Range[rng, rng.Offset[queueElement.NumberOfRows, queueElement.NumberOfColumns]];
-                dynamic fct = newRange.FormatConditions.Add(
+                newRange = rng.Worksheet.Range[rng, rng.Offset[queueElement.NumberOfRows, queueElement.NumberOfColumns]];
+                fc = newRange.FormatConditions.Add(
                     XlFormatConditionType.xlCellValue /*Type*/,
                     XlFormatConditionOperator.xlNotEqual /*Operator*/,
                     "'TortatiaExcelFunction'" /*Formula1*/, Type.Missing /*Formula2*/,
                     Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                fc = fct;
                 fc.Interior.Color = ColorTranslator.ToOle(Color.LightSteelBlue);
                 fc.Borders.Color = ColorTranslator.ToOle(Color.LightGray);
                 queueElement.TryHandleResult.Success = true;
@@ -426,8 +420,7 @@ namespace VelreVia.Excel
                 // editing.
                 if (Comb.GetEnabledMso("AlignCenter"))
                 {
-                    dynamic actvsheet = _myApplication.ActiveSheet;
-                    Worksheet activeSheet = actvsheet;
+                    Worksheet activeSheet = _myApplication.ActiveSheet;
                     // Delete formatConditions with FormulaCondition
                     int formatCondCnt = activeSheet.Cells.FormatConditions.Count;
                     // Above 500 conditions, coloring is turned off for the session and the element
@@ -572,8 +565,7 @@ namespace VelreVia.Excel
             {
                 var cellPointer = (CellPointer)queueElement.Pointer;
                 var worksheet = _worksheetHandler.GetWorksheet(cellPointer.WorksheetId);
-                dynamic cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
-                rng = cell;
+                rng = worksheet.Cells[cellPointer.Row, cellPointer.Column];
 
                 // A condition is added only to a cell that has none, so repeated blink requests do
                 // not pile up conditions. A cell with any existing condition, including a user's,
@@ -583,12 +575,11 @@ namespace VelreVia.Excel
                     // xlNotEqual against a text literal no market value equals makes the format
                     // apply to nearly every value. The literal also tags the condition so the
                     // remove handlers can find it.
-                    dynamic cond = rng.FormatConditions.Add(
+                    condition = rng.FormatConditions.Add(
                         XlFormatConditionType.xlCellValue /*Type*/,
                         XlFormatConditionOperator.xlNotEqual /*Operator*/,
                         "'TortatiaColor'" /*Formula1*/, Type.Missing /*Formula2*/,
                         Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                    condition = cond;
                     condition.Interior.Color = ColorTranslator.ToOle(Color.Yellow);
                     condition.Borders.Color = ColorTranslator.ToOle(Color.LightGray);
                 }
@@ -629,12 +620,11 @@ namespace VelreVia.Excel
                 // without checking for existing ones.
                 range = worksheet.Range[queueElement.Value];
 
-                dynamic cond = range.FormatConditions.Add(
+                condition = range.FormatConditions.Add(
                     XlFormatConditionType.xlCellValue /*Type*/,
                     XlFormatConditionOperator.xlNotEqual /*Operator*/,
                     "'TortatiaColor'" /*Formula1*/, Type.Missing /*Formula2*/,
                     Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                condition = cond;
                 condition.Interior.Color = ColorTranslator.ToOle(Color.Yellow);
                 condition.Borders.Color = ColorTranslator.ToOle(Color.LightGray);
 
@@ -742,8 +732,7 @@ namespace VelreVia.Excel
                 commandBar = _myApplication.CommandBars;
                 var cellPointer = (CellPointer)queueElement.Pointer;
                 var worksheet = _worksheetHandler.GetWorksheet(cellPointer.WorksheetId);
-                dynamic cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
-                rng = cell;
+                rng = worksheet.Cells[cellPointer.Row, cellPointer.Column];
 
                 //Can't change formatConditions when user is editing cells cells
                 if (commandBar.GetEnabledMso("AlignCenter"))
@@ -879,9 +868,7 @@ namespace VelreVia.Excel
                 var value = queueElement.Value.ToString();
 
                 var worksheet = _worksheetHandler.GetWorksheet(cellPointer.WorksheetId);
-                dynamic cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
-
-                rng = cell;
+                rng = worksheet.Cells[cellPointer.Row, cellPointer.Column];
 
                 // The range is registered so that change events raised by this write can be told
                 // apart from user edits. It is removed in the finally block even when the write
@@ -926,16 +913,14 @@ namespace VelreVia.Excel
                 var value = (object[,])queueElement.Value;
 
                 var worksheet = _worksheetHandler.GetWorksheet(rangePointer.UpperLeftCell.WorksheetId);
-                dynamic cell1 = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
-                upperLeft = cell1;
-                dynamic cell = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
-                bottomRight = cell;
+                upperLeft = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
+                bottomRight = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
 
                 // The timing covers building the range and the write, and it is used as a load
                 // signal for the workbook.
                 Stopwatch stopWatch = new Stopwatch();
                 stopWatch.Start();
-                rng = ((_Worksheet)worksheet).Range[upperLeft, bottomRight];
+                rng = worksheet.Range[upperLeft, bottomRight];
                 IgnoreEventList.Add(rng);
                 try
                 {
@@ -993,11 +978,9 @@ namespace VelreVia.Excel
             {
                 var rangePointer = (RangePointer)queueElement.Pointer;
                 var worksheet = _worksheetHandler.GetWorksheet(rangePointer.UpperLeftCell.WorksheetId);
-                dynamic cell = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
-                upperLeft = cell;
-                dynamic cell1 = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
-                bottomRight = cell1;
-                rng = ((_Worksheet)worksheet).Range[upperLeft, bottomRight];
+                upperLeft = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
+                bottomRight = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
+                rng = worksheet.Range[upperLeft, bottomRight];
                 IgnoreEventList.Add(rng);
                 try
                 {
@@ -1041,11 +1024,9 @@ namespace VelreVia.Excel
             {
                 var rangePointer = (RangePointer)queueElement.Pointer;
                 var worksheet = _worksheetHandler.GetWorksheet(rangePointer.UpperLeftCell.WorksheetId);
-                dynamic cell1 = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
-                upperLeft = cell1;
-                dynamic cell = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
-                bottomRight = cell;
-                ((_Worksheet)worksheet).Range[upperLeft, bottomRight].Delete(XlDeleteShiftDirection.xlShiftUp);
+                upperLeft = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
+                bottomRight = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
+                worksheet.Range[upperLeft, bottomRight].Delete(XlDeleteShiftDirection.xlShiftUp);
                 queueElement.TryHandleResult.Success = true;
             }
             catch (Exception ex)
@@ -1076,11 +1057,9 @@ namespace VelreVia.Excel
             {
                 var rangePointer = (RangePointer)queueElement.Pointer;
                 var worksheet = _worksheetHandler.GetWorksheet(rangePointer.UpperLeftCell.WorksheetId);
-                dynamic cell1 = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
-                topLeftCell = cell1;
-                dynamic cell2 = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
-                bottomRightCell = cell2;
-                rng = ((_Worksheet)worksheet).Range[topLeftCell, bottomRightCell];
+                topLeftCell = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
+                bottomRightCell = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
+                rng = worksheet.Range[topLeftCell, bottomRightCell];
                 entireColumn = rng.EntireColumn;
                 entireColumn.AutoFit();
                 queueElement.TryHandleResult.Success = true;
@@ -1143,8 +1122,7 @@ namespace VelreVia.Excel
             {
                 var cellPointer = (CellPointer)queueElement.Pointer;
                 var worksheet = _worksheetHandler.GetWorksheet(cellPointer.WorksheetId);
-                dynamic cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
-                rng = cell;
+                rng = worksheet.Cells[cellPointer.Row, cellPointer.Column];
                 // Autofit acts on the whole column of the cell, not just the cell itself.
                 entireColumn = rng.EntireColumn;
                 entireColumn.AutoFit();
@@ -1179,8 +1157,7 @@ namespace VelreVia.Excel
             {
                 var cellPointer = (CellPointer)queueElement.Pointer;
                 var worksheet = _worksheetHandler.GetWorksheet(cellPointer.WorksheetId);
-                dynamic cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
-                rng = cell;
+                rng = worksheet.Cells[cellPointer.Row, cellPointer.Column];
                 // The block runs from the start cell over NumberOfRows × NumberOfColumns cells.
                 // For example, 3 rows and 2 columns from B5 give B5:C7. Zero rows or columns gives
                 // a negative offset, which fails as a COM error.
@@ -1593,8 +1570,7 @@ namespace VelreVia.Excel
                         throw new UnableToGetValueException("Unable to get last cell with value in column for cellpointer", null);
                     }
 
-                    dynamic cell2 = worksheet.Cells[cell.Row, cell.Column];
-                    range = cell2;
+                    range = worksheet.Cells[cell.Row, cell.Column];
                     if (range.Value2 == null)
                     {
                         return cell;
@@ -1664,7 +1640,7 @@ namespace VelreVia.Excel
                         throw new WorksheetNoIdException();
                     }
 
-                    _retriesConvertToCellPointer = 0;
+                    _retriesConvertToRangePointer = 0;
                     var upperLeft = new CellPointer(workSheetId, range.Worksheet.Name, ((Workbook)range.Worksheet.Parent).Name, range.Row, range.Column);
                     // The bottom-right corner is derived from the range size. For example, a range
                     // at row 3, column 2 with 4 rows and 3 columns ends at row 6, column 4. For a
@@ -1677,13 +1653,13 @@ namespace VelreVia.Excel
             }
             catch (COMException cEx)
             {
-                _retriesConvertToCellPointer++;
+                _retriesConvertToRangePointer++;
                 // Only COMException is retried; WorksheetNoIdException goes straight to the
                 // caller. Up to 31 attempts are made, 10 ms apart.
-                _jalnoTix.Warning("ConvertToRangePointer failed with COMException. Retries left: " + (31 - _retriesConvertToCellPointer));
-                if (_retriesConvertToCellPointer > 30)
+                _jalnoTix.Warning("ConvertToRangePointer failed with COMException. Retries left: " + (31 - _retriesConvertToRangePointer));
+                if (_retriesConvertToRangePointer > 30)
                 {
-                    _retriesConvertToCellPointer = 0;
+                    _retriesConvertToRangePointer = 0;
                     throw new UnableToGetCellPointerException("Unable to convert range to RangePointer", cEx);
                 }
                 System.Threading.Thread.CurrentThread.Join(10);
@@ -1806,16 +1782,14 @@ namespace VelreVia.Excel
                         throw new UnableToGetValueException("Unable to getValue for cell", null);
                     }
 
-                    var cell = worksheet.Cells[cellPointer.Row, cellPointer.Column];
-                    dynamic cell1 = cell;
-                    topLeftRange = cell1;
+                    topLeftRange = worksheet.Cells[cellPointer.Row, cellPointer.Column];
 
                     // When the right neighbour is empty, End(xlToRight) would jump to the next
                     // filled block, so the single cell is used. For example, values in A1:C1 with
                     // D1 empty give A1:C1.
                     bottomRightRange = topLeftRange.Offset[0, 1].Value == null ? topLeftRange : topLeftRange.End[XlDirection.xlToRight];
 
-                    range = ((_Worksheet)worksheet).Range[topLeftRange, bottomRightRange];
+                    range = worksheet.Range[topLeftRange, bottomRightRange];
 
                     object[,] result;
                     var stuff = range.Value2;
@@ -1879,7 +1853,7 @@ namespace VelreVia.Excel
                     dynamic upperLeft = worksheet.Cells[rangePointer.UpperLeftCell.Row, rangePointer.UpperLeftCell.Column];
                     dynamic bottomRight = worksheet.Cells[rangePointer.BottomRightCell.Row, rangePointer.BottomRightCell.Column];
 
-                    range = ((_Worksheet)worksheet).Range[upperLeft, bottomRight];
+                    range = worksheet.Range[upperLeft, bottomRight];
                     // Value2 of a single cell is a scalar, not an array. It is wrapped into a 1×1
                     // array with Excel's 1-based bounds, as callers index from 1.
                     object value = range.Value2;
@@ -2010,9 +1984,7 @@ namespace VelreVia.Excel
                         throw new UnableToGetValueException("Unable to getValue for cell", null);
                     }
 
-                    var cell1 = worksheet.Cells[cell.Row, cell.Column];
-                    dynamic cell2 = cell1;
-                    range = cell2;
+                    range = worksheet.Cells[cell.Row, cell.Column];
                     if (range.Value2 == null)
                     {
                         // An empty cell gives null on this path, but "" on the ExcelReference path
@@ -2058,8 +2030,7 @@ namespace VelreVia.Excel
                         throw new UnableToGetValueException("Unable to get number format value for cell", null);
                     }
 
-                    dynamic cell1 = worksheet.Cells[cell.Row, cell.Column];
-                    range = cell1;
+                    range = worksheet.Cells[cell.Row, cell.Column];
                     _getNumberFormatValueRetries = 0;
                     // DisplayFormat reflects conditional formatting too, and NumberFormatLocal
                     // uses the user's locale. The result can therefore differ from the cell's own
@@ -2103,8 +2074,7 @@ namespace VelreVia.Excel
                         throw new UnableToGetValueException("Unable to get A1 notation for cellpointer", null);
                     }
 
-                    dynamic cell1 = worksheet.Cells[cell.Row, cell.Column];
-                    range = cell1;
+                    range = worksheet.Cells[cell.Row, cell.Column];
                     _retriesGetA1Notation = 0;
                     // The address is relative and has no sheet name, for example "C7".
                     return range.Address[false, false, XlReferenceStyle.xlA1];
@@ -2144,8 +2114,7 @@ namespace VelreVia.Excel
                         throw new UnableToGetValueException("Unable to get formula for cell", null);
                     }
 
-                    dynamic cell1 = worksheet.Cells[cell.Row, cell.Column];
-                    range = cell1;
+                    range = worksheet.Cells[cell.Row, cell.Column];
                     if (range.Formula == null)
                     {
                         return null;

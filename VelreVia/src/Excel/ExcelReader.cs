@@ -335,8 +335,7 @@ namespace VelreVia.Excel
 
         public string GetNumberFormat(CellPointer dateFromCellPointer)
         {
-            var numberformat = _excelProxy.GetNumberFormatValue(dateFromCellPointer);
-            return numberformat;
+            return _excelProxy.GetNumberFormatValue(dateFromCellPointer);
         }
 
         public object[,] GetValues(RangePointer range)

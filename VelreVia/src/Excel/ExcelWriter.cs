@@ -232,10 +232,10 @@ namespace VelreVia.Excel
                     // the right of the formula, the symbol in row 2, the dates in rows 3 and 4,
                     // and the sort type in row 5.
                     var fundaSymbolsVertical = currentCellPointer.Offset(rows: 2, columns: 0);
-                    var fundaFormulaCPathSymbolsHorizontal = currentCellPointer.Offset(rows: 1, columns: 1);
-                    var fundaHeaderVertical1 = currentCellPointer.Offset(rows: 3, columns: 0);
-                    var fundaHeaderVertical2 = currentCellPointer.Offset(rows: 4, columns: 0);
-                    var fundaTickTypeHorizontal = currentCellPointer.Offset(rows: 5, columns: 0);
+                    var fundaFieldsHorizontal = currentCellPointer.Offset(rows: 1, columns: 1);
+                    var fromDateCell = currentCellPointer.Offset(rows: 3, columns: 0);
+                    var toDateCell = currentCellPointer.Offset(rows: 4, columns: 0);
+                    var sortTypeCell = currentCellPointer.Offset(rows: 5, columns: 0);
 
                     //Vertical locations depends on number of symbols
 
@@ -243,41 +243,41 @@ namespace VelreVia.Excel
                     {
                         InsertHeader(fundaHeaderText, fundaSymbols.HeaderText);
                         InsertSymbolsVertical(fundaSymbolsVertical, new[] { fundaSymbols.Symbol });
-                        InsertFieldsHorizontal(fundaFormulaCPathSymbolsHorizontal, fundaSymbols.Fields.ToArray());
+                        InsertFieldsHorizontal(fundaFieldsHorizontal, fundaSymbols.Fields.ToArray());
 
                         if (contractPickerParameters.FromDate.HasValue)
-                            InsertDate(fundaHeaderVertical1, contractPickerParameters.FromDate.Value);
+                            InsertDate(fromDateCell, contractPickerParameters.FromDate.Value);
                         else
-                            InsertDate(fundaHeaderVertical1, new DateTime(1900, 1, 1));
+                            InsertDate(fromDateCell, new DateTime(1900, 1, 1));
 
                         if (contractPickerParameters.ToDate.HasValue)
-                            InsertDate(fundaHeaderVertical2, contractPickerParameters.ToDate.Value);
+                            InsertDate(toDateCell, contractPickerParameters.ToDate.Value);
 
-                        _excelProxy.SetText(fundaTickTypeHorizontal, contractPickerParameters.SortType);
+                        _excelProxy.SetText(sortTypeCell, contractPickerParameters.SortType);
 
                         var fundaHeaderTextA1 = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 0, columns: 0));
                         var fundaFormulaCPathCellSymbols = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 2, columns: 0));
-                        var fundaFormulaCPathCellHorizontalSymbols = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 1, columns: 1));
+                        var fundaFieldsReference = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 1, columns: 1));
                         // The cells are passed to the builder in this order: header, symbol,
                         // fields, row 3, row 4, row 5. The builder's parameter order must agree
                         // with that.
-                        var fundaFormulaCPathCellTicktypeHorizontal = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 3, columns: 0));
-                        var fundaFormulaCPathCellHeaderVertical1 = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 4, columns: 0));
-                        var fundaFormulaCPathCellHeaderVertical2 = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 5, columns: 0));
+                        var fromDateReference = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 3, columns: 0));
+                        var toDateReference = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 4, columns: 0));
+                        var sortTypeReference = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 5, columns: 0));
 
                         // The funda formula goes one row below the header cell, not in the block's
                         // top cell.
                         _excelProxy.SetText(currentCellPointer.Offset(rows: 1, columns: 0),
-                            FormulaBuilder.BuildFundaFormula(fundaHeaderTextA1, fundaFormulaCPathCellSymbols, fundaFormulaCPathCellHorizontalSymbols, fundaFormulaCPathCellTicktypeHorizontal, fundaFormulaCPathCellHeaderVertical1, fundaFormulaCPathCellHeaderVertical2));
+                            FormulaBuilder.BuildFundaFormula(fundaHeaderTextA1, fundaFormulaCPathCellSymbols, fundaFieldsReference, fromDateReference, toDateReference, sortTypeReference));
 
                         //Update values for next vertical location because the number of symbols has increased.
                         currentCellPointer = currentCellPointer.Offset(rows: 0, columns: fundaSymbols.Fields.ToArray().Count() + spaceBetweenFormulas + 1);
                         fundaHeaderText = currentCellPointer.Offset(rows: 0, columns: 0);
                         fundaSymbolsVertical = currentCellPointer.Offset(rows: 2, columns: 0);
-                        fundaFormulaCPathSymbolsHorizontal = currentCellPointer.Offset(rows: 1, columns: 1);
-                        fundaHeaderVertical1 = currentCellPointer.Offset(rows: 3, columns: 0);
-                        fundaHeaderVertical2 = currentCellPointer.Offset(rows: 4, columns: 0);
-                        fundaTickTypeHorizontal = currentCellPointer.Offset(rows: 5, columns: 0);
+                        fundaFieldsHorizontal = currentCellPointer.Offset(rows: 1, columns: 1);
+                        fromDateCell = currentCellPointer.Offset(rows: 3, columns: 0);
+                        toDateCell = currentCellPointer.Offset(rows: 4, columns: 0);
+                        sortTypeCell = currentCellPointer.Offset(rows: 5, columns: 0);
                     }
                 }
 
@@ -289,40 +289,40 @@ namespace VelreVia.Excel
                     // In forecast blocks the forecast length is in row 3 and the sort type in row
                     // 4.
                     var fundaSymbolsVertical = currentCellPointer.Offset(rows: 2, columns: 0);
-                    var fundaFormulaCPathSymbolsHorizontal = currentCellPointer.Offset(rows: 1, columns: 1);
+                    var fundaFieldsHorizontal = currentCellPointer.Offset(rows: 1, columns: 1);
                     var fundaForecastLength = currentCellPointer.Offset(rows: 3, columns: 0);
-                    var fundaHeaderVertical = currentCellPointer.Offset(rows: 4, columns: 0);
+                    var sortTypeCell = currentCellPointer.Offset(rows: 4, columns: 0);
 
                     //Vertical locations depends on number of Forecast symbols
                     foreach (var forecastSymbols in contractPickerParameters.ForecastSymbols)
                     {
                         InsertHeader(fundaHeaderText, forecastSymbols.HeaderText);
                         InsertSymbolsVertical(fundaSymbolsVertical, new[] { forecastSymbols.Symbol });
-                        InsertFieldsHorizontal(fundaFormulaCPathSymbolsHorizontal, forecastSymbols.Fields.ToArray());
+                        InsertFieldsHorizontal(fundaFieldsHorizontal, forecastSymbols.Fields.ToArray());
 
                         //ForecastLength cancBe null, but control shoould not allow it.
                         if (contractPickerParameters.ForecastLength != null)
                             _excelProxy.SetText(fundaForecastLength, contractPickerParameters.ForecastLength.Value.ToString());
 
-                        _excelProxy.SetText(fundaHeaderVertical, contractPickerParameters.SortType);
+                        _excelProxy.SetText(sortTypeCell, contractPickerParameters.SortType);
 
                         var fundaHeaderTextA1 = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 0, columns: 0));
                         var forecastFormulaCPathCellSymbols = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 2, columns: 0));
-                        var forecastFormulaCPathCellHorizontalSymbols = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 1, columns: 1));
-                        var forecastFormulaCPathCellTicktypeHorizontal = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 3, columns: 0));
-                        var forecastFormulaCPathCellHeaderVertical = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 4, columns: 0));
+                        var forecastFieldsReference = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 1, columns: 1));
+                        var forecastLengthReference = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 3, columns: 0));
+                        var sortTypeReference = _excelProxy.GetA1Notation(currentCellPointer.Offset(rows: 4, columns: 0));
 
 
                         _excelProxy.SetText(currentCellPointer.Offset(rows: 1, columns: 0),
-                            FormulaBuilder.BuildForecastFormula(fundaHeaderTextA1, forecastFormulaCPathCellSymbols, forecastFormulaCPathCellHorizontalSymbols, forecastFormulaCPathCellTicktypeHorizontal, forecastFormulaCPathCellHeaderVertical));
+                            FormulaBuilder.BuildForecastFormula(fundaHeaderTextA1, forecastFormulaCPathCellSymbols, forecastFieldsReference, forecastLengthReference, sortTypeReference));
 
                         //Update values for next vertical location because the number of symbols has increased.
                         currentCellPointer = currentCellPointer.Offset(rows: 0, columns: forecastSymbols.Fields.ToArray().Count() + spaceBetweenFormulas + 1);
                         fundaHeaderText = currentCellPointer.Offset(rows: 0, columns: 0);
                         fundaSymbolsVertical = currentCellPointer.Offset(rows: 2, columns: 0);
-                        fundaFormulaCPathSymbolsHorizontal = currentCellPointer.Offset(rows: 1, columns: 1);
+                        fundaFieldsHorizontal = currentCellPointer.Offset(rows: 1, columns: 1);
                         fundaForecastLength = currentCellPointer.Offset(rows: 3, columns: 0);
-                        fundaHeaderVertical = currentCellPointer.Offset(rows: 4, columns: 0);
+                        sortTypeCell = currentCellPointer.Offset(rows: 4, columns: 0);
                     }
                 }
             }
@@ -440,8 +440,8 @@ namespace VelreVia.Excel
             var lastCell = new CellPointer(firstCell.WorksheetId, firstCell.WorksheetName, firstCell.WorkbookName,
                                            firstCell.Row, firstCell.Column + fields.Length - 1);
 
-            var symbolRange = new RangePointer(firstCell, lastCell);
-            DoTheFill(null, symbolRange, data);
+            var fieldRange = new RangePointer(firstCell, lastCell);
+            DoTheFill(null, fieldRange, data);
         }
 
         public void InsertDate(CellPointer cellPointer, DateTime dateTime)
@@ -508,9 +508,9 @@ namespace VelreVia.Excel
             // Likewise, numberOfFields + 1 columns are cleared from the start cell.
             var lastCell = fieldsStartCell.Offset(0, numberOfFields);
 
-            var symbolRange = new RangePointer(fieldsStartCell, lastCell);
+            var fieldRange = new RangePointer(fieldsStartCell, lastCell);
 
-            _excelProxy.ClearRange(symbolRange);
+            _excelProxy.ClearRange(fieldRange);
         }
 
         public void ClearRange(RangePointer rangePointer)
