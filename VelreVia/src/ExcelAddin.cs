@@ -138,13 +138,13 @@ namespace VelreVia
                 }
 
                 LogAddinLoadingStatus("Reading configuration file");
-                var downText = File.ReadAllText(logFile);
+                var configurationText = File.ReadAllText(logFile);
                 LogAddinLoadingStatus("Configuration file loaded. Setting enabled in configuration file");
                 // The Enabled line takes the user's LogToFile setting on every load, so a choice
                 // made in the preferences reaches the logger at the next start.
-                downText = Regex.Replace(downText, @"^Enabled = [^\r\n]*", "Enabled = " + VelreVia.Properties.Settings.Default.LogToFile, RegexOptions.Multiline);
+                configurationText = Regex.Replace(configurationText, @"^Enabled = [^\r\n]*", "Enabled = " + VelreVia.Properties.Settings.Default.LogToFile, RegexOptions.Multiline);
                 LogAddinLoadingStatus("Saving configuration file");
-                File.WriteAllText(logFile, downText);
+                File.WriteAllText(logFile, configurationText);
 
                 LogAddinLoadingStatus("Initializing NinjectMapper");
                 // The logger was resolved before Initialize and is kept in a static field, so the

@@ -121,12 +121,12 @@ namespace VelreVia
                     return;
                 }
 
-                string entityType;
+                string functionText;
                 try
                 {
                     // The existing formula text is kept so it can be written back unchanged once
                     // the inputs are replaced.
-                    entityType = _excelReader.ReadCellFormula(excelQuoteRequest.FunctionCell);
+                    functionText = _excelReader.ReadCellFormula(excelQuoteRequest.FunctionCell);
                 }
                 catch (UnableToGetValueException e)
                 {
@@ -152,7 +152,7 @@ namespace VelreVia
                 // own anchor cells.
                 _excelWriter.InsertSymbolsVertical(excelQuoteRequest.SymbolStartCell, quoteDataContractPickerParameters.Symbols.ToArray());
                 _excelWriter.InsertFieldsHorizontal(excelQuoteRequest.FieldsStartCell, quoteDataContractPickerParameters.Fields.ToArray());
-                _excelWriter.InsertText(excelQuoteRequest.FunctionCell, entityType); // Sätter funktionen i cellen, detta ska göras sist då andra processer kan ha studsat in så även ska formatet just skrivits in
+                _excelWriter.InsertText(excelQuoteRequest.FunctionCell, functionText); // Sätter funktionen i cellen, detta ska göras sist då andra processer kan ha studsat in så även ska formatet just skrivits in
             }
             catch (UnableToGetCellPointerException e)
             {

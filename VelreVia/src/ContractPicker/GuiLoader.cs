@@ -191,7 +191,7 @@ namespace VelreVia.ContractPicker
         /// </summary>
         private PreferenceCustomEventArgs convertSolrimexSettingsToPreferenceCustomEventArgs(SolrimexSettings solrimexSettings)
         {
-            var preferenceCustomEventArgs = new ContractPickerWpf.Windows.Preferences.PreferenceCustomEventArgs(
+            return new ContractPickerWpf.Windows.Preferences.PreferenceCustomEventArgs(
                 solrimexSettings.Autofit,
                 solrimexSettings.MarkSubscriptionCells,
                 solrimexSettings.BlinkOnUpdate,
@@ -199,7 +199,6 @@ namespace VelreVia.ContractPicker
                 solrimexSettings.LogToFile,
                 solrimexSettings.TortatiaSymbols,
                 solrimexSettings.Liquidity);
-            return preferenceCustomEventArgs;
         }
 
         /// <summary>

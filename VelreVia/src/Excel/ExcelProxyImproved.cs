@@ -1792,17 +1792,17 @@ namespace VelreVia.Excel
                     range = worksheet.Range[topLeftRange, bottomRightRange];
 
                     object[,] result;
-                    var stuff = range.Value2;
+                    var values = range.Value2;
                     // Value2 of a single cell is a scalar, not an array. It is wrapped into a 1×1
                     // array so that callers always get a 2D result.
-                    if (stuff is object[,] multiArray)
+                    if (values is object[,] multiArray)
                     {
                         result = multiArray;
                     }
                     else
                     {
                         result = new object[1, 1];
-                        result[0, 0] = stuff;
+                        result[0, 0] = values;
                     }
                     _getValuesRightUntilBlankRetries = 0;
                     return result;

@@ -24,6 +24,6 @@ namespace VelreVia.Observables
         /// Forecast takes its arguments in a different order from the others, with the header text
         /// cell second.
         /// </summary>
-        IExcelObservable CreateForecastObservable(object excel, object headerTextCell, object symbolCell, object fieldCell, object forecastLengthCell, object sortOrderCell);
+        IExcelObservable CreateForecastObservable(object functionCell, object headerTextCell, object symbolCell, object fieldCell, object forecastLengthCell, object sortOrderCell);
     }
 }

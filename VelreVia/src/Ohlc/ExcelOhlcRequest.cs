@@ -215,8 +215,7 @@ namespace VelreVia.Ohlc
 			var newSubscriptionGuid = Guid.NewGuid();
 			var ohlcEntity = new OhlcEntity(newSubscriptionGuid, ohlcArguments.Symbol, ohlcArguments.Fields, fromDate, toDate, latestInWorksheetDate, ohlcArguments.SortOrder, ohlcArguments.MissingValuesModel, ohlcArguments.GlueRelative, ohlcCache);
 
-			var subscription = new OhlcSubscription(RequestId, newSubscriptionGuid, FunctionCell, fullValueRangeTopLeft, ohlcEntity, fullValueRange, false);
-			return subscription;
+			return new OhlcSubscription(RequestId, newSubscriptionGuid, FunctionCell, fullValueRangeTopLeft, ohlcEntity, fullValueRange, false);
 		}
 
 		public override ComposedRange GetFullRange()
@@ -384,8 +383,7 @@ namespace VelreVia.Ohlc
 					// The bottom edge is the last filled row in the Date column, so columns with
 					// fewer filled rows still span the same height.
 					CellPointer endPointer = new CellPointer(firstCellPointer.WorksheetId, firstCellPointer.WorksheetName, firstCellPointer.WorkbookName, lastCellPointer.Row, fieldsLastCellPointer.Column);
-					RangePointer fullRange = new RangePointer(InsertPosition, endPointer);
-					return fullRange;
+					return new RangePointer(InsertPosition, endPointer);
 				}
 			}
 
@@ -397,8 +395,7 @@ namespace VelreVia.Ohlc
 			var fieldNr = Fields.FindIndex(value => value.Text.ToLower() == "date");
 			if (fieldNr > -1) // we must have a date field
 			{
-				var cellpointer = new CellPointer(FunctionCell.WorksheetId, FunctionCell.WorksheetName, FunctionCell.WorkbookName, InsertPosition.Row, InsertPosition.Column + fieldNr);
-				return cellpointer;
+				return new CellPointer(FunctionCell.WorksheetId, FunctionCell.WorksheetName, FunctionCell.WorkbookName, InsertPosition.Row, InsertPosition.Column + fieldNr);
 			}
 
 			return null;

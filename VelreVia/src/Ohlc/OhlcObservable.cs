@@ -147,10 +147,10 @@ namespace VelreVia.Ohlc
 				{
 					// No subscription may exist, for example when building the request failed, so the
 					// server cancel is skipped.
-					var subscription2 = _requestMap.GetSubscriptionForRequest(_requestId);
-					if (subscription2 != null)
+					var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
+					if (subscription != null)
 					{
-						_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("ohlc", _requestId, subscription2.SubscriptionGuid);
+						_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("ohlc", _requestId, subscription.SubscriptionGuid);
 					}
 					else
 					{

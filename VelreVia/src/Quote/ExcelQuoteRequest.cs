@@ -94,14 +94,14 @@ namespace VelreVia.Quote
                 return false;
             }
 
-            var bargumentValueStrings = (QuoteArgumentValueStrings)argumentValueStrings;
-            if (bargumentValueStrings.Symbols.Count <= 0 || bargumentValueStrings.Fields.Count <= 0)
+            var quoteArgumentValueStrings = (QuoteArgumentValueStrings)argumentValueStrings;
+            if (quoteArgumentValueStrings.Symbols.Count <= 0 || quoteArgumentValueStrings.Fields.Count <= 0)
             {
                 invalidMessage = "Fields and symbol can not be empty";
                 return false;
             }
 
-            if (bargumentValueStrings.Symbols.Count() > 100)
+            if (quoteArgumentValueStrings.Symbols.Count() > 100)
             {
                 invalidMessage = "Exceeded maximum number of symbols of 100";
                 return false;

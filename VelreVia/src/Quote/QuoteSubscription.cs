@@ -16,10 +16,10 @@ namespace VelreVia.Quote
     {
         private readonly QuoteEntity _quoteEntity;
 
-        public QuoteSubscription(int subscriptionId, Guid subscriptionGuid, CellPointer formulaCellPointer,
+        public QuoteSubscription(int requestId, Guid subscriptionGuid, CellPointer formulaCellPointer,
             CellPointer currentInsertCellPointer, QuoteEntity quoteEntity, RangePointer fullValueRange,
             bool valuesOutOfFromToDateScope)
-            : base(subscriptionId, formulaCellPointer, currentInsertCellPointer, fullValueRange, subscriptionGuid,
+            : base(requestId, formulaCellPointer, currentInsertCellPointer, fullValueRange, subscriptionGuid,
                 valuesOutOfFromToDateScope)
         {
             _quoteEntity = quoteEntity;

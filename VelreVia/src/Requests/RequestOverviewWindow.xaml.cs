@@ -213,7 +213,7 @@ namespace VelreVia.Requests
 			lock (_subscritionLock)
 			{ 
 					//Get the current time
-					DateTime newMondayDateTime;
+					DateTime todayMidnight;
 					DateTime currentTime = DateTime.Now;
 					int year = currentTime.Year;
 					int month = currentTime.Month;
@@ -221,7 +221,7 @@ namespace VelreVia.Requests
 			
 					int hour = DateTime.Now.Hour;
 					// Midnight at the start of today.
-					newMondayDateTime = new DateTime(year, month, day);
+					todayMidnight = new DateTime(year, month, day);
 			
 					CultureInfo ci = new CultureInfo("en-GB");
 					DateTimeFormatInfo dtf = ci.DateTimeFormat;
@@ -263,13 +263,13 @@ namespace VelreVia.Requests
 									// anything before Friday 00:00.
 									if (dayString == "Monday" )
 									{
-										if (DateTime.Now.Hour < 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime.AddDays(-3))
+										if (DateTime.Now.Hour < 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < todayMidnight.AddDays(-3))
 										{
 											cell.Background = Brushes.DarkRed;	
 										}
 							
 										// From 18:00, data older than today midnight is stale.
-										if (DateTime.Now.Hour >= 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime)
+										if (DateTime.Now.Hour >= 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < todayMidnight)
 										{
 											cell.Background = Brushes.DarkRed;	
 										}
@@ -278,13 +278,13 @@ namespace VelreVia.Requests
 									{
 										// On other days before 18:00, data older than yesterday
 										// midnight is stale.
-										if (DateTime.Now.Hour < 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime.AddDays(-1))
+										if (DateTime.Now.Hour < 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < todayMidnight.AddDays(-1))
 										{
 											cell.Background = Brushes.DarkRed;	
 											continue;
 										}
 							
-										if (DateTime.Now.Hour >= 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime)
+										if (DateTime.Now.Hour >= 18 && ((OhlcEntity)((Subscription)row.Item).Entity).LastReceivedDate < todayMidnight)
 										{
 											cell.Background = Brushes.DarkRed;	
 										}
@@ -296,7 +296,7 @@ namespace VelreVia.Requests
 									// tomorrow is flagged.
 									if (DateTime.Now.Hour > 11)
 									{ 
-										if (((SpotEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime.AddDays(1))
+										if (((SpotEntity)((Subscription)row.Item).Entity).LastReceivedDate < todayMidnight.AddDays(1))
 										{
 											cell.Background = Brushes.DarkRed;																		
 										}
@@ -305,7 +305,7 @@ namespace VelreVia.Requests
 									{
 										// Before 12:00, Spot data earlier than today midnight is
 										// stale.
-										if (((SpotEntity)((Subscription)row.Item).Entity).LastReceivedDate < newMondayDateTime.AddDays(0))
+										if (((SpotEntity)((Subscription)row.Item).Entity).LastReceivedDate < todayMidnight.AddDays(0))
 										{
 											if (DateTime.Now.Hour <= 11)
 											{

@@ -213,9 +213,9 @@ namespace VelreVia.Requests
                     // With GlueRelative "none" the sheet is scanned again and that range is
                     // cleared, so new bars do not get mixed with old output, and the cleared rows
                     // no longer make the request complete.
-                    if(((OhlcArgumentValueStrings)(((ExcelOhlcRequest)newRequest).ArguemntValues)).GlueRelative == "none")    
+                    if(((OhlcArgumentValueStrings)newRequest.ArguemntValues).GlueRelative == "none")    
                     {
-                        ClearValueRangeInExcel(((ExcelOhlcRequest)newRequest).ScanExcelSheetForValues());
+                        ClearValueRangeInExcel(newRequest.ScanExcelSheetForValues());
                         latestUpdate = null;
                     }
                 }
@@ -225,12 +225,12 @@ namespace VelreVia.Requests
                 if (newRequest is ExcelQuoteRequest)
                 {
                     var dimenstions = ((ExcelQuoteRequest)newRequest).CalculateTableDimensions();
-                    _tableBufferHandler.SetBufferSize(((ExcelQuoteRequest)newRequest).RequestId, dimenstions.Rows, dimenstions.Columns);
+                    _tableBufferHandler.SetBufferSize(newRequest.RequestId, dimenstions.Rows, dimenstions.Columns);
                 }
                 if (newRequest is ExcelForecastRequest)
                 {
                     var dimenstions = ((ExcelForecastRequest)newRequest).CalculateTableDimensions();
-                    _tableBufferHandler.SetBufferSize(((ExcelForecastRequest)newRequest).RequestId, dimenstions.Rows, dimenstions.Columns);
+                    _tableBufferHandler.SetBufferSize(newRequest.RequestId, dimenstions.Rows, dimenstions.Columns);
                 }
 
                 // When the worksheet already holds data up to the requested end, no server

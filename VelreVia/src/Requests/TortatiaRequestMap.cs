@@ -172,7 +172,7 @@ namespace VelreVia.Requests
                 if (subscription != null)
                 {
                     _subscriptions.TryRemove(subscription.SubscriptionGuid, out var removedSubscription);
-                    _requestSubscriptionRelation.TryRemove(requestId, out Guid removeRequestId);
+                    _requestSubscriptionRelation.TryRemove(requestId, out Guid removedSubscriptionGuid);
                 }
             }
 
@@ -220,7 +220,7 @@ namespace VelreVia.Requests
 
                 // The relation is removed and added again instead of updated, so it ends up
                 // pointing at the new guid whether or not it existed before.
-                _requestSubscriptionRelation.TryRemove(newSubscription.RequestId, out Guid removeRequestId);
+                _requestSubscriptionRelation.TryRemove(newSubscription.RequestId, out Guid removedSubscriptionGuid);
                 _requestSubscriptionRelation.TryAdd(newSubscription.RequestId, newSubscription.SubscriptionGuid);
             }
         }

@@ -365,12 +365,12 @@ namespace VelreVia.Spot
                 var inclusiveToCell = _excelReader.GetLastCellWithValueInColumn(fromCell);
                 if (inclusiveToCell != null)
                 {
-                    var range =
+                    var endCell =
                         new CellPointer(fromCell.WorksheetId, fromCell.WorksheetName,
                             fromCell.WorkbookName, inclusiveToCell.Row, toCell.Column);
 
                     return new RangePointer(InsertPosition,
-                        range);
+                        endCell);
                 }
             }
             

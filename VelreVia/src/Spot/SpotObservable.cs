@@ -141,12 +141,12 @@ namespace VelreVia.Spot
 				// comes before or after them, never between.
 				lock (request?.RequestLock ?? new object())
 				{
-					var subscription2 = _requestMap.GetSubscriptionForRequest(_requestId);
-					if (subscription2 != null)
+					var subscription = _requestMap.GetSubscriptionForRequest(_requestId);
+					if (subscription != null)
 					{
 						// "spot" tells the handler which kind of request is being cancelled on the
 						// server.
-						_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("spot", _requestId, subscription2.SubscriptionGuid);
+						_subscriptionHandler.CancelExcelRequestAndSubscriptionOnServer("spot", _requestId, subscription.SubscriptionGuid);
 					}
 					else
 					{

@@ -355,8 +355,7 @@ namespace VelreVia.TableBuffer
         /// </summary>
         public int GetRowPositionForForecastElement(ExcelForecastRequest forecastRequest, DateTime date)
         {
-            var pointer = _excelReader.GetRowNumberInValueRangeForDate(forecastRequest.GetFirstDateCellPointer(), date);
-            return pointer;
+            return _excelReader.GetRowNumberInValueRangeForDate(forecastRequest.GetFirstDateCellPointer(), date);
         }
     }
 }

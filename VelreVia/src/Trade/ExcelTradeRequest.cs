@@ -121,7 +121,7 @@ namespace VelreVia.Trade
             // If the digit run overflows int, TryParse leaves 0, which the validator reports as an
             // invalid number of trades.
             int.TryParse(value, out var beforeComma);
-            return Convert.ToInt32(beforeComma);
+            return beforeComma;
         }
 
         public override bool Validate(ArgumentValueStrings argumentValueStrings, out string invalidMessage)
@@ -235,10 +235,8 @@ namespace VelreVia.Trade
             }
             var subscriptionGuid = Guid.NewGuid();
             var tradeEntity = new TradeEntity(subscriptionGuid, tradeArgumentValueStrings.Symbol, tradeArgumentValueStrings.Fields, from, to, tradeArgumentValueStrings.SortOrder, latestModified, tradeCache);
-            var subscription = new TradeSubscription(RequestId, subscriptionGuid, FunctionCell, insertPosition,
+            return new TradeSubscription(RequestId, subscriptionGuid, FunctionCell, insertPosition,
                 tradeEntity, fullValueRange, valuesOutOfFromToDateScope);
-
-            return subscription;
         }
 
         /// <summary>
@@ -445,14 +443,14 @@ namespace VelreVia.Trade
             {
                 // In date mode the row count comes from the trading time column, so the range ends
                 // at the last non-empty trading time and spans all the field columns.
-                var f = GetFirstTradingTimeCellPointer();
-                if (f != null)
+                var firstCellPointer = GetFirstTradingTimeCellPointer();
+                if (firstCellPointer != null)
                 {
-                    var t = InsertPosition.Offset(0, Fields.Count - 1);
-                    var endCellpointer = _excelReader.GetLastCellWithValueInColumn(f);
+                    var fieldsLastCellPointer = InsertPosition.Offset(0, Fields.Count - 1);
+                    var endCellpointer = _excelReader.GetLastCellWithValueInColumn(firstCellPointer);
                     if (endCellpointer != null)
                     {
-                        var to = new CellPointer(f.WorksheetId, f.WorksheetName, f.WorkbookName, endCellpointer.Row, t.Column);
+                        var to = new CellPointer(firstCellPointer.WorksheetId, firstCellPointer.WorksheetName, firstCellPointer.WorkbookName, endCellpointer.Row, fieldsLastCellPointer.Column);
                         return new RangePointer(InsertPosition, to);
                     }
                     
