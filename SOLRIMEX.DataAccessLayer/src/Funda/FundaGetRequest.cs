@@ -68,11 +68,9 @@ namespace SOLRIMEX.DataAccessLayer.Funda
 
                // Runs synchronously on the caller's thread; OnRunning has already been raised
                // before the data arrives.
-               FundaDataResult returnValue = _fundaHttpRequester.GetFundamentalData(_subscriptionId, _symbol, _fields, fromDate, toDate, _sortType);
-
                // SetResult throws if this source is already completed, so the swap below must
                // follow every completion.
-               _taskCompletionSource.SetResult(returnValue);
+               _taskCompletionSource.SetResult(_fundaHttpRequester.GetFundamentalData(_subscriptionId, _symbol, _fields, fromDate, toDate, _sortType));
                _taskCompletionSource = new TaskCompletionSource<FundaDataResult>();
             }
         }

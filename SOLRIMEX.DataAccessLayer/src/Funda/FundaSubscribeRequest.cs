@@ -45,11 +45,9 @@ namespace SOLRIMEX.DataAccessLayer.Funda
 
                 // The start date is always the requested one. The latest value already in the
                 // sheet is stored but not used here, unlike the one-off fetch.
-                DateTime fromDate = _fromDate;
-                DateTime? toDate = _toDate;
                 // Starts a push subscription only. Data arrives through the client's NewFunda
                 // event, not as a return value.
-                _signalrClient.SubscribeFundaData(_subscriptionGuid, _symbol, _fields, fromDate, toDate, _sortType);
+                _signalrClient.SubscribeFundaData(_subscriptionGuid, _symbol, _fields, _fromDate, _toDate, _sortType);
             }
         }
 

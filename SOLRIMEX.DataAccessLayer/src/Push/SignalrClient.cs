@@ -583,19 +583,19 @@ namespace SOLRIMEX.DataAccessLayer.Push
             _hubConnection.Stop();
         }
 
-        private void _hubConnection_StateChanged(StateChange obj)
+        private void _hubConnection_StateChanged(StateChange stateChange)
         {
-            _jalnoTix.Info($"DAL: Hub connection state changed from {obj.OldState} to {obj.NewState}");
+            _jalnoTix.Info($"DAL: Hub connection state changed from {stateChange.OldState} to {stateChange.NewState}");
             // Clearing the flag here arms Closed to report the next disconnect.
-            if (obj.NewState == ConnectionState.Connected)
+            if (stateChange.NewState == ConnectionState.Connected)
             {
                 _inReconnectMode = false;
             }
         }
 
-        private void _hubConnection_Error(Exception obj)
+        private void _hubConnection_Error(Exception exception)
         {
-            OnConnectionError(new SignalrConnectionError(obj));
+            OnConnectionError(new SignalrConnectionError(exception));
         }
 
         private void _hubConnection_ConnectionSlow()
