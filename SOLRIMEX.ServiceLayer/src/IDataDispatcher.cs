@@ -33,7 +33,7 @@ namespace SOLRIMEX.ServiceLayer
         /// <summary>
         /// Removes forecast elements that the server withdrew.
         /// </summary>
-        void RemoveForecast(ForecastRemoveResult fundaDataResult);
+        void RemoveForecast(ForecastRemoveResult forecastRemoveResult);
         /// <summary>
         /// Reports the queue count of pending pushed messages.
         /// </summary>

@@ -35,7 +35,7 @@ namespace SOLRIMEX.ServiceLayer
         MappingDetails GetRequestMappingDetails(Guid requestId);
         void AddOrUpdateOhlcSubscription(Guid requestId, OhlcEntity ohlcRequestParameters);
         void AddOrUpdateTradeSubscription(Guid requestId, TradeEntity tradeRequestParameters);
-        void AddOrUpdateSpotSubscription(Guid p, SpotEntity spotEntity);
+        void AddOrUpdateSpotSubscription(Guid requestId, SpotEntity spotEntity);
         void AddOrUpdateFundaSubscription(Guid requestId, FundaEntity fundaEntity);
         /// <summary>
         /// AddOrUpdate replaces the stored entity for an existing Guid.

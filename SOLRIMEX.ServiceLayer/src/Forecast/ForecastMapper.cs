@@ -123,10 +123,10 @@ namespace SOLRIMEX.ServiceLayer.Forecast
                     // Field names from the server are compared in upper case, while positions are
                     // read back with the key in lower case. Mapping keys are therefore expected in
                     // lower case.
-                    FieldValue metadataValue = element.FundaValues.FirstOrDefault(fundaValue => fundaValue.FieldName == positionKvp.Key.ToUpper());
-                    if (metadataValue != null)
+                    FieldValue fieldValue = element.FundaValues.FirstOrDefault(fundaValue => fundaValue.FieldName == positionKvp.Key.ToUpper());
+                    if (fieldValue != null)
                     {
-                        mappedTable[i, mappingDetails.FieldPositions[positionKvp.Key.ToLower()]] = metadataValue.Value;
+                        mappedTable[i, mappingDetails.FieldPositions[positionKvp.Key.ToLower()]] = fieldValue.Value;
                     }
                 }
             }

@@ -76,8 +76,8 @@ namespace SOLRIMEX.ServiceLayer.Funda {
             }
         }
 
-        public void RemoveForecastMessageReceived(ForecastRemoveResult fundaDataResult) {
-            _dataDispatcher.RemoveForecast(fundaDataResult);
+        public void RemoveForecastMessageReceived(ForecastRemoveResult forecastRemoveResult) {
+            _dataDispatcher.RemoveForecast(forecastRemoveResult);
         }
 
         public void SubscriptionStatus(Guid subscriptionId, string message) {

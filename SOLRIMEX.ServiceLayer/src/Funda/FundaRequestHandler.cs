@@ -37,8 +37,7 @@ namespace SOLRIMEX.ServiceLayer.Funda {
             // A bounded series whose last received date has reached DateTo is only reported as
             // complete, without a new request.
             if (!IsFundaSeriesCompleted(fundaEntity)) {
-                var thread = GetSubscriptionThread(fundaEntity);
-                thread.Start();
+                GetSubscriptionThread(fundaEntity).Start();
             }
             else {
                 _dataDispatcher.MessageForRequest(fundaEntity.SubscriptionGuid, "Series complete");
@@ -53,13 +52,12 @@ namespace SOLRIMEX.ServiceLayer.Funda {
             _requestCollection.SetMappingDetails(forecastEntity.SubscriptionGuid, new MappingDetails(new List<string>(){ forecastEntity.Symbol}, forecastEntity.Fields));
             _requestCollection.AddOrUpdateForecastSubscription(forecastEntity.SubscriptionGuid, forecastEntity);
             _dataDispatcher.MessageForRequest(forecastEntity.SubscriptionGuid, "Requesting data");
-            var thread = GetSubscriptionThread(forecastEntity);
-                thread.Start();
+            GetSubscriptionThread(forecastEntity).Start();
         }
 
         private Thread GetSubscriptionThread(FundaEntity fundaEntity)
         {
-            var thread =  new Thread(delegate() {
+            return new Thread(delegate() {
                 _tortatiaTracer.EnterThread("subscribeToFundaDataThread");
                 // DateFrom, DateTo and LastReceivedDate are all passed on, so resuming is decided
                 // by the requester rather than here.
@@ -67,20 +65,16 @@ namespace SOLRIMEX.ServiceLayer.Funda {
                     fundaEntity.DateTo, fundaEntity.LastReceivedDate, fundaEntity.SortType);
                 _tortatiaTracer.LeaveThread("subscribeToFundaDataThread");
             }){Name = "subscribeToFundaDataThread"};
-
-            return thread;
         }
         
         private Thread GetSubscriptionThread(ForecastEntity forecastEntity)
         {
-            var thread =  new Thread(delegate() {
+            return new Thread(delegate() {
                 _tortatiaTracer.EnterThread("subscribeToForecastDataThread");
                 _tortatiaDataRequester.SubscribeForecast(forecastEntity.SubscriptionGuid, forecastEntity.Symbol, forecastEntity.Fields, forecastEntity.ForecastLength,
                     forecastEntity.SortType);
                 _tortatiaTracer.LeaveThread("subscribeToForecastDataThread");
             }){Name = "subscribeToForecastDataThread"};
-
-            return thread;
         }
 
         /// <summary>

@@ -35,8 +35,7 @@ namespace SOLRIMEX.ServiceLayer.Ohlc {
             // A series whose last received date has reached DateTo is not requested again; only a
             // status message is sent.
             if (!IsOhlcSeriesCompleted(ohlcEntity)) {
-                var thread = GetSubscriptionThread(ohlcEntity);
-                thread.Start();
+                GetSubscriptionThread(ohlcEntity).Start();
             }
             else {
                 _dataDispatcher.MessageForRequest(ohlcEntity.SubscriptionGuid, "Series complete");
@@ -47,7 +46,7 @@ namespace SOLRIMEX.ServiceLayer.Ohlc {
         /// The thread is returned unstarted so the caller decides when the request begins.
         /// </summary>
         private Thread GetSubscriptionThread(OhlcEntity ohlcEntity) {
-            var thread =  new Thread(delegate() {
+            return new Thread(delegate() {
                 _tortatiaTracer.EnterThread("subscribeToOhlcDataThread");
                 // When part of the series was already received, the request resumes the day after
                 // the last received date instead of re-fetching from DateFrom.
@@ -63,8 +62,6 @@ namespace SOLRIMEX.ServiceLayer.Ohlc {
                 }
                 _tortatiaTracer.LeaveThread("subscribeToOhlcDataThread");
             }){Name = "subscribeToOhlcDataThread"};
-
-            return thread;
         }
 
         public void CancelOhlcSubscription(System.Guid subscriptionGuid) {

@@ -258,8 +258,7 @@ namespace SOLRIMEX.ServiceLayer.Quote
                         currentRowStartPosition = i;
                     }
 
-                    var result = mappedQuoteDatas[i];
-                    objectRows.Add(result);
+                    objectRows.Add(mappedQuoteDatas[i]);
                 }
                 else
                 {

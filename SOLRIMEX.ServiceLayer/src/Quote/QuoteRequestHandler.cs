@@ -41,8 +41,7 @@ namespace SOLRIMEX.ServiceLayer.Quote
             {
                 _jalnoTix.Info("XLL: QuoteRequestHandler: Subscribing. Number of symbols: " + symbolList.Count);
 
-                Thread subscribeToPushDataThreadAsync = GetSubscriptionThread(subscriptionGuid, symbolList, fieldList);
-                subscribeToPushDataThreadAsync.Start();
+                GetSubscriptionThread(subscriptionGuid, symbolList, fieldList).Start();
             }
         }
 
@@ -77,7 +76,7 @@ namespace SOLRIMEX.ServiceLayer.Quote
         {
             _requestCollection.RemoveQuoteSubscription(subscriptionGuid);
 
-            Thread unsubscribeToPushDataThreadAsync = new Thread(() =>
+            new Thread(() =>
             {
                 this._tortatiaTracer.EnterThread("unsubscribeToPushQuoteDataThread");
 
@@ -91,9 +90,7 @@ namespace SOLRIMEX.ServiceLayer.Quote
             })
             {
                 Name = "unsubscribeToPushQuoteDataThread"
-            };
-
-            unsubscribeToPushDataThreadAsync.Start();
+            }.Start();
         }
     }
 }

@@ -29,14 +29,14 @@ public class SpotCache
     /// <param name="values"></param>
     public void AddOrUpdate(DateTime date, object[] values)
     {
-        var ohlcCacheElement = new SpotCacheElement 
+        var spotCacheElement = new SpotCacheElement 
         { 
             Date = date,
             Values = values
         };
 
         // If the date is already present, the existing row is overwritten with the new one.
-        _spotCache.AddOrUpdate(date, ohlcCacheElement, (key, existingValue) => ohlcCacheElement);
+        _spotCache.AddOrUpdate(date, spotCacheElement, (key, existingValue) => spotCacheElement);
     }
 
     /// <summary>

@@ -75,8 +75,8 @@ namespace SOLRIMEX.ServiceLayer.Trade
             if (_tradesById.Count > _fixedSize)
             {
                 var tempTradeCacheElement = _tradesById.OrderBy(t => t.Value.TradeTime).First();
-                TradeCacheElement d;
-                _tradesById.TryRemove(tempTradeCacheElement.Key, out d);
+                TradeCacheElement removedTradeCacheElement;
+                _tradesById.TryRemove(tempTradeCacheElement.Key, out removedTradeCacheElement);
             }
         }
 
@@ -92,7 +92,7 @@ namespace SOLRIMEX.ServiceLayer.Trade
         /// </summary>
         public object[,] GetAscending()
         {
-            var orderedList = _tradesById.Values.OrderBy(e => e.TradeTime).Select(e => (object[])e.Values).ToList();
+            var orderedList = _tradesById.Values.OrderBy(e => e.TradeTime).Select(e => e.Values).ToList();
 
             if (_fixedSize.HasValue && orderedList.Count > 0)
             {
@@ -108,7 +108,7 @@ namespace SOLRIMEX.ServiceLayer.Trade
 
         public object[,] GetDescending()
         {
-            var orderedList = _tradesById.Values.OrderByDescending(e => e.TradeTime).Select(e => (object[])e.Values).ToList();
+            var orderedList = _tradesById.Values.OrderByDescending(e => e.TradeTime).Select(e => e.Values).ToList();
 
             if (_fixedSize.HasValue && orderedList.Count > 0)
             {
