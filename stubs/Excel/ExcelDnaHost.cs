@@ -361,13 +361,22 @@ namespace ExcelStandIn
             {
                 _caller = null;
             }
+            IDisposable ended = null;
             lock (_app.Sync)
             {
-                if (cell.Formula == formula && cell.Sheet.CellAt(cell.Row, cell.Column) == cell)
+                var shown = cell.Formula == formula && cell.Sheet.CellAt(cell.Row, cell.Column) == cell;
+                if (cell.Stream != null && (cell.Stream != _observed || !shown))
+                {
+                    // The formula before made no Observe call with the same key, or the cell went.
+                    ended = cell.Stream;
+                    cell.Stream = null;
+                }
+                if (shown)
                 {
                     cell.Value = _observed != null ? _observed.Value : result;
                 }
             }
+            ended?.Dispose();
         }
 
         private static object Argument(string text, ParameterInfo parameter, XlWorksheet sheet)
@@ -405,15 +414,27 @@ namespace ExcelStandIn
             return value is ExcelEmpty || value is ExcelMissing ? null : Convert.ChangeType(value, parameter.ParameterType, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>ExcelAsyncUtil.Observe: the calling cell shows #N/A until the stream's first value.</summary>
+        /// <summary>
+        /// ExcelAsyncUtil.Observe: the calling cell shows #N/A until the stream's first value. A
+        /// formula entered again whose call has the same function name and equal parameters keeps
+        /// the cell's stream and gives its current value.
+        /// </summary>
         private object Observe(string callerFunctionName, object callerParameters, ExcelObservableSource observableSource)
         {
             var cell = _caller ?? throw new InvalidOperationException("ExcelAsyncUtil.Observe is called outside a worksheet function");
-            var observed = new Observed(_app, cell);
+            Observed observed;
             IDisposable ended;
             lock (_app.Sync)
             {
+                observed = cell.Stream as Observed;
+                if (observed != null && observed.FunctionName == callerFunctionName && SameKey(observed.Parameters, callerParameters))
+                {
+                    observed.Cell = cell;
+                    _observed = observed;
+                    return observed.Value;
+                }
                 ended = cell.Stream;
+                observed = new Observed(_app, cell) { FunctionName = callerFunctionName, Parameters = callerParameters };
                 cell.Stream = observed;
             }
             ended?.Dispose();
@@ -422,18 +443,37 @@ namespace ExcelStandIn
             return observed.Value;
         }
 
+        /// <summary>Equal Observe keys: ExcelReferences are equal by sheet, rows and columns.</summary>
+        private static bool SameKey(object first, object second)
+        {
+            if (first is object[] firstItems && second is object[] secondItems)
+            {
+                return firstItems.Length == secondItems.Length && firstItems.Zip(secondItems, SameKey).All(same => same);
+            }
+            if (first is ExcelReference firstReference && second is ExcelReference secondReference)
+            {
+                return firstReference.SheetId == secondReference.SheetId && firstReference.SheetName == secondReference.SheetName
+                    && firstReference.RowFirst == secondReference.RowFirst && firstReference.RowLast == secondReference.RowLast
+                    && firstReference.ColumnFirst == secondReference.ColumnFirst && firstReference.ColumnLast == secondReference.ColumnLast;
+            }
+            return Equals(first, second);
+        }
+
         private sealed class Observed : IExcelObserver, IDisposable
         {
             private readonly XlApplication _app;
-            private readonly Cell _cell;
             private IDisposable _subscription;
             private bool _ended;
             public object Value = "#N/A";
+            /// <summary>The cell the stream writes into; a formula entered again hands it its new cell.</summary>
+            public Cell Cell;
+            public string FunctionName;
+            public object Parameters;
 
             public Observed(XlApplication app, Cell cell)
             {
                 _app = app;
-                _cell = cell;
+                Cell = cell;
             }
 
             public void Subscribed(IDisposable subscription)
@@ -455,7 +495,7 @@ namespace ExcelStandIn
                 {
                     if (_ended) return;
                     Value = value;
-                    _cell.Value = value;
+                    Cell.Value = value;
                 }
             }
 

@@ -294,15 +294,22 @@ namespace ExcelStandIn
         }
 
         /// <summary>
-        /// Writes one entry into a cell: the cell's stream ends, and a formula is handed on to be
-        /// calculated.
+        /// Writes one entry into a cell, and hands on a formula to be calculated. The cell's stream
+        /// ends, unless a formula is entered: its calculation keeps the stream or ends it.
         /// </summary>
         internal void Enter(int row, int column, object entry, List<IDisposable> ended, List<Cell> formulas)
         {
+            var text = entry as string;
+            var isFormula = text != null && text.Length > 1 && text[0] == '=';
             var cell = CellAt(row, column);
-            if (cell?.Stream != null)
+            var stream = cell?.Stream;
+            if (stream != null && !isFormula)
             {
-                ended.Add(cell.Stream);
+                ended.Add(stream);
+            }
+            if (cell != null)
+            {
+                cell.Stream = null;
             }
             Map.Remove((row, column));
             if (entry == null || entry is Missing || entry as string == "")
@@ -311,10 +318,10 @@ namespace ExcelStandIn
             }
             cell = new Cell { Sheet = this, Row = row, Column = column };
             Map[(row, column)] = cell;
-            var text = entry as string;
-            if (text != null && text.Length > 1 && text[0] == '=')
+            if (isFormula)
             {
                 cell.Formula = text;
+                cell.Stream = stream;
                 formulas.Add(cell);
             }
             else if (text != null && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))

@@ -91,15 +91,17 @@ namespace SOLRIMEX.Tests.AddIn
             _excel.Until("U2", "953.04");
             Assert.Equal(Day(2026, 12, 5), _excel.Sheet.Value("T6"));
 
-            // A one-cell table whose formula is entered again is read back from the sheet: it holds
-            // data up to the end date, so nothing is asked for and the rows stay.
+            // A one-cell table whose formula is entered again keeps its request, which is asked for
+            // again: a later date typed over its row, which would make a new request complete, is
+            // replaced by the series.
             _excel.Type("AJ1", "Date");
             _excel.Type("AI2", "SYS", "2026-12-01", "2026-12-01", "ascending", "EUR");
             _excel.Type("AI1", "=TortatiaSpot(AI2,AJ1,AI3,AI4,AI5,AI6)");
             _excel.Until("AI1", "Series complete");
+            _excel.Type("AJ2", "2026-12-03");
             _excel.Type("AI1", "=TortatiaSpot(AI2,AJ1,AI3,AI4,AI5,AI6)");
-            _excel.Until("AI1", "Last update: " + new DateTime(2026, 12, 1));
-            Assert.Equal(Day(2026, 12, 1), _excel.Sheet.Value("AJ2"));
+            _excel.Until("AJ2", Day(2026, 12, 1));
+            _excel.Until("AI1", "Series complete");
         }
 
         [Fact]

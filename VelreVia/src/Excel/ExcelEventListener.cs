@@ -253,9 +253,7 @@ namespace VelreVia.Excel
                         if (subscription.FullValueRange != null)
                             _excelProxy.ClearRange(subscription.FullValueRange);
                 }
-                // A formula entered again calls its function again, which makes a new request of
-                // its own; only a changed argument cell refreshes the request.
-                else if (monitorElementType != MonitorElementType.Formula) ClearAndRefreshFormulaData(excelRequest);
+                else ClearAndRefreshFormulaData(excelRequest);
             }
         }
 
