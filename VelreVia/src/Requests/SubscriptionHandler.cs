@@ -461,7 +461,7 @@ namespace VelreVia.Requests
             // write to the same cells.
             var affectedRequests = _excelMonitor.GetAffectedRequestForCells(cellsPermingValues);
 
-            foreach (Subscription affectedRequest in affectedRequests)
+            foreach (Subscription affectedRequest in affectedRequests.Where(s => s.RequestId != newRequest.RequestId))
             {
                 if (affectedRequest is QuoteSubscription)
                 {
